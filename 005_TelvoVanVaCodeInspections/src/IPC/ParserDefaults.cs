@@ -1,0 +1,27 @@
+namespace TelvoVan.VaCodeInspections.IPC
+{
+	internal static class ParserDefaults
+	{
+		public static readonly bool ShowDebugTabs = true;
+
+		/// <summary>
+		/// The crash count at which Parse stops sending a file to the server, checked with &gt;=.
+		/// </summary>
+		public static readonly int MaxCrashesPerFile = 5;
+
+		public static bool UseLocalCache = true;
+
+
+		public static readonly bool DisableOutputCache = false;
+
+
+		public static readonly int? MaxRecordCount = 10;
+		public static readonly int? RetryCount = 3;
+		public static readonly int? MinThreads = 1;
+		public static string DefaultSuffix = "";
+
+		public static readonly bool EnableCheckerFilter = true;
+
+		public static readonly bool EnableWarnings = true;
+	}
+}

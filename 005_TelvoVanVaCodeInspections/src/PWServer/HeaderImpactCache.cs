@@ -1,0 +1,106 @@
+using System.Collections.Generic;
+using System.Linq;
+
+namespace TelvoVan.VaCodeInspections.PWServer
+{
+	/// <summary>
+	/// Keeps the recent header changes; changes that share files are merged into one entry.
+	/// </summary>
+	internal static class HeaderImpactCache
+	{
+		/// <summary>
+		/// The most entries kept; the oldest go first.
+		/// </summary>
+		private const int MaxEntries = 20;
+
+		private static readonly object syncRoot = new object();
+
+		private static readonly List<HeaderImpact> entries = new List<HeaderImpact>();
+
+		private static int nextId = 1;
+
+		/// <summary>
+		/// Records a header change. If its headers overlap an entry not yet handed out, they are merged into that entry.
+		/// </summary>
+		/// <returns>The id of the entry</returns>
+		public static int Remember(int fileCount, string message, List<int> headerIds, List<int> fileIds)
+		{
+			headerIds = headerIds ?? new List<int>();
+			fileIds = fileIds ?? new List<int>();
+			lock (syncRoot)
+			{
+				if (headerIds.Count > 0)
+				{
+					foreach (HeaderImpact item in entries)
+					{
+						// The closure captures headerIds after the null default is applied above,
+						// so it never sees null.
+						if (!item.IsReturned && item.HeaderIds != null && item.HeaderIds.Any((int file) => headerIds.Contains(file)))
+						{
+							item.HeaderIds = item.HeaderIds.Union(headerIds).ToList();
+							item.FileIds = (item.FileIds ?? new List<int>()).Union(fileIds).ToList();
+							item.FileCount = item.HeaderIds.Count;
+							item.Message = string.Format("A header change affects {0} file{1}. The answer is remembered for this header.", item.FileCount, (item.FileCount == 1) ? "" : "s");
+							return item.Id;
+						}
+					}
+				}
+				int num = nextId++;
+				entries.Add(new HeaderImpact
+				{
+					Id = num,
+					FileCount = fileCount,
+					Message = message,
+					HeaderIds = headerIds,
+					FileIds = fileIds
+				});
+				// The list is in insertion order, so removing from the front drops the oldest
+				// entries. Merged entries do not move to the back.
+				while (entries.Count > 20)
+				{
+					entries.RemoveAt(0);
+				}
+				return num;
+			}
+		}
+
+		/// <summary>Snapshot of the entries; the entries returned take no further merges</summary>
+		public static List<HeaderImpact> Snapshot()
+		{
+			lock (syncRoot)
+			{
+				// Marking entries as returned freezes their contents, so a caller holding the
+				// snapshot does not see them change through later merges.
+				foreach (HeaderImpact item in entries)
+				{
+					item.IsReturned = true;
+				}
+				return new List<HeaderImpact>(entries);
+			}
+		}
+
+		/// <summary>Removes and returns the entry with the given id, or null</summary>
+		public static HeaderImpact TakeById(int id)
+		{
+			// Removes the entry, so a later header change with the same headers creates a new
+			// entry instead of merging.
+			lock (syncRoot)
+			{
+				HeaderImpact impact = entries.FirstOrDefault((HeaderImpact l) => l.Id == id);
+				if (impact != null)
+				{
+					entries.Remove(impact);
+				}
+				return impact;
+			}
+		}
+
+		public static void Clear()
+		{
+			lock (syncRoot)
+			{
+				entries.Clear();
+			}
+		}
+	}
+}

@@ -1,0 +1,66 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+
+namespace TelvoVan.VaCodeInspections.PWServer {
+  internal class PwServerState: LockedBase {
+    public string ServerName;
+    public string ServerLabel;
+    public string ServerKey;
+    public Guid ServerId;
+    public string SourceText;
+    public string TargetText;
+    public string OutputText;
+    public string InputText;
+    public string LastMessage;
+    public string ErrorText;
+    public CheckersConfig CheckerSettings = null;
+    public string ProjectText = null;
+    public int Count;
+    public volatile bool IsRunning = false;
+    public volatile bool IsStopping = false;
+    public volatile bool IsReady = false;
+    public bool IsDirty = false;
+    public Mutex InstanceMutex;
+    public volatile bool IsConnected = false;
+    public volatile bool IsBusy = false;
+    public volatile bool IsClosed = false;
+    public bool IsEnabled = false;
+
+    /// <summary>
+    /// Takes the mutex out of the field before releasing it, so a second call finds null and does
+    /// nothing. Each step swallows its own exception, so a failed release still lets Dispose run.
+    /// </summary>
+    public void ReleaseInstanceMutex() {
+      Mutex m = InstanceMutex;
+      InstanceMutex = null;
+      try {
+        m?.ReleaseMutex();
+      } catch { }
+      try {
+        m?.Dispose();
+      } catch { }
+    }
+
+    public bool IsActive = true;
+    public string DatabaseName = PWCIDbContext.dbName;
+    public string TempFolder = "temp";
+    public int TimeoutSeconds = 20;
+    public volatile bool IsAccepting = true;
+    /// <summary>
+    /// Pending updates are keyed by solution and project; the SortedList keeps each project's
+    /// updates ordered by their integer key, whatever order they arrive in.
+    /// </summary>
+    public readonly Dictionary<(string sln, Guid proj), SortedList<int, IPC.Messages.PWServer.UpdateSolutionProject>> PendingUpdates = new Dictionary<(string sln, Guid proj), SortedList<int, IPC.Messages.PWServer.UpdateSolutionProject>>();
+
+    internal PwServerState() {
+    }
+
+    /// <summary>
+    /// One shared instance created at type load; the constructor is internal, so other assemblies
+    /// cannot make a second one.
+    /// </summary>
+    public static PwServerState Instance = new PwServerState();
+    public readonly static string DbIdentifier = "PWCIdbs";
+  }
+}

@@ -1,0 +1,15 @@
+namespace TelvoVan.VaCodeInspections.PWServer {
+  enum WorkerStage {
+    /// <summary>
+    /// Values are explicit integers from 0 to 7.
+    /// </summary>
+    Stage0 = 0,
+    Stage1 = 1,
+    Stage2 = 2,
+    Stage3 = 3,
+    Stage4 = 4,
+    Stage5 = 5,
+    Stage6 = 6,
+    Stage7 = 7,
+  }
+}

@@ -1,0 +1,16 @@
+using System.Configuration;
+using System.CodeDom.Compiler;
+
+namespace VaCodeInspectionsPWServer.Properties
+{
+    [GeneratedCode("Microsoft.VisualStudio.Editors.SettingsDesigner.SettingsSingleFileGenerator", "17.14.0.0")]
+    internal sealed class Settings : ApplicationSettingsBase
+    {
+        private static Settings defaultInstance = ((Settings)(SettingsBase.Synchronized(new Settings())));
+
+        public static Settings Default()
+        {
+            return Settings.defaultInstance;
+        }
+    }
+}
