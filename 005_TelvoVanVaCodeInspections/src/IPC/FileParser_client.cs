@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using TelvoVan.VaCodeInspections.IPC.Messages;
-using TelvoVan.VaCodeInspections.IPC.Messages.FileParser;
+using static TelvoVan.VaCodeInspections.IPC.Messages.FileParser;
 
 namespace TelvoVan.VaCodeInspections.IPC
 {

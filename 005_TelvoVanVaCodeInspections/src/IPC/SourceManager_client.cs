@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using TelvoVan.VaCodeInspections.IPC.Messages;
-using TelvoVan.VaCodeInspections.IPC.Messages.SourceManager;
+using static TelvoVan.VaCodeInspections.IPC.Messages.SourceManager;
 
 namespace TelvoVan.VaCodeInspections.IPC
 {

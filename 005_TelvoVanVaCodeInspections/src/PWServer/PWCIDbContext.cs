@@ -13,7 +13,6 @@ using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Microsoft.EntityFrameworkCore.Sqlite.Infrastructure.Internal;
 using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
-using vaIPCnet;
 using TelvoVan.VaCodeInspections.IPC.Messages;
 
 namespace TelvoVan.VaCodeInspections.PWServer
@@ -641,7 +640,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
             // --- dbProject ---
             modelBuilder.Entity<dbProject>(entity =>
             {
-                entity.HasKey(e => new { e.SolutionFile, e.ProjectFile, e.Platform, e.SelectedConfiguration });
+                entity.HasKey(e => e.Id);
                 // ProjectFile alone must be unique as well, even though the primary key spans four
                 // columns.
                 entity.HasAlternateKey(e => e.ProjectFile);

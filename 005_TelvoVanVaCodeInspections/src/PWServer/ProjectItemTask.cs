@@ -14,6 +14,7 @@ using VaCodeInspectionsPWServer.Properties;
 using TelvoVan.VaCodeInspections.IPC;
 using TelvoVan.VaCodeInspections.PWServer;
 using static vaIPCnet.InvokeOnServer;
+using vaIPCnet;
 
 namespace TelvoVan.VaCodeInspections.PWServer
 {
@@ -95,13 +96,13 @@ namespace TelvoVan.VaCodeInspections.PWServer
 		/// <summary>
 		/// "Process '<file name>'", with the owning project appended when several projects are loaded.
 		/// </summary>
-		public override string Description
+		public override string Name
 			=> "Process '" + (Path.GetFileName(FilePath) ?? FilePath ?? $"item {_projectItemId}") + "'" + DebugProjectSuffix();
 
 		/// <summary>
 		/// "Process '<project-relative path>'" once known, else the task's plain name.
 		/// </summary>
-		public override string Title
+		public override string LongName
 		{
 			get
 			{
@@ -127,7 +128,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 		/// Multi-line details of the item: the source file, the owning project, what made it dirty, and - once
 		/// finished - how many fixes it produced.
 		/// </summary>
-		public override string Details2
+		public override string Details
 		{
 			get
 			{
@@ -400,7 +401,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 			try
 			{
 				PwServerLog.LogDetail("Process", $"processing item {_projectItemId}: {FilePath}");
-				ToJson().ThrowIfCancellationRequested();
+				TaskCancellationToken.ThrowIfCancellationRequested();
 
 				// Degraded rows (no file row, or a configuration row that was deleted or is stale) have nothing
 				// to parse with. Record a failed parse instead.
@@ -482,7 +483,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 				}
 				else
 				{
-					ToJson().ThrowIfCancellationRequested();
+					TaskCancellationToken.ThrowIfCancellationRequested();
 					failed = true;
 					parseFailed = true;
 					fixesCount = 0;
@@ -510,7 +511,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 			finally
 			{
 				// Skipped when the tool is stopping: the item then keeps its processing state.
-				if (!base.ClearChanged().IsCancellationRequested)
+				if (!CancellationToken.IsCancellationRequested)
 				{
 					try
 					{
@@ -886,7 +887,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 				// The server name gets a per-item suffix, so each item runs in its own child
 				// server instance and temp folder.
 				InvokeOnServer.target_modifier = (ref vaIPCnet.Target target) => target.server += $"$CIPW_{_projectItemId}";
-				InvokeOnServer.cancellation_token = ToJson();
+				InvokeOnServer.cancellation_token = TaskCancellationToken;
 				instanceName = InvokeOnServer.get_instance_name<TelvoVan.VaCodeInspections.IPC.Messages.SourceManager>(null);
 				using (TimingScope.StartTiming3())
 				{
@@ -970,7 +971,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 					if (parseResults?.info == null)
 					{
 						skipReason = string.IsNullOrWhiteSpace(error) ? "parse failed (no results returned)" : error;
-						if (!ToJson().IsCancellationRequested)
+						if (!TaskCancellationToken.IsCancellationRequested)
 							PwServerLog.LogWarning("Process", $"parse failed for item {_projectItemId} ({FilePath}): {skipReason}");
 					}
 
@@ -1105,7 +1106,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 			}
 		}
 
-		protected override string Status
+		protected override string StatusString
 		{
 			get
 			{
@@ -1119,7 +1120,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 			}
 		}
 
-		public override string StatusText => progressStatusString;
+		public override string ExtraInfo => progressStatusString;
 
 		private void ProgressStatus(string phase)
 		{
@@ -1258,7 +1259,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 		{
 			if (crashTimes != null)
 			{
-				if (ToJson().IsCancellationRequested)
+				if (TaskCancellationToken.IsCancellationRequested)
 					return false;
 
 				if (ParserDefaults.MaxRecordCount.HasValue && crashTimes.Length >= ParserDefaults.MaxRecordCount.Value)

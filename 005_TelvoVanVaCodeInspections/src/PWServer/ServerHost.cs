@@ -20,7 +20,7 @@ namespace TelvoVan.VaCodeInspections.PWServer {
     /// Sets up an unobserved task exception handler, logs startup info, and runs the server
     /// using parallel tasks for the task queue and the IPC listener.
     /// </summary>
-    private static void Run(string[] args) {
+    internal static void Run(string[] args) {
       // This handler logs faulted tasks nobody awaited and marks them observed, so they are not
       // rethrown at finalization.
       TaskScheduler.UnobservedTaskException += (object sender, UnobservedTaskExceptionEventArgs e) =>

@@ -1,0 +1,1 @@
+TelvoVan.VaCodeInspections.PWServer.ServerHost.Run(args);
