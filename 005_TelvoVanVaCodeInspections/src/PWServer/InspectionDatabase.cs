@@ -342,6 +342,114 @@ namespace TelvoVan.VaCodeInspections.PWServer
             }
         }
 
+        /// <summary>
+        /// One page of a table's rows in rowid order, every cell as text (compressed cells
+        /// decompressed), and the table's row count. Only the tables of the model can be named.
+        /// </summary>
+        public List<DbRow> BrowseTable(string table, int skip, int take, out int total)
+        {
+            using (PWCIDbContext context = CreateContext())
+            {
+                string name = context.Model.GetEntityTypes().Select(e => e.GetTableName())
+                    .FirstOrDefault(t => string.Equals(t, table, StringComparison.OrdinalIgnoreCase));
+                if (name == null)
+                    throw new ArgumentException("Unknown table: " + table);
+                System.Data.Common.DbConnection connection = context.Database.GetDbConnection();
+                PWCIDbContext.EnsureOpened(connection);
+                using (System.Data.Common.DbCommand command = connection.CreateCommand())
+                {
+                    command.CommandText = "SELECT COUNT(*) FROM \"" + name + "\"";
+                    total = Convert.ToInt32(command.ExecuteScalar());
+                    command.CommandText = "SELECT * FROM \"" + name + "\" ORDER BY rowid LIMIT $take OFFSET $skip";
+                    System.Data.Common.DbParameter takeParameter = command.CreateParameter();
+                    takeParameter.ParameterName = "$take";
+                    takeParameter.Value = take <= 0 ? 100 : take;
+                    command.Parameters.Add(takeParameter);
+                    System.Data.Common.DbParameter skipParameter = command.CreateParameter();
+                    skipParameter.ParameterName = "$skip";
+                    skipParameter.Value = skip < 0 ? 0 : skip;
+                    command.Parameters.Add(skipParameter);
+                    List<DbRow> rows = new List<DbRow>();
+                    using (System.Data.Common.DbDataReader reader = command.ExecuteReader())
+                    {
+                        while (reader.Read())
+                        {
+                            (string Key, string Value)[] cells = new (string Key, string Value)[reader.FieldCount];
+                            for (int i = 0; i < cells.Length; i++)
+                            {
+                                object value = reader.IsDBNull(i) ? null : reader.GetValue(i);
+                                cells[i] = (reader.GetName(i), value is byte[] data ? Decomp(data) : value?.ToString());
+                            }
+                            rows.Add(Row(cells));
+                        }
+                    }
+                    return rows;
+                }
+            }
+        }
+
+        /// <summary>The stored quick fix of one fix as JSON, or null when there is no such fix.</summary>
+        public string GetFixDetails(int fixId)
+        {
+            using (PWCIDbContext context = CreateContext())
+                return context.Fixes.AsNoTracking().Where(f => f.Id == fixId).Select(f => f.QuickFixSketchJson).FirstOrDefault();
+        }
+
+        /// <summary>
+        /// Facets of the results that pass the check, project and file filters (a null list is no
+        /// filter): fixes per check, the projects and files that have fixes, and the checker
+        /// configurations the results were produced with.
+        /// </summary>
+        public ProjectScanResult GetResultFacets(List<string> checks, List<string> projects, List<string> files, out List<ConfigurationRecord> configurations)
+        {
+            using (PWCIDbContext context = CreateContext())
+            {
+                System.Data.Common.DbConnection connection = context.Database.GetDbConnection();
+                PWCIDbContext.EnsureOpened(connection);
+                List<ItemRow> items = new List<ItemRow>();
+                configurations = new List<ConfigurationRecord>();
+                using (System.Data.Common.DbCommand command = connection.CreateCommand())
+                {
+                    void AddList(string name, List<string> values)
+                    {
+                        System.Data.Common.DbParameter parameter = command.CreateParameter();
+                        parameter.ParameterName = name;
+                        parameter.Value = values == null || values.Count == 0 ? DBNull.Value : Newtonsoft.Json.JsonConvert.SerializeObject(values);
+                        command.Parameters.Add(parameter);
+                    }
+                    AddList("$checks", checks);
+                    AddList("$projects", projects);
+                    AddList("$files", files);
+                    command.CommandText = @"SELECT f.CheckName, fl.Path, p.Name, p.Guid, COUNT(*) FROM Fixes f
+                        JOIN Files fl ON fl.Id = f.FileId JOIN ProjectItems pi ON pi.Id = f.ProjectItemId JOIN Projects p ON p.Id = pi.ProjectId
+                        WHERE p.IsExcluded = 0
+                          AND ($checks IS NULL OR f.CheckName IN (SELECT value FROM json_each($checks)))
+                          AND ($projects IS NULL OR p.Name IN (SELECT value FROM json_each($projects)))
+                          AND ($files IS NULL OR fl.Path IN (SELECT value FROM json_each($files)))
+                        GROUP BY f.CheckName, fl.Path, p.Id ORDER BY f.CheckName, fl.Path";
+                    using (System.Data.Common.DbDataReader reader = command.ExecuteReader())
+                    {
+                        while (reader.Read())
+                            items.Add(new ItemRow {Category = reader.IsDBNull(0) ? "" : reader.GetString(0), Label = reader.GetString(1), ProjectName = reader.IsDBNull(2) ? null : reader.GetString(2), ProjectGuid = reader.IsDBNull(3) ? null : reader.GetString(3), Count = reader.GetInt32(4)});
+                    }
+                    command.Parameters.Clear();
+                    command.CommandText = "SELECT MIN(Id), ParseFlags, CheckerFilter, WarningFilter, CheckerOptions FROM ParseResultsSketches GROUP BY ParseFlags, CheckerFilter, WarningFilter, CheckerOptions ORDER BY MIN(Id)";
+                    using (System.Data.Common.DbDataReader reader = command.ExecuteReader())
+                    {
+                        while (reader.Read())
+                            configurations.Add(new ConfigurationRecord {Id = reader.GetInt32(0), Json = Newtonsoft.Json.JsonConvert.SerializeObject(new {ParseFlags = reader.IsDBNull(1) ? (int?) null : reader.GetInt32(1), CheckerFilter = reader.IsDBNull(2) ? null : reader.GetString(2), WarningFilter = reader.IsDBNull(3) ? null : reader.GetString(3)}), CheckerOptionsJson = reader.IsDBNull(4) ? null : reader.GetString(4)});
+                    }
+                }
+                return new ProjectScanResult
+                {
+                    Summaries = items.GroupBy(i => i.Category).Select(g => new CategoryTotal {Key = g.Key, Total = g.Sum(i => i.Count)}).ToList(),
+                    Projects = items.GroupBy(i => (i.ProjectName, i.ProjectGuid)).Select(g => new ProjectRecord {Name = g.Key.ProjectName, Guid = g.Key.ProjectGuid}).ToList(),
+                    Names = items.Select(i => i.Label).Distinct().ToList(),
+                    Total = items.Sum(i => i.Count),
+                };
+            }
+        }
+
         // ----- Statistics hooks ---------------------------------------------------------
 
         public int StartStatsSession(DateTime sessionStart)

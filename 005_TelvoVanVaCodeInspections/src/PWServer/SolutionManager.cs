@@ -216,7 +216,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
                 return null;
             }
             // Forward slashes become backslashes and outer slashes are trimmed. Example: " /a/b/ "
-            // becomes "a\b".
+            // becomes "a\b" (joined below with the platform's separator).
             sub = sub.Trim().Replace('/', '\\').Trim('\\');
             if (sub.Length == 0 || Path.IsPathRooted(sub) || sub.IndexOfAny(Path.GetInvalidPathChars()) >= 0)
             {
@@ -233,7 +233,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
             }
             // The joined parts equal the trimmed input, since every part has been validated
             // unchanged.
-            return string.Join("\\", parts);
+            return string.Join(Path.DirectorySeparatorChar.ToString(), parts);
         }
 
         /// <summary>
@@ -739,7 +739,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
         }
 
         /// <summary>
-        /// Returns the full, lowercased path without a trailing separator. This is the key form for
+        /// Returns the full path (lowercased on Windows, where paths ignore case) without a trailing separator. This is the key form for
         /// the Files table and the file cache. On any failure the input path is returned unchanged,
         /// without being combined with baseDir.
         /// </summary>
@@ -767,7 +767,9 @@ namespace TelvoVan.VaCodeInspections.PWServer
                 }
                 // Example: "C:\Src\Proj\..\a.H\" becomes "c:\src\a.h". A relative path is resolved
                 // against the current directory.
-                string result1 = Path.GetFullPath(str1).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).ToLower();
+                string result1 = Path.GetFullPath(str1).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+                if (OperatingSystem.IsWindows())
+                    result1 = result1.ToLower();
                 if (flag1)
                 {
                     SolutionManager.CanonicalPathCache[str1] = result1;

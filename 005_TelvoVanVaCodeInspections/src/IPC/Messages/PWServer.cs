@@ -232,16 +232,11 @@ namespace TelvoVan.VaCodeInspections.IPC.Messages
 			[DataMember] public int QuestionId, Answer;
 		}
 
-		/// <summary>Filters of the results queries; an empty list is no filter.</summary>
+		/// <summary>Fixes after AfterFixId, filtered (an empty list is no filter), and the changes since the change-log version Since.</summary>
 		[DataContract]
-		public class ResultFilters : InvokeMessage
+		public class GetResults : InvokeMessage
 		{
 			[DataMember] public List<string> CheckWhiteList, CheckBlackList, ProjectWhiteList, ProjectBlackList, ProjectGuidWhiteList, ProjectGuidBlackList, FileWhiteList, FileBlackList;
-		}
-
-		[DataContract]
-		public class GetResults : ResultFilters
-		{
 			[DataMember] public int AfterFixId, Limit;
 			[DataMember] public long Since;
 
@@ -260,9 +255,9 @@ namespace TelvoVan.VaCodeInspections.IPC.Messages
 				[DataMember] public List<Fix> Fixes;
 				[DataMember] public long Version;
 				[DataMember] public bool Reset;
-				/// <summary>ChangeLog records since Since: (item id, first fix id) and (previous, new) content hashes.</summary>
-				[DataMember] public List<int> ChangedItems, ChangedFirstFixIds;
-				[DataMember] public List<string> ChangedFrom, ChangedTo, ChangedNames;
+				/// <summary>Since Since: re-stored items with their first fix id (int.MaxValue: none), renamed projects, files re-stored.</summary>
+				[DataMember] public List<int> ChangedItemIds, FirstFixIds;
+				[DataMember] public List<string> RenamedFrom, RenamedTo, ChangedFiles;
 			}
 		}
 
@@ -273,9 +268,12 @@ namespace TelvoVan.VaCodeInspections.IPC.Messages
 			[DataContract] public class ReturnValue : ErrorReply { [DataMember] public string QuickFixSketchJson; }
 		}
 
+		/// <summary>Facets of the results; a filter list left empty is no filter.</summary>
 		[DataContract]
-		public class GetResultFacets : ResultFilters
+		public class GetResultFacets : InvokeMessage
 		{
+			[DataMember] public List<string> Checks, Projects, Files;
+
 			[DataContract]
 			public class Total
 			{
@@ -296,10 +294,12 @@ namespace TelvoVan.VaCodeInspections.IPC.Messages
 			[DataContract]
 			public class ReturnValue : ErrorReply
 			{
-				[DataMember] public List<Total> Checks, Files, ProjectTotals;
+				/// <summary>Fixes per check.</summary>
+				[DataMember] public List<Total> Checks;
 				[DataMember] public List<Project> Projects;
+				/// <summary>Files that have fixes.</summary>
+				[DataMember] public List<string> Files;
 				[DataMember] public List<Configuration> Configurations;
-				[DataMember] public List<string> Names;
 				[DataMember] public int Total;
 			}
 		}
