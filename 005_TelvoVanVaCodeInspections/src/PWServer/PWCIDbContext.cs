@@ -641,9 +641,8 @@ namespace TelvoVan.VaCodeInspections.PWServer
             modelBuilder.Entity<dbProject>(entity =>
             {
                 entity.HasKey(e => e.Id);
-                // ProjectFile alone must be unique as well, even though the primary key spans four
-                // columns.
-                entity.HasAlternateKey(e => e.ProjectFile);
+                // The project file must be unique as well.
+                entity.HasIndex(e => e.ProjectFileId).IsUnique();
             });
 
             // --- dbFile ---

@@ -96,18 +96,9 @@ namespace TelvoVan.VaCodeInspections.PWServer
 
 		public static void InitiateSolutionUpdate(InitiateSolutionUpdate m) => SolutionManager.ResetSolutionState(m.AcceptAsNew);
 
-		public static void UpdateSolutionProject(UpdateSolutionProject m)
-		{
-			if (!PwServerState.Instance.IsEnabled)
-				throw new InvalidOperationException("no solution update open (send InitiateSolutionUpdate first)");
-			SolutionManager.QueueSolutionProject(m);
-		}
+		public static void UpdateSolutionProject(UpdateSolutionProject m) => SolutionManager.QueueSolutionProject(m);
 
-		public static void UpdateSolutionEnd(UpdateSolutionEnd m)
-		{
-			_ = Database;
-			SolutionManager.CompleteSolutionUpdate(m);
-		}
+		public static void UpdateSolutionEnd(UpdateSolutionEnd m) => SolutionManager.CompleteSolutionUpdate(m);
 
 		public static void NotifyFilesSaved(NotifyFilesSaved m) => SolutionManager.OnFilesSaved(m.Paths);
 

@@ -7,6 +7,7 @@ namespace TelvoVan.VaCodeInspections.IPC.Messages
 	/// <summary>
 	/// Requests to the parser server's per-file parser instances (route class "FileParser").
 	/// </summary>
+	[IpcServer("ClangServer")]
 	public class FileParser
 	{
 		/// <summary>Creates a parser instance for one file; answered with vaIPCnet.ConstructorReply.</summary>

@@ -5,8 +5,10 @@ using vaIPCnet;
 namespace TelvoVan.VaCodeInspections.IPC.Messages
 {
 	/// <summary>
-	/// Requests to the parser server's source manager (route class "SourceManager").
+	/// Requests to the parser server's source manager (route class "SourceManager", server "ClangServer",
+	/// shared with FileParser so one instance serves both).
 	/// </summary>
+	[IpcServer("ClangServer")]
 	public class SourceManager
 	{
 		[DataContract]
