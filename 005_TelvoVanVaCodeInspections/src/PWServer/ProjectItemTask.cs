@@ -666,18 +666,18 @@ namespace TelvoVan.VaCodeInspections.PWServer
 
 					foreach (QuickFixSketch fix in parseResults.Fixes)
 					{
-						int? fixFileId = null;
+						dbFile fixFile = null;
 						if (!string.IsNullOrEmpty(fix.Filename))
-							fixFileId = SolutionManager.GetOrAddFile(db, fix.Filename, null, null)?.Id;
+							fixFile = SolutionManager.GetOrAddFile(db, fix.Filename, null, null);
 						// A fix whose file cannot be resolved to a row is dropped, since every
-						// stored fix needs a FileId.
-						if (fixFileId.HasValue)
+						// stored fix needs a file; a row added here gets its id when saved.
+						if (fixFile != null)
 						{
 							sketchToInsert.Fixes.Add(new dbFix
 							{
 								ProjectItemId = _projectItemId,
 								CheckName = fix.CheckName,
-								FileId = fixFileId,
+								File = fixFile,
 								Tooltip = fix.Tooltip,
 								TriggerLine = fix.TriggerLine,
 								Valid = fix.Valid,

@@ -1090,6 +1090,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
                                         SourceDirs = ipcConfiguration.SourceDirs,
                                         ExtensionlessFileIsHeader = ipcConfiguration.ExtensionlessFileIsHeader,
                                         ExtHeader = ipcConfiguration.ExtHeader,
+                                        AdditionalCompileFlags = ipcConfiguration.AdditionalCompileFlags,
                                         CheckersConfigHashId = checkersHash
                                     };
                                     // Configurations are keyed by a content hash that includes the

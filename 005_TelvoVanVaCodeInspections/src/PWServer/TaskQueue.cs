@@ -562,8 +562,10 @@ namespace TelvoVan.VaCodeInspections.PWServer
 			}
 
 			// Re-enqueueing resets the state to Pending. The handler is subscribed again each
-			// time, so callers must remove it first, as resume does.
+			// time, so callers must remove it first, as resume does. It is subscribed before the
+			// task is added, so a task that finishes at once is still seen.
 			task.State = TaskBase.States.Pending;
+			task.AddStateChangedHandler(OnTaskStateChanged);
 			task.ScheduledPriority = (int)priority;
 			Interlocked.Increment(ref SessionStats.TasksAdded);
 			SessionStats.StartSession();
@@ -585,8 +587,6 @@ namespace TelvoVan.VaCodeInspections.PWServer
 					lowTasks.Add(task);
 					break;
 			}
-
-			task.AddStateChangedHandler(OnTaskStateChanged);
 		}
 
 		private void Requeue(TaskBase task)
