@@ -1,0 +1,152 @@
+using System.Diagnostics;
+using vaIPCnet;
+using Xunit;
+using static TelvoVan.VaCodeInspections.IPC.Messages.PWServer;
+
+namespace Program.Tests.PWServer;
+
+/// <summary>
+/// The inspections server as the editor add-in drives it: the built server runs as its own
+/// process on an instance named per test, and each request goes through vaIPCnet.
+/// </summary>
+public class PWServerTests : IDisposable
+{
+	readonly string instance = $"PWServer_t{Environment.ProcessId}_{Guid.NewGuid():N}";
+	readonly string root = Directory.CreateTempSubdirectory("pwserver").FullName;
+	readonly Process server;
+
+	public PWServerTests()
+	{
+		string dll = typeof(TelvoVan.VaCodeInspections.IPC.Messages.PWServer).Assembly.Location;
+		server = Process.Start(new ProcessStartInfo("dotnet") { ArgumentList = { dll, "--vaipc-instance", instance }, RedirectStandardOutput = true });
+		Until(() => Client.GetServerProcessId(instance) > 0);
+	}
+
+	public void Dispose()
+	{
+		try { Send<Reply, Quit>(new Quit()); } catch (IPCException) { }
+		if (!server.WaitForExit(10000))
+			server.Kill(true);
+		Directory.Delete(root, true);
+	}
+
+	TReply Send<TReply, TMessage>(TMessage message) where TReply : Reply where TMessage : InvokeMessage
+	{
+		InvokeOnServer.invoke<TReply, TMessage>(message, instance, out TReply reply, false);
+		return reply;
+	}
+
+	static void Until(Func<bool> done)
+	{
+		var watch = Stopwatch.StartNew();
+		while (!done())
+		{
+			Assert.True(watch.ElapsedMilliseconds < 30000, "timed out");
+			Thread.Sleep(100);
+		}
+	}
+
+	string Solution => Path.Combine(root, "Sol");
+
+	/// <summary>Initializes a solution folder and waits until its database is open.</summary>
+	void Initialize()
+	{
+		Directory.CreateDirectory(Path.Combine(Solution, "Src"));
+		File.WriteAllText(Path.Combine(Solution, "Src", "Main.cpp"), "int main() { return 0; }\n");
+		File.WriteAllText(Path.Combine(Solution, "Src", "Helper.cpp"), "int helper() { return 1; }\n");
+		File.WriteAllText(Path.Combine(Solution, "App.vcxproj"), "");
+		Send<Reply, Initialize>(new Initialize { SolutionName = "App", SolutionFilePath = Path.Combine(Solution, "App.sln"), SolutionId = Guid.NewGuid(), CacheRoot = Path.Combine(root, "cache") });
+		Until(() =>
+		{
+			try { return Rows("Log") > 0 && Send<GetQueueState.ReturnValue, GetQueueState>(new GetQueueState()) is { HighCount: 0, RunningCount: 0 }; }
+			catch (IPCException) { return false; }
+		});
+	}
+
+	int Rows(string table) => Send<BrowseDb.ReturnValue, BrowseDb>(new BrowseDb { Table = table }).Total;
+
+	UpdateSolutionProject Part(int part, string item) => new UpdateSolutionProject
+	{
+		Name = "App", Guid = "{6B8E3C52-1F0A-4E1B-9C7D-2A4F5E6B7C8D}", Part = part, Path = "App.vcxproj", CurrentConfigurationId = 1,
+		Configurations = new() { new IpcConfiguration { Id = 1, Name = "Debug|x64", Target = "x86_64-pc-linux-gnu" } },
+		ProjectItems = new() { new IpcProjectItem { Name = item, FilePath = "Src/" + item, ConfigurationId = 1 } },
+	};
+
+	[Fact]
+	public void InitializeCreatesDatabaseLogsAndSuppressionsUnderTheCacheRoot()
+	{
+		Initialize();
+		Send<AddSuppressions.ReturnValue, AddSuppressions>(new AddSuppressions { Rules = new() { new Suppression { Scope = "solution", Checker = "modernize-*" } } });
+		string cache = Path.Combine(root, "cache");
+		Assert.Single(Directory.GetFiles(cache, DbFileName, SearchOption.AllDirectories));
+		Assert.NotEmpty(Directory.GetFiles(cache, "*.log", SearchOption.AllDirectories));
+		Assert.Single(Directory.GetFiles(cache, "PWsuppressions.json", SearchOption.AllDirectories));
+		var logs = Send<GetLogs.ReturnValue, GetLogs>(new GetLogs { Take = 50 });
+		Assert.Contains(logs.Entries, e => e.Message.StartsWith("Solution initialized: 'App'"));
+	}
+
+	[Fact]
+	public void SolutionUpdateImportsTheProjectAndQueuesOneScanPerItem()
+	{
+		Initialize();
+		Send<Reply, InitiateSolutionUpdate>(new InitiateSolutionUpdate());
+		Send<Reply, UpdateSolutionProject>(Part(1, "Helper.cpp"));
+		Send<Reply, UpdateSolutionProject>(Part(0, "Main.cpp"));
+		Send<Reply, UpdateSolutionEnd>(new UpdateSolutionEnd { ItemsCollected = 2 });
+		// The scans themselves fail here (no parser server); the queue reports each one.
+		var scans = new HashSet<string>();
+		Until(() =>
+		{
+			foreach (string task in Send<GetQueueState.ReturnValue, GetQueueState>(new GetQueueState()).Tasks)
+				if (((string)Newtonsoft.Json.Linq.JObject.Parse(task)["name"]).StartsWith("Process"))
+					scans.Add((string)Newtonsoft.Json.Linq.JObject.Parse(task)["name"]);
+			return scans.Count >= 2;
+		});
+		Assert.Equal(new[] { "Process 'Helper.cpp'", "Process 'Main.cpp'" }, scans.Order());
+		Assert.Equal(1, Rows("Projects"));
+		Assert.Equal(2, Rows("ProjectItems"));
+		// Paths keep their case: the mixed-case files are found on disk (size read).
+		var files = Send<BrowseDb.ReturnValue, BrowseDb>(new BrowseDb { Table = "Files", Take = 10 }).Rows;
+		var main = files.Single(r => r.Values[r.Keys.IndexOf("Path")].EndsWith(Path.Combine("Sol", "Src", "Main.cpp")));
+		Assert.Equal("25", main.Values[main.Keys.IndexOf("Size")]);
+		Assert.Equal(1, Send<GetStats.ReturnValue, GetStats>(new GetStats()).ProjectCount);
+	}
+
+	[Fact]
+	public void QueueIsPausedResumedAndRejectsUnknownCommands()
+	{
+		Assert.Equal("Running", Send<GetRunState.ReturnValue, GetRunState>(new GetRunState()).RunState.ToString());
+		Send<ControlQueue.ReturnValue, ControlQueue>(new ControlQueue { Command = "pause" });
+		Assert.Equal("Paused", Send<GetRunState.ReturnValue, GetRunState>(new GetRunState()).RunState.ToString());
+		var unknown = Send<ControlQueue.ReturnValue, ControlQueue>(new ControlQueue { Command = "jump" });
+		Assert.Equal("Unknown command: jump", unknown.Error);
+		Assert.Equal("Running", Send<ControlQueue.ReturnValue, ControlQueue>(new ControlQueue { Command = "resume" }).RunState.ToString());
+	}
+
+	[Fact]
+	public void StatsCountTheSessionOnceInitialized()
+	{
+		Initialize();
+		var stats = Send<GetStats.ReturnValue, GetStats>(new GetStats());
+		Assert.True(stats.SessionId > 0);
+		Assert.Contains("\"AddedTasksCnt\":", stats.SessionJson);
+	}
+
+	[Fact]
+	public void RequestsBeforeInitializeAndProjectsOutsideABatchAreRefusedOrIgnored()
+	{
+		Assert.Contains("not initialized", Assert.Throws<IPCException>(() => Rows("Files")).Message);
+		Assert.Single(Send<GetLogs.ReturnValue, GetLogs>(new GetLogs { Take = 10 }).Entries);
+		Initialize();
+		Send<Reply, UpdateSolutionProject>(Part(0, "Main.cpp"));
+		Send<Reply, UpdateSolutionEnd>(new UpdateSolutionEnd());
+		Assert.Equal(0, Rows("Projects"));
+	}
+
+	[Fact]
+	public void QuitEndsTheServer()
+	{
+		Send<Reply, Quit>(new Quit());
+		Assert.True(server.WaitForExit(10000));
+	}
+}
