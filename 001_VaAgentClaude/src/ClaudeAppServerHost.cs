@@ -8,6 +8,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
+using VaAgent_ServerKit;
 
 namespace VaAgent_Claude
 {
@@ -1031,7 +1032,7 @@ namespace VaAgent_Claude
 			}
 		}
 
-		private sealed class HostStream : IClaudeStream
+		private sealed class HostStream : IAgentStream
 		{
 			private readonly ClaudeAppServerHost _host;
 			private int _messageCounter;

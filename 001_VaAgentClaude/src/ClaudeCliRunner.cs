@@ -865,6 +865,139 @@ namespace VaAgent_Claude
     }
 
     /// <summary>
+    /// The account/rateLimits/read fallback when no live session can answer: starts the CLI in
+    /// headless stream-json mode with the probe settings, sends one <c>get_usage</c> control request
+    /// (the same one ClaudeSession.ReadUsageAsync sends) and returns its <c>response</c>.
+    /// The usage object holds one window per limit, keyed by name:
+    /// <c>{ "five_hour": { "utilization": 12.5, "resets_at": "2026-01-01T10:00:00Z" }, "seven_day": {...} }</c>.
+    /// </summary>
+    public static class ClaudeUsageProbe
+    {
+        private const int ProbeTimeoutMs = 15000;
+        private const int ExitWaitMs = 3000;
+        private const string RequestId = "va_usage_probe";
+
+        public sealed class Result
+        {
+            public JsonObject Usage { get; set; }
+
+            /// <summary>Failure reason; null on success.</summary>
+            public string Error { get; set; }
+        }
+
+        public static async System.Threading.Tasks.Task<Result> ReadAsync(string settingsPath, System.Threading.CancellationToken cancellationToken)
+        {
+            string cli = ClaudeCliRunner.ResolveCli();
+            if (cli == null)
+                return new Result { Error = "The Claude Code CLI was not found." };
+
+            var psi = ClaudeCliRunner.MakeStartInfo(cli,
+                "-p --input-format stream-json --output-format stream-json --verbose --strict-mcp-config --settings \"" + settingsPath + "\"");
+            psi.WorkingDirectory = Path.GetTempPath();
+
+            using (var process = new Process { StartInfo = psi })
+            {
+                process.ErrorDataReceived += (_, e) =>
+                {
+                    if (e.Data != null)
+                        Console.Error.WriteLine("[claude-usage] " + ClaudeCliRunner.RedactEmails(e.Data));
+                };
+
+                try
+                {
+                    process.Start();
+                    process.BeginErrorReadLine();
+                }
+                catch (Exception ex)
+                {
+                    return new Result { Error = "Could not start Claude Code: " + ex.Message };
+                }
+
+                using (var timeout = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
+                {
+                    timeout.CancelAfter(ProbeTimeoutMs);
+                    try
+                    {
+                        const string usageLine = "{\"type\":\"control_request\",\"request_id\":\"" + RequestId +
+                            "\",\"request\":{\"subtype\":\"get_usage\",\"skip_behaviors\":true}}\n";
+                        var payload = new UTF8Encoding(false).GetBytes(usageLine);
+                        Stream stdin = process.StandardInput.BaseStream;
+                        await stdin.WriteAsync(payload, 0, payload.Length, timeout.Token).ConfigureAwait(false);
+                        await stdin.FlushAsync(timeout.Token).ConfigureAwait(false);
+
+                        string line;
+                        while ((line = await process.StandardOutput.ReadLineAsync(timeout.Token).ConfigureAwait(false)) != null)
+                        {
+                            JsonObject message;
+                            try { message = JsonNode.Parse(line) as JsonObject; }
+                            catch (System.Text.Json.JsonException) { continue; }
+
+                            var envelope = message?["response"] as JsonObject;
+                            if (message?["type"]?.GetValue<string>() != "control_response"
+                                || envelope?["request_id"]?.GetValue<string>() != RequestId)
+                                continue;
+
+                            if (envelope["subtype"]?.GetValue<string>() == "error")
+                                return new Result { Error = "Claude Code refused the usage request: " + (envelope["error"]?.GetValue<string>() ?? "unknown error") };
+                            return new Result { Usage = envelope["response"] as JsonObject };
+                        }
+                        return new Result { Error = "Claude Code did not report its usage." };
+                    }
+                    catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
+                    {
+                        return new Result { Error = "Claude Code did not report its usage." };
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        throw;
+                    }
+                    catch (Exception ex)
+                    {
+                        return new Result { Error = "Could not read the Claude Code usage: " + ex.Message };
+                    }
+                    finally
+                    {
+                        try { process.StandardInput.Close(); } catch (Exception) { }
+                        if (!process.WaitForExit(ExitWaitMs))
+                            ClaudeModelProbe.TryKill(process);
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Maps a usage object to the account/rateLimits/read result: <c>{ rateLimits: { primary,
+        /// secondary } }</c>, each window <c>{ usedPercent, windowDurationMins, resetsAt }</c>. The
+        /// result has no rateLimits key when usage is null or holds no window.
+        /// </summary>
+        public static JsonObject ToRateLimits(JsonObject usage)
+        {
+            var result = new JsonObject();
+            var limits = new JsonObject();
+            AddWindow(limits, "primary", usage?["five_hour"] as JsonObject, 300);
+            AddWindow(limits, "secondary", usage?["seven_day"] as JsonObject, 10080);
+            if (limits.Count > 0)
+                result["rateLimits"] = limits;
+            return result;
+        }
+
+        private static void AddWindow(JsonObject limits, string name, JsonObject window, int minutes)
+        {
+            if (window?["utilization"] is not JsonValue utilization)
+                return;
+            var mapped = new JsonObject
+            {
+                ["usedPercent"] = utilization.GetValue<double>(),
+                ["windowDurationMins"] = minutes
+            };
+            if (window["resets_at"] is JsonValue resetsAt
+                && DateTimeOffset.TryParse(resetsAt.ToString(), out DateTimeOffset resets))
+                mapped["resetsAt"] = resets.ToUnixTimeSeconds();
+            limits[name] = mapped;
+        }
+    }
+
+    /// <summary>
     /// The launch settings for a Claude Code session: workspace, system prompt, and the VA bridge
     /// config path Claude Code loads as an MCP server.
     /// </summary>

@@ -7,6 +7,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
+using VaAgent_ServerKit;
 
 namespace VaAgent_Claude
 {
@@ -28,14 +29,14 @@ namespace VaAgent_Claude
         readonly string _cwd;
         private sealed class ActiveTurn
         {
-            public ActiveTurn(IClaudeStream stream, string id)
+            public ActiveTurn(IAgentStream stream, string id)
             {
                 Stream = stream;
                 Id = id;
             }
 
             public string Id { get; }
-            public IClaudeStream Stream { get; }
+            public IAgentStream Stream { get; }
             public ClaudeTurnResult Result { get; } = new ClaudeTurnResult();
             public Dictionary<string, string> ToolNames { get; } = new Dictionary<string, string>();
             public TaskCompletionSource<ClaudeTurnResult> Completion { get; }
@@ -119,7 +120,7 @@ namespace VaAgent_Claude
         }
 
         /// <summary>Run one turn. Completes when Claude Code emits the turn's result.</summary>
-        public Task<ClaudeTurnResult> RunTurnAsync(string prompt, IClaudeStream stream, string turnId = null)
+        public Task<ClaudeTurnResult> RunTurnAsync(string prompt, IAgentStream stream, string turnId = null)
         {
             ActiveTurn turn;
             int turnNumber;

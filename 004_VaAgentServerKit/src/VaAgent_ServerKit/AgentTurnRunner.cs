@@ -29,6 +29,22 @@ public sealed class LlmTurnResult
     public int PromptTokenCount { get; set; }
 }
 
+// A tool the MCP server offers, as the model is shown it.
+public sealed class McpToolDefinition
+{
+    public string Name { get; init; } = string.Empty;
+    public string Description { get; init; } = string.Empty;
+    public string InputSchemaJson { get; init; } = string.Empty;
+}
+
+// One tool call the model asked for in an LLM step.
+public sealed class LlmToolCall
+{
+    public string Id { get; init; } = string.Empty;
+    public string Name { get; init; } = string.Empty;
+    public string ArgumentsJson { get; init; } = string.Empty;
+}
+
 // Drives one user turn: assistant decision -> tool calls -> tool results -> final answer,
 // repeating until the model returns no tool calls. Talks to the model exclusively through
 // an IAgentLlmClient and to VA exclusively through the MCP client.

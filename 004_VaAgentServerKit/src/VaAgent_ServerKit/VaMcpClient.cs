@@ -46,7 +46,7 @@ namespace VaAgent_ServerKit
         public async Task<IReadOnlyList<McpToolDefinition>> ListToolsAsync(CancellationToken cancellationToken)
         {
             var client = await EnsureClientAsync(cancellationToken).ConfigureAwait(false);
-            var tools = await client.ListToolsAsync(null, cancellationToken).ConfigureAwait(false);
+            var tools = await client.ListToolsAsync(options: null, cancellationToken: cancellationToken).ConfigureAwait(false);
             var list = new List<McpToolDefinition>(tools.Count);
             foreach (var tool in tools)
             {
