@@ -152,13 +152,9 @@ namespace DradaVia.VisualAssist.Classification
     [Name("vax_type_var_tt_11l")]
     internal static ClassificationTypeDefinition VarTooltip11LType = null;
 
-    /// <summary>
-    /// This name joins macro and enum, unlike the separate macro entry in the dark set below, so
-    /// lookups built by pattern from the kind name will miss it.
-    /// </summary>
     [Export(typeof(ClassificationTypeDefinition))]
-    [Name("vax_type_macro_enum_tt_11l")]
-    internal static ClassificationTypeDefinition MacroEnumTooltip11LType = null;
+    [Name("vax_type_macro_tt_11l")]
+    internal static ClassificationTypeDefinition MacroTooltip11LType = null;
 
     [Export(typeof(ClassificationTypeDefinition))]
     [Name("vax_type_method_tt_11l")]

@@ -1,0 +1,14 @@
+namespace DradaVia.VisualAssist.Classification
+{
+    /// <summary>
+    /// Where a classification is shown. The value is handed to the symbol-colour service as the
+    /// line id, and the editor tagger passes 1 there, so Editor is 1.
+    /// </summary>
+    public enum ClassificationContext
+    {
+        Editor = 1,
+        ParamInfo = 2,
+        QuickInfo = 3,
+        FindResults = 4,
+    }
+}
