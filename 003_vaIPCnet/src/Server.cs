@@ -59,6 +59,16 @@ namespace vaIPCnet
 			var callback = new T();
 			try
 			{
+				// One server per instance name: a second one leaves at once.
+				using (var probe = new NamedPipeClientStream(".", Transport.PipeName(instance), PipeDirection.InOut))
+				{
+					try
+					{
+						probe.Connect(100);
+						throw new IOException($"instance {instance} is already served");
+					}
+					catch (TimeoutException) { }
+				}
 				using (var stop = new CancellationTokenSource())
 				{
 					NamedPipeServerStream listening = Listen(instance);
