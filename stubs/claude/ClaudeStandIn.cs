@@ -9,7 +9,7 @@
 //   turn as an error result. --resume of a session id it never issued writes
 //   "No conversation found with session ID: <id>" on stderr and ends the first turn with an error.
 // - `auth login --claudeai`: prints a sign-in line with an https:// address, reads the code from
-//   stdin and signs in the account "<code>@localhost"; `auth status --json` reports it.
+//   stdin and signs in the account "<code>@example.com"; `auth status --json` reports it.
 // State (issued session ids, the signed-in account, the tokens counted for get_usage) is kept
 // under VA_CLAUDE_STUB_DIR, by default <temp>/claude-stand-in.
 using System;
@@ -256,7 +256,7 @@ namespace ClaudeStandIn
                 Console.Error.WriteLine("Login failed: no code was entered.");
                 return 1;
             }
-            var account = new JsonObject { ["loggedIn"] = true, ["email"] = code + "@localhost" };
+            var account = new JsonObject { ["loggedIn"] = true, ["email"] = code + "@example.com" };
             File.WriteAllText(Path.Combine(_stateDir, "account.json"), account.ToJsonString());
             Console.WriteLine("Login successful.");
             return 0;

@@ -112,7 +112,7 @@ public sealed class ClaudeStandInTests : IDisposable
         var completed = _host.Notification("account/login/completed")["params"];
         Assert.Equal(Text(start["loginId"]), Text(completed["loginId"]));
         Assert.True(completed["success"].GetValue<bool>());
-        Assert.Equal("alice@localhost", Text(_host.Request(3, "account/read")["result"]["account"]["email"]));
+        Assert.Equal("alice@example.com", Text(_host.Request(3, "account/read")["result"]["account"]["email"]));
     }
 
     [Fact]
