@@ -212,7 +212,7 @@ namespace VAOpsWinNet
 
         public static Window CreateUserDialog(Control content, string title)
         {
-            var tomatoSource = new Uri("pack://application:,,,/VaWPFTheming;component/Resources/tomato.ico");
+            var tomatoSource = new Uri("pack://application:,,,/VAOpsWinNet;component/Resources/tomato.ico");
             Window wnd = CreateWindow(out bool isChrome);
             DialogProperties.SetIsChrome(wnd, isChrome);
 
@@ -277,7 +277,7 @@ namespace VAOpsWinNet
 
         public static Window CreateDialog(OptionsDataContext odc)
         {
-            var tomatoSource = new Uri("pack://application:,,,/VaWPFTheming;component/Resources/tomato.ico");
+            var tomatoSource = new Uri("pack://application:,,,/VAOpsWinNet;component/Resources/tomato.ico");
             Window wnd = CreateWindow(out bool isChrome);
             DialogProperties.SetIsChrome(wnd, isChrome);
 

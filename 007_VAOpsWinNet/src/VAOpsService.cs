@@ -30,8 +30,8 @@ namespace VAOpsWinNet
   public enum PopupTrigger
   {
     Unknown,
-    Mouse,
-    Keyboard
+    MouseOver,
+    KeyboardFocus
   }
 
   /// <summary>
@@ -56,5 +56,45 @@ namespace VAOpsWinNet
     /// Reports success as a bool rather than throwing.
     /// </summary>
     Boolean Set(String name, object value);
+  }
+
+  /// <summary>
+  /// The managed entry that the native side calls to show the options dialog.
+  /// </summary>
+  [Obfuscation(Exclude = true, ApplyToMembers = true)]
+  public static class VAOpsService
+  {
+    /// <summary>
+    /// Shows the options dialog modally and returns its HResult: 0 after Save, E_ABORT after Old
+    /// Dialog, 1 when closed otherwise, or the HRESULT of an exception.
+    /// </summary>
+    /// <param name="nativeFunctions">The native side's option value functions.</param>
+    /// <param name="pageName">Page to open; null or empty opens the last active page.</param>
+    public static int ShowOptionsDialog(NativeFunctions nativeFunctions, string pageName)
+    {
+      try
+      {
+        var odc = new OptionsDataContext(nativeFunctions, pageName);
+        PageContext.Load(odc);
+        try
+        {
+          var wnd = OptionsControl.CreateDialog(odc);
+          bool accepted = wnd.ShowDialog() == true;
+          foreach (var pc in PageContext.Instances)
+            pc.PageContent?.DialogClosed(accepted);
+          return DialogProperties.GetHResult(wnd);
+        }
+        finally
+        {
+          PageContext.Unload();
+        }
+      }
+      catch (Exception e)
+      {
+        // no managed exception may cross into the native caller
+        System.Diagnostics.Trace.WriteLine("VA: ShowOptionsDialog failed: " + e);
+        return System.Runtime.InteropServices.Marshal.GetHRForException(e);
+      }
+    }
   }
 }
