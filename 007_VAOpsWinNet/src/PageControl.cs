@@ -80,8 +80,6 @@ namespace VAOpsWinNet
         {
             _odc = odc;
             ObjectModel = CreateObjectModel();
-            // the page's own properties are the binding source of its controls
-            DataContext = this;
             PageSetup(odc);
         }
 
@@ -97,7 +95,6 @@ namespace VAOpsWinNet
         {
             PageCleanup();
             ObjectModel = null;
-            DataContext = null;
             _odc = null;
         }
 

@@ -74,10 +74,10 @@ namespace VAOpsWinNet
     {
       try
       {
-        var odc = new OptionsDataContext(nativeFunctions, pageName);
-        PageContext.Load(odc);
         try
         {
+          var odc = new OptionsDataContext(nativeFunctions, pageName);
+          PageContext.Load(odc);
           var wnd = OptionsControl.CreateDialog(odc);
           bool accepted = wnd.ShowDialog() == true;
           foreach (var pc in PageContext.Instances)
