@@ -1,0 +1,228 @@
+using System.Diagnostics;
+using Newtonsoft.Json.Linq;
+using vaIPCnet;
+using Xunit;
+using static TelvoVan.VaCodeInspections.IPC.Messages.PWServer;
+
+namespace Program.Tests.PWServer;
+
+/// <summary>
+/// The scan as a user drives it: the built server runs as its own process, each item is parsed by
+/// the clang server stand-in (stubs/parser) that it starts through VAIPC_SERVER_ClangServer, and the
+/// findings are clang-tidy's on files the test writes.
+/// </summary>
+public class ScanTests : IDisposable
+{
+	readonly string instance = $"PWScan_t{Environment.ProcessId}_{Guid.NewGuid():N}";
+	readonly string root = Directory.CreateTempSubdirectory("pwscan").FullName;
+	Process server;
+
+	string Src => Path.Combine(root, "Sol", "Src");
+	string Main => Path.Combine(Src, "Main.cpp");
+	string Helper => Path.Combine(Src, "Helper.cpp");
+	string Shared => Path.Combine(Src, "Shared.h");
+
+	/// <summary>
+	/// Starts the server; `tidy` is a shell fragment run before the real clang-tidy (a test double
+	/// found first on PATH), e.g. to crash or slow it on a file.
+	/// </summary>
+	void Start(string tidy = null)
+	{
+		var info = new ProcessStartInfo("dotnet") { ArgumentList = { typeof(Initialize).Assembly.Location, "--vaipc-instance", instance }, RedirectStandardOutput = true };
+		info.Environment["VAIPC_SERVER_ClangServer"] = "dotnet " + Path.Combine(AppContext.BaseDirectory, "parser.dll");
+		if (tidy != null)
+		{
+			string bin = Directory.CreateDirectory(Path.Combine(root, "bin")).FullName;
+			File.WriteAllText(Path.Combine(bin, "clang-tidy"), "#!/bin/sh\n" + tidy + "\nexec /usr/bin/clang-tidy \"$@\"\n");
+			File.SetUnixFileMode(Path.Combine(bin, "clang-tidy"), (UnixFileMode)0x1ED);
+			info.Environment["PATH"] = bin + ":" + Environment.GetEnvironmentVariable("PATH");
+		}
+		server = Process.Start(info);
+		Until(() => Client.GetServerProcessId(instance) > 0);
+	}
+
+	public void Dispose()
+	{
+		try { Send<Reply, Quit>(new Quit()); } catch (IPCException) { }
+		if (server != null && !server.WaitForExit(10000))
+			server.Kill(true);
+		Directory.Delete(root, true);
+	}
+
+	TReply Send<TReply, TMessage>(TMessage message) where TReply : Reply where TMessage : InvokeMessage
+	{
+		InvokeOnServer.invoke<TReply, TMessage>(message, instance, out TReply reply, false);
+		return reply;
+	}
+
+	static void Until(Func<bool> done)
+	{
+		var watch = Stopwatch.StartNew();
+		while (!done())
+		{
+			Assert.True(watch.ElapsedMilliseconds < 60000, "timed out");
+			Thread.Sleep(200);
+		}
+	}
+
+	int Logged(string phrase) => Send<GetLogs.ReturnValue, GetLogs>(new GetLogs { Filter = phrase, Take = 1 }).TotalRows;
+
+	/// <summary>Waits until `count` parses have finished in all, failed ones included.</summary>
+	void Scanned(int count) => Until(() => Logged("finished item") + Logged("finished with failure") >= count);
+
+	/// <summary>The findings as "check file:line", in fix id order.</summary>
+	List<string> Findings() => Send<GetResults.ReturnValue, GetResults>(new GetResults { Limit = 100 }).Fixes
+		.Select(f => $"{f.CheckName} {Path.GetFileName(f.FilePath)}:{f.TriggerLine}").ToList();
+
+	/// <summary>
+	/// Writes a solution of two items that share a header, sends it as the editor does and waits for
+	/// both scans. The configuration's compile flags define QUIET, which hides the header's `int x`.
+	/// </summary>
+	void ScanSolution(string main = "int twice(int value) { if (value) return value * 2; return 0; }\n", int scans = 2)
+	{
+		Directory.CreateDirectory(Src);
+		File.WriteAllText(Shared, "#pragma once\nint twice(int value);\n#ifndef QUIET\nint x = 0;\n#endif\n");
+		File.WriteAllText(Main, "#include \"Shared.h\"\n" + main);
+		File.WriteAllText(Helper, "#include \"Shared.h\"\nint helper(int count) { return count > 0 ? twice(count) : 0; }\n");
+		File.WriteAllText(Path.Combine(root, "Sol", "App.vcxproj"), "");
+		Send<Reply, Initialize>(new Initialize { SolutionName = "App", SolutionFilePath = Path.Combine(root, "Sol", "App.sln"), SolutionId = Guid.NewGuid(), CacheRoot = Path.Combine(root, "cache") });
+		Until(() => Send<GetRunState.ReturnValue, GetRunState>(new GetRunState()) != null && Logged("Solution initialized") > 0);
+		Send<Reply, SetCheckersConfig>(new SetCheckersConfig { checkFilter = new() { "bugprone-*", "readability-*" } });
+		Send<Reply, InitiateSolutionUpdate>(new InitiateSolutionUpdate());
+		Send<Reply, UpdateSolutionProject>(new UpdateSolutionProject
+		{
+			Name = "App", Guid = "{6B8E3C52-1F0A-4E1B-9C7D-2A4F5E6B7C8D}", Path = "App.vcxproj", CurrentConfigurationId = 1,
+			Configurations = new() { new IpcConfiguration { Id = 1, Name = "Debug|x64", Target = "x86_64-pc-linux-gnu", AdditionalCompileFlags = "-DQUIET" } },
+			ProjectItems = new() { new IpcProjectItem { Name = "Main.cpp", FilePath = "Src/Main.cpp", ConfigurationId = 1 }, new IpcProjectItem { Name = "Helper.cpp", FilePath = "Src/Helper.cpp", ConfigurationId = 1 } },
+		});
+		Send<Reply, UpdateSolutionEnd>(new UpdateSolutionEnd());
+		Scanned(scans);
+	}
+
+	void Buffer(string path, string text) =>
+		Send<Reply, UpdateBuffers>(new UpdateBuffers { Seq = DateTime.Now.Ticks, Buffers = new() { new BufferEntry { FilePath = path, Content = text } } });
+
+	[Fact]
+	public void SolutionUpdateScansEachItemAndDetailsFacetsAndBrowseAgreeWithTheResults()
+	{
+		Start();
+		ScanSolution();
+		Assert.Equal(new[] { "readability-implicit-bool-conversion Main.cpp:2", "readability-braces-around-statements Main.cpp:2" }, Findings());
+		var fixes = Send<GetResults.ReturnValue, GetResults>(new GetResults { Limit = 100 }).Fixes;
+		var details = JObject.Parse(Send<GetFixDetails.ReturnValue, GetFixDetails>(new GetFixDetails { FixId = fixes[0].Id }).QuickFixSketchJson);
+		var replacement = details["Actions"][0]["Replacements"][0];
+		Assert.Equal(Main, (string)replacement["FilePath"]);
+		Assert.Equal(" != 0", (string)replacement["ReplacementText"]);
+		Assert.Equal("if (value", File.ReadAllText(Main).Substring((int)replacement["Offset"] - 9, 9));
+
+		var facets = Send<GetResultFacets.ReturnValue, GetResultFacets>(new GetResultFacets());
+		Assert.Equal(fixes.Count, facets.Total);
+		Assert.Equal(fixes.GroupBy(f => f.CheckName).Select(g => (g.Key, g.Count())).OrderBy(t => t.Key), facets.Checks.Select(c => (c.Key, c.Count)).OrderBy(t => t.Key));
+		Assert.Equal(new[] { Main }, facets.Files);
+		Assert.Equal(fixes.Count, Send<BrowseDb.ReturnValue, BrowseDb>(new BrowseDb { Table = "Fixes" }).Total);
+		var sketches = Send<BrowseDb.ReturnValue, BrowseDb>(new BrowseDb { Table = "ParseResultsSketches", Take = 10 }).Rows;
+		Assert.Equal(2, sketches.Count);
+		Assert.All(sketches, r => Assert.Equal("0", r.Values[r.Keys.IndexOf("Success")]));
+		Assert.All(sketches, r => Assert.Equal("bugprone-*,readability-*", r.Values[r.Keys.IndexOf("CheckerFilter")]));
+	}
+
+	[Fact]
+	public void SavingAChangedFileRescansIt()
+	{
+		Start();
+		ScanSolution();
+		File.WriteAllText(Helper, "#include \"Shared.h\"\nint helper(int c) { return twice(c); }\n");
+		Send<Reply, NotifyFilesSaved>(new NotifyFilesSaved { Paths = new() { Helper } });
+		Scanned(3);
+		Assert.Contains("readability-identifier-length Helper.cpp:2", Findings());
+	}
+
+	[Fact]
+	public void AnUnsavedBufferIsScannedInsteadOfTheFile()
+	{
+		Start();
+		ScanSolution();
+		Buffer(Main, "#include \"Shared.h\"\nint twice(int value) { return value * 2; }\nint main() { int n = 1; return twice(n); }\n");
+		Scanned(3);
+		Assert.Equal(new[] { "readability-identifier-length Main.cpp:3" }, Findings());
+	}
+
+	[Fact]
+	public void ReparseOfTheHeaderRescansBothItemsThatIncludeIt()
+	{
+		Start();
+		ScanSolution();
+		File.WriteAllText(Shared, "#pragma once\nint twice(int value);\nint y = 0;\n");
+		Send<Reply, RequestReparse>(new RequestReparse { Paths = new() { Shared } });
+		Scanned(4);
+		Assert.Equal(2, Findings().Count(f => f == "readability-identifier-length Shared.h:3"));
+	}
+
+	[Fact]
+	public void AnEditedHeaderAsksBeforeFanningOutAndTheAnswerQueuesOrDefers()
+	{
+		Start();
+		ScanSolution();
+		Send<Reply, SetPWSettings>(new SetPWSettings { FanoutThreshold = 1, FanoutPolicy = 3 });
+		Buffer(Shared, "#pragma once\nint twice(int value);\nint y = 0;\n");
+		GetFanoutQuestions.Question question = null;
+		Until(() => (question = Send<GetFanoutQuestions.ReturnValue, GetFanoutQuestions>(new GetFanoutQuestions()).Questions?.FirstOrDefault()) != null);
+		Assert.Equal(2, question.Count);
+		Send<Reply, AnswerFanoutQuestion>(new AnswerFanoutQuestion { QuestionId = question.Id, Answer = 3 });
+		Scanned(4);
+		Assert.Equal(2, Findings().Count(f => f == "readability-identifier-length Shared.h:3"));
+
+		Buffer(Shared, "#pragma once\nint twice(int value);\nint z = 0;\n");
+		Until(() => (question = Send<GetFanoutQuestions.ReturnValue, GetFanoutQuestions>(new GetFanoutQuestions()).Questions?.FirstOrDefault()) != null);
+		Send<Reply, AnswerFanoutQuestion>(new AnswerFanoutQuestion { QuestionId = question.Id, Answer = 1 });
+		var queue = Send<GetQueueState.ReturnValue, GetQueueState>(new GetQueueState());
+		Assert.Equal(0, queue.RunningCount + queue.TopCount + queue.HighCount + queue.NormalCount + queue.LowCount);
+		Until(() => Logged("remembering 'reparse on save'") == 1);
+	}
+
+	[Fact]
+	public void AFileClangCannotParseEndsFailedLoggedAndKeepsItsFixesOnAHeaderOutsideTheSolution()
+	{
+		Start();
+		string outside = Path.Combine(root, "Outside", "Out.h");
+		Directory.CreateDirectory(Path.GetDirectoryName(outside));
+		File.WriteAllText(outside, "inline int g(int a) { return a; }\n");
+		ScanSolution("#include \"../../Outside/Out.h\"\n#include \"Missing.h\"\n");
+		Assert.Equal(1, Logged("finished with failure status=Failed"));
+		Assert.Equal(1, Logged("'Missing.h' file not found"));
+		var fix = Send<GetResults.ReturnValue, GetResults>(new GetResults { Limit = 100 }).Fixes.Single(f => f.FilePath == outside);
+		Assert.Equal("readability-identifier-length", fix.CheckName);
+	}
+
+	[Fact]
+	public void ParserCrashesAreCountedPerFileAndTheFileIsThenSkipped()
+	{
+		Start("case \"$*\" in *Helper.cpp*) kill -SEGV $$ ;; esac");
+		ScanSolution(scans: 1);
+		Until(() => Logged("parse failed for item 2") == 1);
+		for (int crashes = 2; crashes <= 5; crashes++)
+		{
+			Send<Reply, RequestReparse>(new RequestReparse { Paths = new() { Helper } });
+			Until(() => Logged("parse failed for item 2") == crashes);
+		}
+		Assert.Equal(0, Logged("MaximumCrashesForASingleFile"));
+		Send<Reply, RequestReparse>(new RequestReparse { Paths = new() { Helper, Main } });
+		Until(() => Logged("MaximumCrashesForASingleFile") == 1);
+		Scanned(2);
+		Assert.Contains("readability-braces-around-statements Main.cpp:2", Findings());
+	}
+
+	[Fact]
+	public void ABufferChangedDuringTheScanRequeuesTheItem()
+	{
+		Start("case \"$*\" in *Main.cpp*) sleep 3 ;; esac");
+		ScanSolution();
+		Send<Reply, RequestReparse>(new RequestReparse { Paths = new() { Main } });
+		Until(() => Send<GetQueueState.ReturnValue, GetQueueState>(new GetQueueState()).RunningCount == 1);
+		Thread.Sleep(1000);
+		Buffer(Main, "#include \"Shared.h\"\nint twice(int value) { return value * 2; }\nint main() { int n = 1; return twice(n); }\n");
+		Until(() => Logged("editor buffers changed while parsing; re-queued") == 1);
+		Scanned(4);
+		Assert.Equal(new[] { "readability-identifier-length Main.cpp:3" }, Findings());
+	}
+}
