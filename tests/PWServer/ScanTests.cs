@@ -67,8 +67,21 @@ public class ScanTests : IDisposable
 
 	int Logged(string phrase) => Send<GetLogs.ReturnValue, GetLogs>(new GetLogs { Filter = phrase, Take = 1 }).TotalRows;
 
-	/// <summary>Waits until `count` parses have finished in all, failed ones included.</summary>
-	void Scanned(int count) => Until(() => Logged("finished item") + Logged("finished with failure") >= count);
+	bool Idle()
+	{
+		var queue = Send<GetQueueState.ReturnValue, GetQueueState>(new GetQueueState());
+		return queue.RunningCount + queue.ControlCount + queue.TopCount + queue.HighCount + queue.NormalCount + queue.LowCount == 0;
+	}
+
+	readonly HashSet<string> parses = new();
+
+	/// <summary>Waits until `count` parses have stored their results in all (each under a new parse guid).</summary>
+	void Scanned(int count) => Until(() =>
+	{
+		foreach (var row in Send<BrowseDb.ReturnValue, BrowseDb>(new BrowseDb { Table = "ParseResultsSketches", Take = 100 }).Rows)
+			parses.Add(row.Values[row.Keys.IndexOf("ParseGuid")]);
+		return parses.Count >= count;
+	});
 
 	/// <summary>The findings as "check file:line", in fix id order.</summary>
 	List<string> Findings() => Send<GetResults.ReturnValue, GetResults>(new GetResults { Limit = 100 }).Fixes
@@ -86,7 +99,7 @@ public class ScanTests : IDisposable
 		File.WriteAllText(Helper, "#include \"Shared.h\"\nint helper(int count) { return count > 0 ? twice(count) : 0; }\n");
 		File.WriteAllText(Path.Combine(root, "Sol", "App.vcxproj"), "");
 		Send<Reply, Initialize>(new Initialize { SolutionName = "App", SolutionFilePath = Path.Combine(root, "Sol", "App.sln"), SolutionId = Guid.NewGuid(), CacheRoot = Path.Combine(root, "cache") });
-		Until(() => Send<GetRunState.ReturnValue, GetRunState>(new GetRunState()) != null && Logged("Solution initialized") > 0);
+		Until(() => { try { return Send<BrowseDb.ReturnValue, BrowseDb>(new BrowseDb { Table = "Files" }) != null; } catch (IPCException) { return false; } });
 		Send<Reply, SetCheckersConfig>(new SetCheckersConfig { checkFilter = new() { "bugprone-*", "readability-*" } });
 		Send<Reply, InitiateSolutionUpdate>(new InitiateSolutionUpdate());
 		Send<Reply, UpdateSolutionProject>(new UpdateSolutionProject
@@ -175,8 +188,7 @@ public class ScanTests : IDisposable
 		Buffer(Shared, "#pragma once\nint twice(int value);\nint z = 0;\n");
 		Until(() => (question = Send<GetFanoutQuestions.ReturnValue, GetFanoutQuestions>(new GetFanoutQuestions()).Questions?.FirstOrDefault()) != null);
 		Send<Reply, AnswerFanoutQuestion>(new AnswerFanoutQuestion { QuestionId = question.Id, Answer = 1 });
-		var queue = Send<GetQueueState.ReturnValue, GetQueueState>(new GetQueueState());
-		Assert.Equal(0, queue.RunningCount + queue.TopCount + queue.HighCount + queue.NormalCount + queue.LowCount);
+		Assert.True(Idle());
 		Until(() => Logged("remembering 'reparse on save'") == 1);
 	}
 
@@ -188,8 +200,7 @@ public class ScanTests : IDisposable
 		Directory.CreateDirectory(Path.GetDirectoryName(outside));
 		File.WriteAllText(outside, "inline int g(int a) { return a; }\n");
 		ScanSolution("#include \"../../Outside/Out.h\"\n#include \"Missing.h\"\n");
-		Assert.Equal(1, Logged("finished with failure status=Failed"));
-		Assert.Equal(1, Logged("'Missing.h' file not found"));
+		Until(() => Logged("finished with failure status=Failed") == 1 && Logged("'Missing.h' file not found") == 1);
 		var fix = Send<GetResults.ReturnValue, GetResults>(new GetResults { Limit = 100 }).Fixes.Single(f => f.FilePath == outside);
 		Assert.Equal("readability-identifier-length", fix.CheckName);
 	}
@@ -199,11 +210,11 @@ public class ScanTests : IDisposable
 	{
 		Start("case \"$*\" in *Helper.cpp*) kill -SEGV $$ ;; esac");
 		ScanSolution(scans: 1);
-		Until(() => Logged("parse failed for item 2") == 1);
-		for (int crashes = 2; crashes <= 5; crashes++)
+		for (int crashes = 1; crashes <= 5; crashes++)
 		{
-			Send<Reply, RequestReparse>(new RequestReparse { Paths = new() { Helper } });
-			Until(() => Logged("parse failed for item 2") == crashes);
+			if (crashes > 1)
+				Send<Reply, RequestReparse>(new RequestReparse { Paths = new() { Helper } });
+			Until(() => Logged("parse failed for item 2") == crashes && Idle());
 		}
 		Assert.Equal(0, Logged("MaximumCrashesForASingleFile"));
 		Send<Reply, RequestReparse>(new RequestReparse { Paths = new() { Helper, Main } });
@@ -215,14 +226,17 @@ public class ScanTests : IDisposable
 	[Fact]
 	public void ABufferChangedDuringTheScanRequeuesTheItem()
 	{
-		Start("case \"$*\" in *Main.cpp*) sleep 3 ;; esac");
+		string slow = Path.Combine(root, "slow");
+		Start($"[ -f {slow} ] && sleep 3");
 		ScanSolution();
+		File.WriteAllText(slow, "");
 		Send<Reply, RequestReparse>(new RequestReparse { Paths = new() { Main } });
 		Until(() => Send<GetQueueState.ReturnValue, GetQueueState>(new GetQueueState()).RunningCount == 1);
 		Thread.Sleep(1000);
 		Buffer(Main, "#include \"Shared.h\"\nint twice(int value) { return value * 2; }\nint main() { int n = 1; return twice(n); }\n");
-		Until(() => Logged("editor buffers changed while parsing; re-queued") == 1);
+		File.Delete(slow);
 		Scanned(4);
+		Until(() => Logged("editor buffers changed while parsing; re-queued") == 1);
 		Assert.Equal(new[] { "readability-identifier-length Main.cpp:3" }, Findings());
 	}
 }
