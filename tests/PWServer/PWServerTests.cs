@@ -5,46 +5,10 @@ using static TelvoVan.VaCodeInspections.IPC.Messages.PWServer;
 
 namespace Program.Tests.PWServer;
 
-/// <summary>
-/// The inspections server as the editor add-in drives it: the built server runs as its own
-/// process on an instance named per test, and each request goes through vaIPCnet.
-/// </summary>
-public class PWServerTests : IDisposable
+/// <summary>The server's requests outside the scan.</summary>
+public class PWServerTests : PWServerProcess
 {
-	readonly string instance = $"PWServer_t{Environment.ProcessId}_{Guid.NewGuid():N}";
-	readonly string root = Directory.CreateTempSubdirectory("pwserver").FullName;
-	readonly Process server;
-
-	public PWServerTests()
-	{
-		string dll = typeof(TelvoVan.VaCodeInspections.IPC.Messages.PWServer).Assembly.Location;
-		server = Process.Start(new ProcessStartInfo("dotnet") { ArgumentList = { dll, "--vaipc-instance", instance }, RedirectStandardOutput = true });
-		Until(() => Client.GetServerProcessId(instance) > 0);
-	}
-
-	public void Dispose()
-	{
-		try { Send<Reply, Quit>(new Quit()); } catch (IPCException) { }
-		if (!server.WaitForExit(10000))
-			server.Kill(true);
-		Directory.Delete(root, true);
-	}
-
-	TReply Send<TReply, TMessage>(TMessage message) where TReply : Reply where TMessage : InvokeMessage
-	{
-		InvokeOnServer.invoke<TReply, TMessage>(message, instance, out TReply reply, false);
-		return reply;
-	}
-
-	static void Until(Func<bool> done)
-	{
-		var watch = Stopwatch.StartNew();
-		while (!done())
-		{
-			Assert.True(watch.ElapsedMilliseconds < 30000, "timed out");
-			Thread.Sleep(100);
-		}
-	}
+	public PWServerTests() => Start();
 
 	string Solution => Path.Combine(root, "Sol");
 

@@ -11,58 +11,23 @@ namespace Program.Tests.PWServer;
 /// the clang server stand-in (stubs/parser) that it starts through VAIPC_SERVER_ClangServer, and the
 /// findings are clang-tidy's on files the test writes.
 /// </summary>
-public class ScanTests : IDisposable
+public class ScanTests : PWServerProcess
 {
-	readonly string instance = $"PWScan_t{Environment.ProcessId}_{Guid.NewGuid():N}";
-	readonly string root = Directory.CreateTempSubdirectory("pwscan").FullName;
-	Process server;
-
 	string Src => Path.Combine(root, "Sol", "Src");
 	string Main => Path.Combine(Src, "Main.cpp");
 	string Helper => Path.Combine(Src, "Helper.cpp");
 	string Shared => Path.Combine(Src, "Shared.h");
 
 	/// <summary>
-	/// Starts the server; `tidy` is a shell fragment run before the real clang-tidy (a test double
-	/// found first on PATH), e.g. to crash or slow it on a file.
+	/// Starts the server with a double of clang-tidy first on PATH that runs the shell line `tidy`
+	/// (e.g. to crash or slow it on a file) before the real one.
 	/// </summary>
-	void Start(string tidy = null)
+	void StartWith(string tidy)
 	{
-		var info = new ProcessStartInfo("dotnet") { ArgumentList = { typeof(Initialize).Assembly.Location, "--vaipc-instance", instance }, RedirectStandardOutput = true };
-		info.Environment["VAIPC_SERVER_ClangServer"] = "dotnet " + Path.Combine(AppContext.BaseDirectory, "parser.dll");
-		if (tidy != null)
-		{
-			string bin = Directory.CreateDirectory(Path.Combine(root, "bin")).FullName;
-			File.WriteAllText(Path.Combine(bin, "clang-tidy"), "#!/bin/sh\n" + tidy + "\nexec /usr/bin/clang-tidy \"$@\"\n");
-			File.SetUnixFileMode(Path.Combine(bin, "clang-tidy"), (UnixFileMode)0x1ED);
-			info.Environment["PATH"] = bin + ":" + Environment.GetEnvironmentVariable("PATH");
-		}
-		server = Process.Start(info);
-		Until(() => Client.GetServerProcessId(instance) > 0);
-	}
-
-	public void Dispose()
-	{
-		try { Send<Reply, Quit>(new Quit()); } catch (IPCException) { }
-		if (server != null && !server.WaitForExit(10000))
-			server.Kill(true);
-		Directory.Delete(root, true);
-	}
-
-	TReply Send<TReply, TMessage>(TMessage message) where TReply : Reply where TMessage : InvokeMessage
-	{
-		InvokeOnServer.invoke<TReply, TMessage>(message, instance, out TReply reply, false);
-		return reply;
-	}
-
-	static void Until(Func<bool> done)
-	{
-		var watch = Stopwatch.StartNew();
-		while (!done())
-		{
-			Assert.True(watch.ElapsedMilliseconds < 60000, "timed out");
-			Thread.Sleep(200);
-		}
+		string bin = Directory.CreateDirectory(Path.Combine(root, "bin")).FullName;
+		File.WriteAllText(Path.Combine(bin, "clang-tidy"), "#!/bin/sh\n" + tidy + "\nexec /usr/bin/clang-tidy \"$@\"\n");
+		File.SetUnixFileMode(Path.Combine(bin, "clang-tidy"), (UnixFileMode)0x1ED);
+		Start(bin);
 	}
 
 	int Logged(string phrase) => Send<GetLogs.ReturnValue, GetLogs>(new GetLogs { Filter = phrase, Take = 1 }).TotalRows;
@@ -208,7 +173,7 @@ public class ScanTests : IDisposable
 	[Fact]
 	public void ParserCrashesAreCountedPerFileAndTheFileIsThenSkipped()
 	{
-		Start("case \"$*\" in *Helper.cpp*) kill -SEGV $$ ;; esac");
+		StartWith("case \"$*\" in *Helper.cpp*) kill -SEGV $$ ;; esac");
 		ScanSolution(scans: 1);
 		for (int crashes = 1; crashes <= 5; crashes++)
 		{
@@ -227,7 +192,7 @@ public class ScanTests : IDisposable
 	public void ABufferChangedDuringTheScanRequeuesTheItem()
 	{
 		string slow = Path.Combine(root, "slow");
-		Start($"[ -f {slow} ] && sleep 3");
+		StartWith($"[ -f {slow} ] && sleep 3");
 		ScanSolution();
 		File.WriteAllText(slow, "");
 		Send<Reply, RequestReparse>(new RequestReparse { Paths = new() { Main } });
