@@ -40,12 +40,15 @@ public class ScanTests : PWServerProcess
 
 	readonly HashSet<string> parses = new();
 
-	/// <summary>Waits until `count` parses have stored their results in all (each under a new parse guid).</summary>
+	/// <summary>
+	/// Waits until `count` parses have stored their results in all (each under a new parse guid) and
+	/// the queue is idle.
+	/// </summary>
 	void Scanned(int count) => Until(() =>
 	{
 		foreach (var row in Send<BrowseDb.ReturnValue, BrowseDb>(new BrowseDb { Table = "ParseResultsSketches", Take = 100 }).Rows)
 			parses.Add(row.Values[row.Keys.IndexOf("ParseGuid")]);
-		return parses.Count >= count;
+		return parses.Count >= count && Idle();
 	});
 
 	/// <summary>The findings as "check file:line", in fix id order.</summary>
