@@ -182,10 +182,10 @@ class ClangServer : Server.IIpcServerProcessCallback
 				fix = new QuickFixSketch { CheckName = value, Valid = true, Actions = new List<QuickFixActionSketch> { new QuickFixActionSketch { Title = value, Replacements = new List<ReplacementSketch>() } } };
 				section = null;
 			}
-			else if (fix == null || indent <= 4 && key != "DiagnosticMessage")
-				section = indent <= 4 ? null : section;
-			else if (indent == 4)
-				section = "message";
+			else if (fix == null)
+				continue;
+			else if (indent <= 4)
+				section = key == "DiagnosticMessage" ? "message" : null;
 			else if (section == null)
 				continue;
 			else if (indent == 6)
