@@ -9,16 +9,23 @@ namespace Program.Tests.PWServer;
 /// The inspections server as the editor add-in drives it: the built server runs as its own
 /// process on an instance named per test, and each request goes through vaIPCnet.
 /// </summary>
-public class PWServerTests : IDisposable
+public partial class PWServerTests : IDisposable
 {
 	readonly string instance = $"PWServer_t{Environment.ProcessId}_{Guid.NewGuid():N}";
 	readonly string root = Directory.CreateTempSubdirectory("pwserver").FullName;
-	readonly Process server;
+	Process server;
 
-	public PWServerTests()
+	public PWServerTests() => Start();
+
+	/// <summary>Starts the server; its scans reach the parser stand-in built beside the tests.</summary>
+	void Start()
 	{
 		string dll = typeof(TelvoVan.VaCodeInspections.IPC.Messages.PWServer).Assembly.Location;
-		server = Process.Start(new ProcessStartInfo("dotnet") { ArgumentList = { dll, "--vaipc-instance", instance }, RedirectStandardOutput = true });
+		server = Process.Start(new ProcessStartInfo("dotnet")
+		{
+			ArgumentList = { dll, "--vaipc-instance", instance }, RedirectStandardOutput = true,
+			Environment = { ["VAIPC_SERVER_ClangServer"] = "dotnet " + Path.Combine(AppContext.BaseDirectory, "parser.dll") },
+		});
 		Until(() => Client.GetServerProcessId(instance) > 0);
 	}
 

@@ -48,7 +48,7 @@ static class ChangeLog {
 				Right = aContentSha });
 		while (BufferProvenanceTransitions.Count > BufferProvenanceLimit)
 		{
-			ClientDisplaySuppressionLowWater = BufferProvenanceTransitions[0].Version;
+			ClientDisplaySuppressionLowWater = Math.Max(ClientDisplaySuppressionLowWater, BufferProvenanceTransitions[0].Version);
 			BufferProvenanceTransitions.RemoveAt(0);
 		}
 		}
@@ -67,7 +67,7 @@ static class ChangeLog {
 			});
 			while (ClientDisplaySuppressions.Count > ClientDisplaySuppressionLimit)
 			{
-				ClientDisplaySuppressionLowWater = ClientDisplaySuppressions[0].Version;
+				ClientDisplaySuppressionLowWater = Math.Max(ClientDisplaySuppressionLowWater, ClientDisplaySuppressions[0].Version);
 				ClientDisplaySuppressions.RemoveAt(0);
 			}
 		}
