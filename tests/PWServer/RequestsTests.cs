@@ -98,7 +98,7 @@ public partial class PWServerTests
 		Assert.Empty(Act("resume", main));
 		Control("resume");
 		Until(() => Queue() != null && (string)scans[main]["status"] == "Succeeded");
-		Assert.Equal("1 fixes", (string)scans[main]["extraInfo"]);
+		Assert.Equal("1 fix", (string)scans[main]["extraInfo"]);
 	}
 
 	[Fact]
@@ -133,7 +133,7 @@ public partial class PWServerTests
 		WriteSources("struct A { A() {} };\n");
 		UntilLogged("Restored persisted checkers config");
 		Send<Reply, RequestReparse>(new RequestReparse { Paths = new() { Src("Main.cpp"), Src("Helper.cpp") } });
-		Until(() => Finished() >= 2);
+		Until(() => Finished() >= 4);
 		Assert.Equal(new[] { ("modernize-use-equals-default", "Main.cpp") }, Results().Select(f => (f.CheckName, Path.GetFileName(f.FilePath))));
 	}
 
