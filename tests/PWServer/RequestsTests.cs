@@ -8,6 +8,8 @@ using static TelvoVan.VaCodeInspections.IPC.Messages.PWServer;
 namespace Program.Tests.PWServer;
 
 /// <summary>The requests that act on a scanned solution; its scans run through the parser stand-in.</summary>
+/// <remarks>Servers share their items' parser instances (named by item id), so the server tests run one at a time.</remarks>
+[Collection("PWServer")]
 public partial class PWServerTests
 {
 	string Src(string name) => Path.Combine(Solution, "Src", name);

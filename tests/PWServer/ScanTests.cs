@@ -11,6 +11,7 @@ namespace Program.Tests.PWServer;
 /// the clang server stand-in (stubs/parser) that it starts through VAIPC_SERVER_ClangServer, and the
 /// findings are clang-tidy's on files the test writes.
 /// </summary>
+[Collection("PWServer")]
 public class ScanTests : IDisposable
 {
 	readonly string instance = $"PWScan_t{Environment.ProcessId}_{Guid.NewGuid():N}";
