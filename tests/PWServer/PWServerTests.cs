@@ -100,7 +100,7 @@ public partial class PWServerTests : IDisposable
 		Send<Reply, UpdateSolutionProject>(Part(1, "Helper.cpp"));
 		Send<Reply, UpdateSolutionProject>(Part(0, "Main.cpp"));
 		Send<Reply, UpdateSolutionEnd>(new UpdateSolutionEnd { ItemsCollected = 2 });
-		// The scans themselves fail here (no parser server); the queue reports each one.
+		// The queue reports each scan.
 		var scans = new HashSet<string>();
 		Until(() =>
 		{
