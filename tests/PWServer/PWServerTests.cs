@@ -6,7 +6,7 @@ using static TelvoVan.VaCodeInspections.IPC.Messages.PWServer;
 namespace Program.Tests.PWServer;
 
 /// <summary>The server's requests outside the scan.</summary>
-public class PWServerTests : PWServerProcess
+public partial class PWServerTests : PWServerProcess
 {
 	public PWServerTests() => Start();
 
@@ -57,7 +57,7 @@ public class PWServerTests : PWServerProcess
 		Send<Reply, UpdateSolutionProject>(Part(1, "Helper.cpp"));
 		Send<Reply, UpdateSolutionProject>(Part(0, "Main.cpp"));
 		Send<Reply, UpdateSolutionEnd>(new UpdateSolutionEnd { ItemsCollected = 2 });
-		// The scans themselves fail here (no parser server); the queue reports each one.
+		// The queue reports each scan.
 		var scans = new HashSet<string>();
 		Until(() =>
 		{
