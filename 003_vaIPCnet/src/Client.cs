@@ -194,7 +194,11 @@ namespace vaIPCnet
 			}
 			catch (Exception) { return; }
 			stats.Count(ref stats.restarts);
-			callback(null);
+			// The callback runs on this exit thread, which has no target modifier of its own: the
+			// calls it makes go to the restarted instance.
+			InvokeOnServer.target_modifier = (ref Target target) => { if (target.service == server.service) target.server = instance; };
+			try { callback(null); }
+			finally { InvokeOnServer.clear_target_modifier(); }
 		}
 	}
 }

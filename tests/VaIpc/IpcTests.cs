@@ -73,11 +73,12 @@ public class IpcTests : IDisposable
 		string instance = InvokeOnServer.get_instance_name<TestServer>(null);
 		int firstPid = Echo("up").pid;
 		var calls = new List<DateTime[]>();
+		string restartedTarget = null;
 		var restarted = new ManualResetEventSlim();
 		InvokeOnServer.RegisterServerRestartingCallback(instance, times =>
 		{
 			lock (calls) calls.Add(times);
-			if (times == null) restarted.Set();
+			if (times == null) { restartedTarget = InvokeOnServer.get_instance_name<TestServer>(null); restarted.Set(); }
 			return true;
 		});
 		try
@@ -87,6 +88,7 @@ public class IpcTests : IDisposable
 			Assert.Single(calls[0]);
 			Assert.Null(calls[1]);
 			Assert.NotEqual(firstPid, Client.GetServerProcessId(instance));
+			Assert.Equal(instance, restartedTarget);
 		}
 		finally { InvokeOnServer.UnregisterServerRestartingCallback(instance); }
 	}
