@@ -608,12 +608,12 @@ namespace VaAgent_Claude
         }
 
         /// <summary>
-        /// Waits for the control_response that echoes <see cref="RequestId"/>, skipping every other
-        /// line the CLI writes down the same stream. Null when the 15s budget runs out or stdout
-        /// closes without an answer.
+        /// Waits for the control_response that echoes <paramref name="requestId"/> (this probe's
+        /// <see cref="RequestId"/> by default), skipping every other line the CLI writes down the
+        /// same stream. Null when the 15s budget runs out or stdout closes without an answer.
         /// </summary>
-        private static async System.Threading.Tasks.Task<JsonObject> ReadInitializeResponseAsync(Process process,
-            System.Threading.CancellationToken cancellationToken)
+        internal static async System.Threading.Tasks.Task<JsonObject> ReadInitializeResponseAsync(Process process,
+            System.Threading.CancellationToken cancellationToken, string requestId = RequestId)
         {
             using (var timeout = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
             {
@@ -636,7 +636,7 @@ namespace VaAgent_Claude
                         var envelope = message["response"] as JsonObject;
                         // Control responses for other request ids are skipped; only the reply to
                         // this probe's initialize counts.
-                        if (envelope == null || envelope["request_id"]?.GetValue<string>() != RequestId)
+                        if (envelope == null || envelope["request_id"]?.GetValue<string>() != requestId)
                             continue;
 
                         return envelope;
@@ -873,7 +873,6 @@ namespace VaAgent_Claude
     /// </summary>
     public static class ClaudeUsageProbe
     {
-        private const int ProbeTimeoutMs = 15000;
         private const int ExitWaitMs = 3000;
         private const string RequestId = "va_usage_probe";
 
@@ -913,54 +912,35 @@ namespace VaAgent_Claude
                     return new Result { Error = "Could not start Claude Code: " + ex.Message };
                 }
 
-                using (var timeout = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
+                try
                 {
-                    timeout.CancelAfter(ProbeTimeoutMs);
-                    try
-                    {
-                        const string usageLine = "{\"type\":\"control_request\",\"request_id\":\"" + RequestId +
-                            "\",\"request\":{\"subtype\":\"get_usage\",\"skip_behaviors\":true}}\n";
-                        var payload = new UTF8Encoding(false).GetBytes(usageLine);
-                        Stream stdin = process.StandardInput.BaseStream;
-                        await stdin.WriteAsync(payload, 0, payload.Length, timeout.Token).ConfigureAwait(false);
-                        await stdin.FlushAsync(timeout.Token).ConfigureAwait(false);
+                    const string usageLine = "{\"type\":\"control_request\",\"request_id\":\"" + RequestId +
+                        "\",\"request\":{\"subtype\":\"get_usage\",\"skip_behaviors\":true}}\n";
+                    var payload = new UTF8Encoding(false).GetBytes(usageLine);
+                    Stream stdin = process.StandardInput.BaseStream;
+                    await stdin.WriteAsync(payload, 0, payload.Length, cancellationToken).ConfigureAwait(false);
+                    await stdin.FlushAsync(cancellationToken).ConfigureAwait(false);
 
-                        string line;
-                        while ((line = await process.StandardOutput.ReadLineAsync(timeout.Token).ConfigureAwait(false)) != null)
-                        {
-                            JsonObject message;
-                            try { message = JsonNode.Parse(line) as JsonObject; }
-                            catch (System.Text.Json.JsonException) { continue; }
-
-                            var envelope = message?["response"] as JsonObject;
-                            if (message?["type"]?.GetValue<string>() != "control_response"
-                                || envelope?["request_id"]?.GetValue<string>() != RequestId)
-                                continue;
-
-                            if (envelope["subtype"]?.GetValue<string>() == "error")
-                                return new Result { Error = "Claude Code refused the usage request: " + (envelope["error"]?.GetValue<string>() ?? "unknown error") };
-                            return new Result { Usage = envelope["response"] as JsonObject };
-                        }
+                    JsonObject response = await ClaudeModelProbe.ReadInitializeResponseAsync(process, cancellationToken, RequestId).ConfigureAwait(false);
+                    if (response == null)
                         return new Result { Error = "Claude Code did not report its usage." };
-                    }
-                    catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
-                    {
-                        return new Result { Error = "Claude Code did not report its usage." };
-                    }
-                    catch (OperationCanceledException)
-                    {
-                        throw;
-                    }
-                    catch (Exception ex)
-                    {
-                        return new Result { Error = "Could not read the Claude Code usage: " + ex.Message };
-                    }
-                    finally
-                    {
-                        try { process.StandardInput.Close(); } catch (Exception) { }
-                        if (!process.WaitForExit(ExitWaitMs))
-                            ClaudeModelProbe.TryKill(process);
-                    }
+                    if (response["subtype"]?.GetValue<string>() == "error")
+                        return new Result { Error = "Claude Code refused the usage request: " + (response["error"]?.GetValue<string>() ?? "unknown error") };
+                    return new Result { Usage = response["response"] as JsonObject };
+                }
+                catch (OperationCanceledException)
+                {
+                    throw;
+                }
+                catch (Exception ex)
+                {
+                    return new Result { Error = "Could not read the Claude Code usage: " + ex.Message };
+                }
+                finally
+                {
+                    try { process.StandardInput.Close(); } catch (Exception) { }
+                    if (!process.WaitForExit(ExitWaitMs))
+                        ClaudeModelProbe.TryKill(process);
                 }
             }
         }
