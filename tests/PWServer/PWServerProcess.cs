@@ -22,7 +22,10 @@ public abstract class PWServerProcess : IDisposable
 	{
 		string folder = Directory.CreateTempSubdirectory("vaipc").FullName;
 		Environment.SetEnvironmentVariable("TMPDIR", folder);
-		AppDomain.CurrentDomain.ProcessExit += (sender, e) => Directory.Delete(folder, true);
+		AppDomain.CurrentDomain.ProcessExit += (sender, e) =>
+		{
+			try { Directory.Delete(folder, true); } catch (Exception x) when (x is IOException or UnauthorizedAccessException) { }
+		};
 	}
 
 	protected readonly string instance = $"PWServer_t{Environment.ProcessId}_{Guid.NewGuid():N}";
@@ -37,13 +40,20 @@ public abstract class PWServerProcess : IDisposable
 		if (path != null)
 			info.Environment["PATH"] = path + ":" + Environment.GetEnvironmentVariable("PATH");
 		server = Process.Start(info);
+		server.BeginOutputReadLine();
 		Until(() => Client.GetServerProcessId(instance) > 0);
+	}
+
+	/// <summary>Sends Quit and waits for the server to exit; the server may end before its reply is written.</summary>
+	protected bool Stopped()
+	{
+		try { Send<Reply, Quit>(new Quit()); } catch (IPCException) { }
+		return server.WaitForExit(10000);
 	}
 
 	public void Dispose()
 	{
-		try { Send<Reply, Quit>(new Quit()); } catch (IPCException) { }
-		if (server != null && !server.WaitForExit(10000))
+		if (server != null && !Stopped())
 			server.Kill(true);
 		Directory.Delete(root, true);
 	}

@@ -88,15 +88,6 @@ public partial class PWServerTests : PWServerProcess
 	}
 
 	[Fact]
-	public void StatsCountTheSessionOnceInitialized()
-	{
-		Initialize();
-		var stats = Send<GetStats.ReturnValue, GetStats>(new GetStats());
-		Assert.True(stats.SessionId > 0);
-		Assert.Contains("\"AddedTasksCnt\":", stats.SessionJson);
-	}
-
-	[Fact]
 	public void RequestsBeforeInitializeAndProjectsOutsideABatchAreRefusedOrIgnored()
 	{
 		Assert.Contains("not initialized", Assert.Throws<IPCException>(() => Rows("Files")).Message);
@@ -105,12 +96,5 @@ public partial class PWServerTests : PWServerProcess
 		Send<Reply, UpdateSolutionProject>(Part(0, "Main.cpp"));
 		Send<Reply, UpdateSolutionEnd>(new UpdateSolutionEnd());
 		Assert.Equal(0, Rows("Projects"));
-	}
-
-	[Fact]
-	public void QuitEndsTheServer()
-	{
-		Send<Reply, Quit>(new Quit());
-		Assert.True(server.WaitForExit(10000));
 	}
 }

@@ -89,8 +89,8 @@ public partial class PWServerTests
 		Assert.Empty(Act("snooze", main));
 		// One step runs the task moved to the front, though Main.cpp was queued first.
 		Control("step");
-		GetQueueState.ReturnValue state = null;
-		Until(() => (state = Queue()).RunningCount == 1);
+		Until(() => Queue() != null && (string)scans[helper]["status"] != "Pending");
+		GetQueueState.ReturnValue state = Queue();
 		Assert.Equal(new[] { "Process 'Helper.cpp'" }, state.Running);
 		Assert.Equal("Running terminate", $"{scans[helper]["status"]} {string.Join(",", scans[helper]["allowedActions"])}");
 		Assert.Equal("Snoozed resume", $"{scans[main]["status"]} {string.Join(",", scans[main]["allowedActions"])}");
@@ -128,8 +128,7 @@ public partial class PWServerTests
 		ScanSolution("struct A { A() {} };\n");
 		Assert.All(Results(), f => Assert.Equal("modernize-use-nullptr", f.CheckName));
 		Checks("modernize-use-equals-default");
-		Send<Reply, Quit>(new Quit());
-		Assert.True(server.WaitForExit(10000));
+		Assert.True(Stopped());
 		Start();
 		Initialize();
 		WriteSources("struct A { A() {} };\n");
@@ -162,20 +161,6 @@ public partial class PWServerTests
 	}
 
 	[Fact]
-	public void FanoutThresholdAndPolicyDecideWhetherAHeaderEditAsksOrQueues()
-	{
-		ScanSolution();
-		BufferEntry Edit(string text) => new BufferEntry { FilePath = Src("Util.h"), Content = "int helper(); // " + text + "\n" };
-		Send<Reply, SetPWSettings>(new SetPWSettings { FanoutThreshold = 1, FanoutPolicy = 3 });
-		Send<Reply, UpdateBuffers>(new UpdateBuffers { Seq = 1, Buffers = new() { Edit("a") } });
-		var question = Send<GetFanoutQuestions.ReturnValue, GetFanoutQuestions>(new GetFanoutQuestions()).Questions.Single();
-		Assert.Equal(2, question.Count);
-		Send<Reply, SetPWSettings>(new SetPWSettings { FanoutPolicy = 1 });
-		Send<Reply, UpdateBuffers>(new UpdateBuffers { Seq = 2, Buffers = new() { Edit("b") } });
-		Until(() => Finished() >= 4);
-	}
-
-	[Fact]
 	public void SuppressionsAreSavedBesideTheDatabaseMarkResultsAndRemovalBringsThemBack()
 	{
 		ScanSolution();
@@ -197,7 +182,7 @@ public partial class PWServerTests
 		Initialize();
 		Assert.False(Send<ExportDb.ReturnValue, ExportDb>(new ExportDb { TargetPath = "/proc/no/such.db" }).Ok);
 		UntilLogged("Export to");
-		var warnings = Send<GetLogs.ReturnValue, GetLogs>(new GetLogs { Level = "Warning", Take = 10 });
+		var warnings = Send<GetLogs.ReturnValue, GetLogs>(new GetLogs { Level = "Warning", Filter = "Export to", Take = 10 });
 		Assert.StartsWith("Export to '/proc/no/such.db' failed", warnings.Entries.Single().Message);
 		Assert.Equal((1, 0), (Count("Info", "Solution initialized"), Count("Warning", "Solution initialized")));
 	}

@@ -159,6 +159,11 @@ public class ScanTests : PWServerProcess
 		Send<Reply, AnswerFanoutQuestion>(new AnswerFanoutQuestion { QuestionId = question.Id, Answer = 1 });
 		Assert.True(Idle());
 		Until(() => Logged("remembering 'reparse on save'") == 1);
+
+		// Policy 1 queues the fan-out without asking.
+		Send<Reply, SetPWSettings>(new SetPWSettings { FanoutPolicy = 1 });
+		Buffer(Shared, "#pragma once\nint twice(int value);\nint w = 0;\n");
+		Scanned(6);
 	}
 
 	[Fact]
@@ -195,13 +200,12 @@ public class ScanTests : PWServerProcess
 	[Fact]
 	public void ABufferChangedDuringTheScanRequeuesTheItem()
 	{
-		string slow = Path.Combine(root, "slow");
-		StartWith($"[ -f {slow} ] && sleep 3");
+		string slow = Path.Combine(root, "slow"), parsing = Path.Combine(root, "parsing");
+		StartWith($"[ -f {slow} ] && touch {parsing} && sleep 3");
 		ScanSolution();
 		File.WriteAllText(slow, "");
 		Send<Reply, RequestReparse>(new RequestReparse { Paths = new() { Main } });
-		Until(() => Send<GetQueueState.ReturnValue, GetQueueState>(new GetQueueState()).RunningCount == 1);
-		Thread.Sleep(1000);
+		Until(() => File.Exists(parsing));
 		Buffer(Main, "#include \"Shared.h\"\nint twice(int value) { return value * 2; }\nint main() { int n = 1; return twice(n); }\n");
 		File.Delete(slow);
 		Scanned(4);

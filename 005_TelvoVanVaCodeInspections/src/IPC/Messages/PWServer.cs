@@ -54,7 +54,7 @@ namespace TelvoVan.VaCodeInspections.IPC.Messages
 		public class GetStats : InvokeMessage
 		{
 			[DataContract]
-			public class ReturnValue : ErrorReply
+			public class ReturnValue : Reply
 			{
 				[DataMember] public DateTime SessionStart;
 				[DataMember] public int SessionId, ProjectCount;
@@ -69,7 +69,7 @@ namespace TelvoVan.VaCodeInspections.IPC.Messages
 		[DataContract]
 		public class ResetStatsSession : InvokeMessage
 		{
-			[DataContract] public class ReturnValue : ErrorReply { [DataMember] public DateTime SessionStart; }
+			[DataContract] public class ReturnValue : Reply { [DataMember] public DateTime SessionStart; }
 		}
 
 		[DataContract]
@@ -198,13 +198,13 @@ namespace TelvoVan.VaCodeInspections.IPC.Messages
 		public class ExportDb : InvokeMessage
 		{
 			[DataMember] public string TargetPath;
-			[DataContract] public class ReturnValue : ErrorReply { [DataMember] public bool Ok; }
+			[DataContract] public class ReturnValue : Reply { [DataMember] public bool Ok; }
 		}
 
 		[DataContract]
 		public class BackupDb : InvokeMessage
 		{
-			[DataContract] public class ReturnValue : ErrorReply { [DataMember] public string BackupPath; }
+			[DataContract] public class ReturnValue : Reply { [DataMember] public string BackupPath; }
 		}
 
 		[DataContract]
@@ -250,7 +250,7 @@ namespace TelvoVan.VaCodeInspections.IPC.Messages
 			}
 
 			[DataContract]
-			public class ReturnValue : ErrorReply
+			public class ReturnValue : Reply
 			{
 				[DataMember] public List<Fix> Fixes;
 				[DataMember] public long Version;
@@ -292,7 +292,7 @@ namespace TelvoVan.VaCodeInspections.IPC.Messages
 				[DataMember] public string Json, CheckerOptionsJson;
 			}
 			[DataContract]
-			public class ReturnValue : ErrorReply
+			public class ReturnValue : Reply
 			{
 				/// <summary>Fixes per check.</summary>
 				[DataMember] public List<Total> Checks;
@@ -349,7 +349,7 @@ namespace TelvoVan.VaCodeInspections.IPC.Messages
 			}
 
 			[DataContract]
-			public class ReturnValue : ErrorReply
+			public class ReturnValue : Reply
 			{
 				[DataMember] public List<DbRow> Rows;
 				[DataMember] public int Total;
