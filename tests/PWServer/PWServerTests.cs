@@ -56,19 +56,23 @@ public partial class PWServerTests : PWServerProcess
 		Send<Reply, InitiateSolutionUpdate>(new InitiateSolutionUpdate());
 		Send<Reply, UpdateSolutionProject>(Part(1, "Helper.cpp"));
 		Send<Reply, UpdateSolutionProject>(Part(0, "Main.cpp"));
-		Send<Reply, UpdateSolutionEnd>(new UpdateSolutionEnd { ItemsCollected = 2 });
-		// The queue reports each scan.
+		// An item in a folder beside the project's whose name starts with it.
+		string other = Path.Combine(Directory.CreateDirectory(Solution + "2").FullName, "Other.cpp");
+		File.WriteAllText(other, "int other() { return 2; }\n");
+		Send<Reply, UpdateSolutionProject>(Part(2, "../../Sol2/Other.cpp"));
+		Send<Reply, UpdateSolutionEnd>(new UpdateSolutionEnd { ItemsCollected = 3 });
+		// The queue reports each scan, by its path from the project's folder where it lies inside.
 		var scans = new HashSet<string>();
 		Until(() =>
 		{
 			foreach (string task in Send<GetQueueState.ReturnValue, GetQueueState>(new GetQueueState()).Tasks)
 				if (((string)Newtonsoft.Json.Linq.JObject.Parse(task)["name"]).StartsWith("Process"))
-					scans.Add((string)Newtonsoft.Json.Linq.JObject.Parse(task)["name"]);
-			return scans.Count >= 2;
+					scans.Add((string)Newtonsoft.Json.Linq.JObject.Parse(task)["longName"]);
+			return scans.Count >= 3;
 		});
-		Assert.Equal(new[] { "Process 'Helper.cpp'", "Process 'Main.cpp'" }, scans.Order());
+		Assert.Equal(new[] { $"Process '{other}'", "Process 'Src/Helper.cpp'", "Process 'Src/Main.cpp'" }, scans.Order());
 		Assert.Equal(1, Rows("Projects"));
-		Assert.Equal(2, Rows("ProjectItems"));
+		Assert.Equal(3, Rows("ProjectItems"));
 		// Paths keep their case: the mixed-case files are found on disk (size read).
 		var files = Send<BrowseDb.ReturnValue, BrowseDb>(new BrowseDb { Table = "Files", Take = 10 }).Rows;
 		var main = files.Single(r => r.Values[r.Keys.IndexOf("Path")].EndsWith(Path.Combine("Sol", "Src", "Main.cpp")));
@@ -85,6 +89,9 @@ public partial class PWServerTests : PWServerProcess
 		var unknown = Send<ControlQueue.ReturnValue, ControlQueue>(new ControlQueue { Command = "jump" });
 		Assert.Equal("Unknown command: jump", unknown.Error);
 		Assert.Equal("Running", Send<ControlQueue.ReturnValue, ControlQueue>(new ControlQueue { Command = "resume" }).RunState.ToString());
+		// A step while running lets the next task through and stops nothing: the startup tasks all run.
+		Assert.Equal("Running", Send<ControlQueue.ReturnValue, ControlQueue>(new ControlQueue { Command = "step" }).RunState.ToString());
+		Initialize();
 	}
 
 	[Fact]

@@ -180,10 +180,14 @@ public partial class PWServerTests
 		int Count(string level, string filter) => Send<GetLogs.ReturnValue, GetLogs>(new GetLogs { Level = level, Filter = filter }).TotalRows;
 		Assert.Equal((1, 0, 0), (Count(null, "started"), Count("Warning", null), Count(null, "nothing like this")));
 		Initialize();
-		Assert.False(Send<ExportDb.ReturnValue, ExportDb>(new ExportDb { TargetPath = "/proc/no/such.db" }).Ok);
-		UntilLogged("Export to");
+		// Warnings that keep coming a tenth of a second apart still reach the database in batches.
+		Until(() =>
+		{
+			Assert.False(Send<ExportDb.ReturnValue, ExportDb>(new ExportDb { TargetPath = "/proc/no/such.db" }).Ok);
+			return Count("Warning", "Export to") > 0;
+		});
 		var warnings = Send<GetLogs.ReturnValue, GetLogs>(new GetLogs { Level = "Warning", Filter = "Export to", Take = 10 });
-		Assert.StartsWith("Export to '/proc/no/such.db' failed", warnings.Entries.Single().Message);
+		Assert.All(warnings.Entries, e => Assert.StartsWith("Export to '/proc/no/such.db' failed", e.Message));
 		Assert.Equal((1, 0), (Count("Info", "Solution initialized"), Count("Warning", "Solution initialized")));
 	}
 

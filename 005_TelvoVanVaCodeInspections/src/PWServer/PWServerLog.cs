@@ -36,6 +36,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
         private static readonly List<dbLogEntry> sLogDbPending = new List<dbLogEntry>();
         private static InspectionDatabase sLogDb = null;
         private static Timer             sLogFlushTimer = null;
+        private static int               sLogFlushesInFlight = 0;
         /// <summary>
         /// Thread-static, so the flag only marks a flush in progress on the current thread; a flush
         /// on another thread neither sees nor blocks it.
@@ -120,6 +121,8 @@ namespace TelvoVan.VaCodeInspections.PWServer
             {
                 FlushBatchToDb(batch);
             }
+            // Batches that Error and Success handed to the thread pool are waited for too.
+            SpinWait.SpinUntil(() => Volatile.Read(ref sLogFlushesInFlight) == 0);
 
             Trace.Flush();
         }
@@ -272,10 +275,10 @@ namespace TelvoVan.VaCodeInspections.PWServer
                     flushBatch = new List<dbLogEntry>(sLogDbPending);
                     sLogDbPending.Clear();
                 }
-                else if (sLogFlushTimer != null)
+                else if (sLogFlushTimer != null && sLogDbPending.Count == 1)
                 {
-                    // Every new entry re-arms the one-shot timer, so the batch goes out 3 s after
-                    // the latest entry; steady traffic keeps pushing the write back.
+                    // The first entry of a batch arms the one-shot timer, so the batch goes out 3 s
+                    // after its oldest entry; later entries join it without pushing the write back.
                     sLogFlushTimer.Change((int)sLogBatchInterval.TotalMilliseconds, Timeout.Infinite);
                 }
             }
@@ -284,7 +287,8 @@ namespace TelvoVan.VaCodeInspections.PWServer
             {
                 // The write runs on the thread pool, so the error or success call returns without
                 // waiting for the database.
-                ThreadPool.QueueUserWorkItem(_ => FlushBatchToDb(flushBatch));
+                Interlocked.Increment(ref sLogFlushesInFlight);
+                ThreadPool.QueueUserWorkItem(_ => { try { FlushBatchToDb(flushBatch); } finally { Interlocked.Decrement(ref sLogFlushesInFlight); } });
             }
         }
 

@@ -300,10 +300,10 @@ namespace TelvoVan.VaCodeInspections.PWServer {
         // Full-path resolution collapses "." and ".." segments so the prefix test compares like
         // with like.
         path = Path.GetFullPath(path);
-        // Use StartsWith on the normalized path to determine if it's relative
-        if (path.StartsWith(baseDirectory, StringComparison.OrdinalIgnoreCase)) {
-          // The prefix test is textual, so with base "C:\Src" the path "C:\Src2\a.cs" also matches
-          // and yields "2\a.cs".
+        // Use StartsWith on the normalized path to determine if it's relative; the prefix must end
+        // at a separator, so with base "C:\Src" the path "C:\Src2\a.cs" stays whole.
+        if (path.StartsWith(baseDirectory, StringComparison.OrdinalIgnoreCase) && (path.Length == baseDirectory.Length
+            || path[baseDirectory.Length] == Path.DirectorySeparatorChar || path[baseDirectory.Length] == Path.AltDirectorySeparatorChar)) {
           var relative = path.Substring(baseDirectory.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
           // When the path equals the base directory, the remainder is empty and the last path
           // segment is returned instead.

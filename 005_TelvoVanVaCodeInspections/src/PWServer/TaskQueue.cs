@@ -205,7 +205,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 					runGate.Set();
 					return runState;
 				// Step leaves runState as it was. It opens the gate until one task has started,
-				// and RunLoop then resets the gate.
+				// and RunLoop then resets the gate if the queue is paused.
 				case "step":
 					Interlocked.Exchange(ref stepRequested, 1);
 					runGate.Set();
@@ -1046,8 +1046,9 @@ namespace TelvoVan.VaCodeInspections.PWServer
 							}
 
 							// Consumes the step. The gate is closed again only if this call
-							// cleared the flag, so a step requested during Start is not lost.
-							if (Interlocked.CompareExchange(ref stepRequested, 0, 1) == 1)
+							// cleared the flag, so a step requested during Start is not lost,
+							// and only while paused, so a step sent while running stops nothing.
+							if (Interlocked.CompareExchange(ref stepRequested, 0, 1) == 1 && runState == PWQueueRunState.Paused)
 							{
 								runGate.Reset();
 							}
