@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using VaAgent_ServerKit;
 using Xunit;
 
@@ -94,6 +95,46 @@ public class ServerKitTests
     }
 
     [Fact]
+    public void A_new_turn_interrupts_the_running_one_and_starts_after_it_ends()
+    {
+        using var host = StartExample(configure: true);
+
+        StartTurn(host, 3, string.Join(" ", Enumerable.Repeat("word", 2000)));
+        host.Notification("item/agentMessage/delta");
+        StartTurn(host, 4, "hello");
+
+        var first = host.Notification("turn/completed", timeoutMs: 5000)["params"]["turn"];
+        Assert.Equal(("turn-1", "interrupted"), (first["id"].GetValue<string>(), first["status"].GetValue<string>()));
+        var second = host.Notification("turn/completed")["params"]["turn"];
+        Assert.Equal(("turn-2", "completed"), (second["id"].GetValue<string>(), second["status"].GetValue<string>()));
+    }
+
+    // The model stand-in's status counts the words of every request's messages.
+    private static int PromptTokens(JsonLineProcess host, int id, string threadId) =>
+        int.Parse(Regex.Match(host.Request(id, "account/rateLimits/read", "{\"threadId\":\"" + threadId + "\"}")["result"]["status"].GetValue<string>(), @"(\d+) prompt tokens").Groups[1].Value);
+
+    [Fact]
+    public void A_thread_started_while_a_turn_runs_begins_with_only_the_system_prompt()
+    {
+        using var host = StartExample(configure: true);
+        StartTurn(host, 3, string.Join(" ", Enumerable.Repeat("word", 200)));
+        host.Notification("item/agentMessage/delta");
+        host.Request(4, "thread/start");
+        host.Notification("turn/completed");
+        int before = PromptTokens(host, 5, "thread-2");
+        StartTurn(host, 6, "hello");
+        host.Notification("turn/completed");
+        int startedDuringTurn = PromptTokens(host, 7, "thread-2") - before;
+        host.Request(8, "thread/start");
+        StartTurn(host, 9, "hello");
+        host.Notification("turn/completed");
+
+        int startedIdle = PromptTokens(host, 10, "thread-3") - before - startedDuringTurn;
+
+        Assert.Equal(startedIdle, startedDuringTurn);
+    }
+
+    [Fact]
     public void Rate_limits_are_read_from_the_model_for_the_current_thread_only()
     {
         using var host = StartExample(configure: false);
@@ -132,6 +173,15 @@ public class ServerKitTests
         public void AssistantDelta(string text) { }
         public void ReasoningDelta(string text) { }
         public void Status(string text) => Statuses.Add(text);
+        public void AssistantMessageDone(string fullText) { }
+    }
+
+    // Cancels the turn once a tool call is under way, as a user pressing stop at "Calling ..." does.
+    private sealed class CancellingStream(CancellationTokenSource cancel) : IAgentStream
+    {
+        public void AssistantDelta(string text) { }
+        public void ReasoningDelta(string text) { }
+        public void Status(string text) { if (text.StartsWith("Calling ")) cancel.Cancel(); }
         public void AssistantMessageDone(string fullText) { }
     }
 
@@ -179,6 +229,26 @@ public class ServerKitTests
         Assert.Equal("c1", toolResult.ToolCallId);
         Assert.Contains("Status: error", toolResult.Content);
         Assert.Equal(toolResult.Content, conversation[^1].Content);
+    }
+
+    [Fact]
+    public async Task A_tool_call_cancelled_while_it_runs_still_gets_its_result_entry()
+    {
+        await using var mcp = McpStubClient();
+        var model = new ScriptedModel(_ =>
+        {
+            var result = new LlmTurnResult();
+            result.ToolCalls.Add(new LlmToolCall { Id = "c1", Name = "read_file", ArgumentsJson = new JsonObject { ["path"] = McpStub }.ToJsonString() });
+            return result;
+        });
+        var conversation = new List<ChatMessage>();
+        using var cancel = new CancellationTokenSource();
+        var stream = new CancellingStream(cancel);
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => new AgentTurnRunner(model, mcp).RunTurnAsync(conversation, "hi", stream, cancel.Token));
+
+        Assert.Equal(new[] { ChatRole.User, ChatRole.AssistantToolCall, ChatRole.ToolResult }, conversation.Select(m => m.Role));
+        Assert.Equal("c1", conversation[^1].ToolCallId);
     }
 
     [Theory]

@@ -165,6 +165,9 @@ public sealed class AgentTurnRunner
                 }
                 catch (OperationCanceledException)
                 {
+                    // A cancelled call also gets its result entry, so the next turn sends no
+                    // unanswered tool call to the model.
+                    conversation.Add(new ChatMessage { Role = ChatRole.ToolResult, ToolName = call.Name, ToolCallId = call.Id, Content = new ToolExecutionResult { ToolName = call.Name, IsError = true, SummaryText = "Tool call cancelled." }.RenderForModel() });
                     throw;
                 }
                 catch (Exception ex)

@@ -47,7 +47,7 @@ public sealed class AppServerHost
     private readonly AgentTurnRunner _runner;
     private readonly VaMcpClient _mcp = new();
     private readonly object _writeLock = new();
-    private readonly List<ChatMessage> _conversation = new();
+    private List<ChatMessage> _conversation = new();
     private TextWriter _stdout = TextWriter.Null;
     private string _threadId = string.Empty;
     private int _threadCounter;
@@ -348,12 +348,13 @@ public sealed class AppServerHost
 
     /// <summary>
     /// Each new thread starts with only the system prompt, so the earlier conversation is
-    /// discarded. For example, the second call yields "thread-2".
+    /// discarded. For example, the second call yields "thread-2". The thread gets a new list, so a
+    /// turn still running keeps the list it holds.
     /// </summary>
     private void StartThread(JsonNode? id)
     {
         _threadId = "thread-" + Interlocked.Increment(ref _threadCounter);
-        _conversation.Clear();
+        _conversation = new List<ChatMessage>();
         _conversation.Add(new ChatMessage { Role = ChatRole.System, Content = SystemPrompt });
         Respond(id, new JsonObject
         {
@@ -380,19 +381,26 @@ public sealed class AppServerHost
             },
         });
 
-        // Only the previous token source is disposed here; its turn is not cancelled or awaited,
-        // so two turns could share _conversation if a new turn starts before the last one ends.
-        _activeTurnCts?.Dispose();
+        // The previous turn is cancelled, as turn/interrupt does, and the new turn runs only after
+        // it has ended; its token source is disposed then, so it stays linked to the host token
+        // until its turn is over, and shutdown, awaiting the new turn, awaits both.
+        CancellationTokenSource? previousCts = _activeTurnCts;
+        Task previousTurn = _activeTurnTask;
+        previousCts?.Cancel();
+        // The turn keeps the conversation of the thread it started on.
+        List<ChatMessage> conversation = _conversation;
         // Linked to the host token so host shutdown also cancels the turn.
         var cts = CancellationTokenSource.CreateLinkedTokenSource(_hostCancellation);
         _activeTurnCts = cts;
         _activeTurnTask = Task.Run(async () =>
         {
+            await previousTurn.ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
+            previousCts?.Dispose();
             var stream = new HostStream(this);
             string? terminalError = null;
             try
             {
-                terminalError = await _runner.RunTurnAsync(_conversation, prompt, stream, cts.Token).ConfigureAwait(false);
+                terminalError = await _runner.RunTurnAsync(conversation, prompt, stream, cts.Token).ConfigureAwait(false);
             }
             catch (OperationCanceledException)
             {
