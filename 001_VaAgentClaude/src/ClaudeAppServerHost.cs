@@ -370,18 +370,22 @@ namespace VaAgent_Claude
 					// The thread checks and the _sessionId/_statusSnapshot updates happen under
 					// the same gate DisposeSession and EnsureSession take, so a concurrent
 					// thread/start cannot interleave with them.
+					bool stale;
 					lock (_sessionGate)
 					{
 						// The thread was replaced while the turn ran: its usage must
 						// not back the new thread's snapshot.
-						if (_shuttingDown || threadAtStart != _threadId || !ReferenceEquals(_session, session))
+						if (_shuttingDown || threadAtStart != _threadId)
 							return;
-						if (result.SessionId != null)
+						// The session was replaced (sign-in, changed launch settings): the turn
+						// is still reported, but its ids and usage must not back the new session.
+						stale = !ReferenceEquals(_session, session);
+						if (result.SessionId != null && !stale)
 						{
 							_sessionId = result.SessionId;
 							_sessionCwd = cwd;
 						}
-						if (result.Usage != null)
+						if (result.Usage != null && !stale)
 						{
 							// CostDeltaUsd is added per turn, so totalCostUsd is the thread's
 							// running sum. Example: deltas 0.01234 and 0.02 give 0.03234, reported
@@ -403,9 +407,10 @@ namespace VaAgent_Claude
 						return;
 					}
 
-					// Usage and the session id are already recorded above; a missing session still
-					// fails the turn, and the user has to resend.
-					if (result.SessionMissing)
+					// Usage and the session id of a turn that is not stale are already recorded
+					// above; a missing session still fails the turn, and the user has to resend. A
+					// stale turn leaves the new session and its seed alone.
+					if (result.SessionMissing && !stale)
 					{
 						// The CLI found nothing to resume: dispose so the next
 						// EnsureSession starts without a seed.

@@ -116,6 +116,19 @@ public sealed class ClaudeStandInTests : IDisposable
     }
 
     [Fact]
+    public void A_sign_in_that_completes_mid_turn_still_ends_the_running_turn()
+    {
+        _host.Request(1, "thread/start");
+        _host.Send(TurnStart(2, LongPrompt("busy")));
+        _host.Notification("item/agentMessage/delta", m => Text(m["params"]["delta"]) == " busy");
+        _host.Request(3, "account/login/start");
+        AnswerCodeQuestion("[\"alice\"]");
+        Assert.True(_host.Notification("account/login/completed")["params"]["success"].GetValue<bool>());
+
+        Assert.Equal("turn-1", Text(_host.Notification("turn/completed")["params"]["turn"]["id"]));
+    }
+
+    [Fact]
     public void A_declined_sign_in_code_fails_the_sign_in()
     {
         _host.Request(1, "account/login/start");
