@@ -688,13 +688,21 @@ namespace VaAgent_Claude
 				catch (OperationCanceledException)
 				{
 					ClaudeLoginSession.Log(loginId + " cancelled while waiting");
-					return; // cancelled: StartSignIn/CancelSignIn already owns disposing
+					// The cancel may have come before this login was recorded as active, so
+					// CancelSignIn may not have disposed it.
+					session.Dispose();
+					if (ReferenceEquals(_activeLogin, session))
+						_activeLogin = null;
+					return;
 				}
 
 				catch (Exception ex)
 				{
 					ClaudeLoginSession.Log(loginId + " failed: " + ex.Message);
 					SendLoginCompleted(loginId, false, ex.Message);
+					session.Dispose();
+					if (ReferenceEquals(_activeLogin, session))
+						_activeLogin = null;
 					return;
 				}
 				_accountEmail = email;
