@@ -130,11 +130,11 @@ namespace DradaVia.VisualAssist.Classification
         {
           // Ignore errors and assume normal classification
         }
-      }
 
-      // Updated even after a failure, so a failing read is retried only every 5 seconds, and a
-      // null result meanwhile gives the normal type.
-      lastBackgroundCheck = Environment.TickCount;
+        // Updated after each read, even a failed one, so a failing read is retried only every 5
+        // seconds, and a null result meanwhile gives the normal type; a cached read leaves it.
+        lastBackgroundCheck = Environment.TickCount;
+      }
 
       if (chPlainTextBackground != null &&
         IsDarkBackground(chPlainTextBackground.Value))

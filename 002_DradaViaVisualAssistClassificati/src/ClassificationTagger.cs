@@ -134,15 +134,16 @@ namespace DradaVia.VisualAssist.Classification
         }
 
         /// <summary>
-        /// When the content type changes, the color cache is rebuilt for the new type. The
-        /// aggregator is then torn down and recreated, which matters because the C++ content-type
-        /// check in EnsureTagAggregator may now give a different result.
+        /// When the content type changes, the color cache is rebuilt and support is checked again
+        /// for the new type. The aggregator is then torn down and recreated, which matters because
+        /// the C++ content-type check in EnsureTagAggregator may now give a different result.
         /// </summary>
         protected virtual void OnContentTypeChanged(object sender, ContentTypeChangedEventArgs e)
         {
             ColorMap?.Close();
 
             ColorMap = new TokenColorCache(e.AfterContentType, Services, 128);
+            ContentSupported = IsSupportedContentType(e.AfterContentType);
 
             DetachClassifier();
             EnsureTagAggregator();
@@ -218,6 +219,8 @@ namespace DradaVia.VisualAssist.Classification
             Services.Package.OnReclassify -= OnReclassifyRequested;
 
             ColoredTokens?.Clear();
+
+            ColorMap?.Close();
         }
 
 
@@ -877,6 +880,13 @@ namespace DradaVia.VisualAssist.Classification
 
             List<TagSpan<ColorTag>> tags = new List<TagSpan<ColorTag>>();
 
+            // The line cache is kept across classifications, which mostly cover one token each, so
+            // only the first token of a line reads its line text.
+            string tokenString = null;
+            ITextSnapshotLine currentLine = null;
+            string currentLineText = String.Empty;
+            int currentLineTextHashValue = 0;
+
             foreach (var classification in classifications)
             {
                 if (cancel.IsCancellationRequested)
@@ -886,13 +896,6 @@ namespace DradaVia.VisualAssist.Classification
                 // further.
                 if (!(IsIdentifierType(classification.Tag.ClassificationType, out var isUserType) || isUserType))
                     continue;
-
-                // The line cache is reset for each classification, so the first span of each
-                // classification reads its line text again.
-                string tokenString = null;
-                ITextSnapshotLine currentLine = null;
-                string currentLineText = String.Empty;
-                int currentLineTextHashValue = 0;
 
                 foreach (var currentSpan in EliminateChangedSpans(classification.Span.GetSpans(textBufferSnapshot)))
                 {
