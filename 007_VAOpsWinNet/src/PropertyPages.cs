@@ -60,8 +60,12 @@ namespace VAOpsWinNet
 
       // The watermark value is re-raised only when a stored value exists. Otherwise the default
       // 0x40 stays in use.
-      if (TryGetProperty("WatermarkProps", out _watermarkProps))
+      uint watermarkProps;
+      if (TryGetProperty("WatermarkProps", out watermarkProps))
+      {
+        _watermarkProps = watermarkProps;
         NotifyPropertyChanged("IsWatermarkEnabled");
+      }
     }
 
     internal override void DialogClosed(bool result)

@@ -10,7 +10,7 @@ namespace VAOpsWinNet
   /// </summary>
   [Obfuscation(Exclude=true,ApplyToMembers=true)]
   [FlagsAttribute]
-  public enum Condition { LT = 1, GT = 2, EQ = 4, LTE = 6, GTE = 5,
+  public enum Condition { LT = 1, GT = 2, EQ = 4, LTE = 5, GTE = 6,
     None = 0, LowerThan=LT, GreaterThan=GT, Equal=EQ, LowerOrEqual=LT|EQ, GreaterOrEqual=GTE, LowerThanOrEqual=LT|EQ, GreaterThanOrEqual=GTE };
 
 	/// <summary>
