@@ -1,5 +1,5 @@
 // Stand-in for the claude CLI: a plain stand-in, not a model. It reads and writes only the lines
-// that VaAgent_Claude (001) sends and parses, and computes every answer from its input:
+// that VaAgent_Claude sends and parses, and computes every answer from its input:
 // - `-p ... --input-format stream-json --output-format stream-json`: one JSON message a line on
 //   stdin/stdout. Each user message gets system/init, a thinking delta (the prompt's word count and
 //   the MCP servers of --mcp-config), text deltas that echo the prompt's words under the model and

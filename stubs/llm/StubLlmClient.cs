@@ -1,4 +1,4 @@
-// Stand-in for the language model that 004's caller hands to AppServerHost (IAgentLlmClient).
+// Stand-in for the language model that VaAgent_ServerKit's caller hands to AppServerHost (IAgentLlmClient).
 // It answers from its input alone, by these rules:
 // - After tool results it answers with text built from them: "<tool> returned:" or "<tool> failed:",
 //   then the result's summary.

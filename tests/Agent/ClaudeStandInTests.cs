@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Program.Tests.Agent;
 
-// 001's jobs as the editor runs them, through the real program with the claude stand-in
+// VaAgent_Claude's jobs as the editor runs them, through the real program with the claude stand-in
 // (stubs/claude, copied next to the tests) as its CLI; each test has the stand-in's state to itself.
 public sealed class ClaudeStandInTests : IDisposable
 {

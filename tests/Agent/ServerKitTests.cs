@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Program.Tests.Agent;
 
-// 004's jobs through its example (AppServerHost with the language-model stand-in) and the MCP
+// VaAgent_ServerKit's jobs through its example (AppServerHost with the language-model stand-in) and the MCP
 // tools stand-in, then the turn loop's rules through AgentTurnRunner with a test-local model.
 public class ServerKitTests
 {

@@ -1,5 +1,5 @@
 // A server process for the vaIPCnet tests: its own messages and handlers, served the way
-// 005's ServerHost serves PWServer.
+// VaCodeInspectionsPWServer's ServerHost serves PWServer.
 using System.Runtime.Serialization;
 using System.Text;
 using vaIPCnet;

@@ -6,7 +6,7 @@ using Xunit;
 namespace Program.Tests.VaIpc;
 
 /// <summary>
-/// vaIPCnet as 005 uses it: the client starts IpcTestServer (VAIPC_SERVER_TestServer) for an
+/// vaIPCnet as VaCodeInspectionsPWServer uses it: the client starts IpcTestServer (VAIPC_SERVER_TestServer) for an
 /// instance named per test, and calls it across the process boundary.
 /// </summary>
 public class IpcTests : IDisposable
