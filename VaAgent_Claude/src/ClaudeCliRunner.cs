@@ -565,7 +565,7 @@ namespace VaAgent_Claude
                     await stdin.WriteAsync(payload, 0, payload.Length, cancellationToken).ConfigureAwait(false);
                     await stdin.FlushAsync(cancellationToken).ConfigureAwait(false);
 
-                    JsonObject response = await ReadInitializeResponseAsync(process, cancellationToken).ConfigureAwait(false);
+                    JsonObject response = await ReadControlResponseAsync(process, cancellationToken).ConfigureAwait(false);
                     if (response == null)
                         return new Result { Error = "Claude Code did not report its models." };
 
@@ -612,7 +612,7 @@ namespace VaAgent_Claude
         /// <see cref="RequestId"/> by default), skipping every other line the CLI writes down the
         /// same stream. Null when the 15s budget runs out or stdout closes without an answer.
         /// </summary>
-        internal static async System.Threading.Tasks.Task<JsonObject> ReadInitializeResponseAsync(Process process,
+        internal static async System.Threading.Tasks.Task<JsonObject> ReadControlResponseAsync(Process process,
             System.Threading.CancellationToken cancellationToken, string requestId = RequestId)
         {
             using (var timeout = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
@@ -921,7 +921,7 @@ namespace VaAgent_Claude
                     await stdin.WriteAsync(payload, 0, payload.Length, cancellationToken).ConfigureAwait(false);
                     await stdin.FlushAsync(cancellationToken).ConfigureAwait(false);
 
-                    JsonObject response = await ClaudeModelProbe.ReadInitializeResponseAsync(process, cancellationToken, RequestId).ConfigureAwait(false);
+                    JsonObject response = await ClaudeModelProbe.ReadControlResponseAsync(process, cancellationToken, RequestId).ConfigureAwait(false);
                     if (response == null)
                         return new Result { Error = "Claude Code did not report its usage." };
                     if (response["subtype"]?.GetValue<string>() == "error")
