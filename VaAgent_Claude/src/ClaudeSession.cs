@@ -557,13 +557,13 @@ namespace VaAgent_Claude
             var deltaType = delta["type"]?.GetValue<string>();
             if (deltaType == "text_delta")
             {
-                var t = delta["text"]?.GetValue<string>();
-                if (!string.IsNullOrEmpty(t)) turn.Stream.AssistantDelta(t);
+                var text = delta["text"]?.GetValue<string>();
+                if (!string.IsNullOrEmpty(text)) turn.Stream.AssistantDelta(text);
             }
             else if (deltaType == "thinking_delta")
             {
-                var t = delta["thinking"]?.GetValue<string>();
-                if (!string.IsNullOrEmpty(t)) turn.Stream.ReasoningDelta(t);
+                var thinking = delta["thinking"]?.GetValue<string>();
+                if (!string.IsNullOrEmpty(thinking)) turn.Stream.ReasoningDelta(thinking);
             }
         }
 
@@ -587,10 +587,10 @@ namespace VaAgent_Claude
                 // Subagent text is skipped, but its tool calls are still reported as status.
                 if (blockType == "text" && !fromSubagent)
                 {
-                    var t = block["text"]?.GetValue<string>() ?? string.Empty;
-                    if (t.Length > 0)
+                    var text = block["text"]?.GetValue<string>() ?? string.Empty;
+                    if (text.Length > 0)
                     {
-                        turn.Stream.AssistantMessageDone(t);
+                        turn.Stream.AssistantMessageDone(text);
                         turn.SawAssistantText = true;
                     }
                 }
@@ -629,22 +629,22 @@ namespace VaAgent_Claude
 
         void HandleResult(ActiveTurn turn, JsonObject evt)
         {
-            var r = turn.Result;
+            var result = turn.Result;
             if (evt["usage"] is JsonObject usageObj)
-                r.Usage = (JsonObject)usageObj.DeepClone();
+                result.Usage = (JsonObject)usageObj.DeepClone();
             if (evt["num_turns"] is JsonValue turns && turns.TryGetValue<int>(out var numTurns))
-                r.NumTurns = numTurns;
+                result.NumTurns = numTurns;
             if (evt["duration_ms"] is JsonValue dur && dur.TryGetValue<double>(out var durMs))
-                r.DurationMs = durMs;
+                result.DurationMs = durMs;
             if (evt["total_cost_usd"] is JsonValue cost && cost.TryGetValue<double>(out var totalCost))
             {
-                r.TotalCostUsd = totalCost;
+                result.TotalCostUsd = totalCost;
                 lock (_gate)
                 {
                     // The CLI reports cumulative cost for the process, so the delta is the
                     // difference from the last result. Example: totals 0.12 then 0.19 give a delta
                     // of 0.07. Max(0, ...) keeps a lower total from producing a negative delta.
-                    r.CostDeltaUsd = Math.Max(0, totalCost - _lastReportedCostUsd);
+                    result.CostDeltaUsd = Math.Max(0, totalCost - _lastReportedCostUsd);
                     _lastReportedCostUsd = totalCost;
                 }
             }
@@ -657,7 +657,7 @@ namespace VaAgent_Claude
             // itself, not as a failure, so no error text is set.
             if (isError && turn.Interrupting)
             {
-                r.Interrupted = true;
+                result.Interrupted = true;
             }
             else if (isError)
             {
@@ -665,10 +665,10 @@ namespace VaAgent_Claude
                     ? "Claude Code stopped after reaching its maximum number of turns for this request."
                     : !string.IsNullOrWhiteSpace(resultText) ? resultText
                     : "Claude Code reported an error (" + subtype + ").";
-                r.Error = ClaudeCliRunner.UpgradeError(error, turn.AuthFailed, turn.RetryCategory,
+                result.Error = ClaudeCliRunner.UpgradeError(error, turn.AuthFailed, turn.RetryCategory,
                     StderrText(), out var needsLogin);
-                r.NeedsLogin = needsLogin;
-                r.SessionMissing = StderrText().IndexOf("No conversation found with session ID",
+                result.NeedsLogin = needsLogin;
+                result.SessionMissing = StderrText().IndexOf("No conversation found with session ID",
                     StringComparison.OrdinalIgnoreCase) >= 0;
             }
             else if (!turn.SawAssistantText && !string.IsNullOrWhiteSpace(resultText))
@@ -676,7 +676,7 @@ namespace VaAgent_Claude
                 // Compacted turns can lose the streamed message text; the result still has the answer.
                 turn.Stream.AssistantMessageDone(resultText);
             }
-            CompleteTurn(turn, r);
+            CompleteTurn(turn, result);
         }
 
         void TryKillTree()
@@ -725,9 +725,9 @@ namespace VaAgent_Claude
                 {
                     if (node is JsonObject part && part["type"]?.GetValue<string>() == "text")
                     {
-                        var t = part["text"]?.GetValue<string>();
+                        var partText = part["text"]?.GetValue<string>();
                         // Returns the first non-empty text part only.
-                        if (!string.IsNullOrEmpty(t)) return t;
+                        if (!string.IsNullOrEmpty(partText)) return partText;
                     }
                 }
             }
