@@ -799,13 +799,13 @@ namespace VaAgent_Claude
 				var builder = new StringBuilder();
 				foreach (JsonNode node in array)
 				{
-					string s = null;
+					string piece = null;
 					var item = node as JsonObject;
 					if (item != null)
-						s = item["text"]?.GetValue<string>();
-					else if (node is JsonValue nodeValue && nodeValue.TryGetValue(out string t))
-						s = t;
-					if (!string.IsNullOrEmpty(s)) builder.Append(s);
+						piece = item["text"]?.GetValue<string>();
+					else if (node is JsonValue nodeValue && nodeValue.TryGetValue(out string nodeText))
+						piece = nodeText;
+					if (!string.IsNullOrEmpty(piece)) builder.Append(piece);
 				}
 				return builder.ToString();
 			}

@@ -93,16 +93,16 @@ namespace VaAgent_Claude
                 // and the first directory with either one wins.
                 foreach (string dir in pathSearch.Split(';'))
                 {
-                    string d = dir.Trim();
-                    if (d.Length == 0)
+                    string folder = dir.Trim();
+                    if (folder.Length == 0)
                         continue;
                     try
                     {
-                        string exe = Path.Combine(d, "claude.exe");
+                        string exe = Path.Combine(folder, "claude.exe");
                         if (File.Exists(exe)) return exe;
 
                         // An npm global install puts a .cmd shim instead.
-                        string cmd = Path.Combine(d, "claude.cmd");
+                        string cmd = Path.Combine(folder, "claude.cmd");
                         if (File.Exists(cmd)) return cmd;
                     }
                     catch (ArgumentException) { /* malformed PATH entry */ }
