@@ -464,44 +464,44 @@ namespace DradaVia.VisualAssist.Classification
         private IEnumerable<ColorTag> GetClassificationTags(ClassificationFlags flags)
         {
             // The style bits are independent of the kind. A token can carry bold, italic and a
-            // single kind tag, taken from the bits under OptionMask.
-            if (flags.HasFlag(ClassificationFlags.OptionSixteen))
+            // single kind tag, taken from the bits under KindMask.
+            if (flags.HasFlag(ClassificationFlags.Bold))
             {
                 yield return BoldTag;
             }
 
-            if (flags.HasFlag(ClassificationFlags.OptionThirtyTwo))
+            if (flags.HasFlag(ClassificationFlags.Italic))
             {
                 yield return ItalicTag;
             }
 
-            switch (flags & ClassificationFlags.OptionMask)
+            switch (flags & ClassificationFlags.KindMask)
             {
-                case ClassificationFlags.OptionTwo:
+                case ClassificationFlags.Variable:
                     yield return VarTag;
                     break;
 
-                case ClassificationFlags.OptionThree:
+                case ClassificationFlags.Class:
                     yield return ClassTag;
                     break;
 
-                case ClassificationFlags.OptionFour:
+                case ClassificationFlags.Keyword:
                     yield return KeywordTag;
                     break;
 
-                case ClassificationFlags.OptionFive:
+                case ClassificationFlags.Method:
                     yield return MethodTag;
                     break;
 
-                case ClassificationFlags.OptionSix:
+                case ClassificationFlags.Macro:
                     yield return MacroTag;
                     break;
 
-                case ClassificationFlags.OptionSeven:
+                case ClassificationFlags.EnumMember:
                     yield return EnumMemberTag;
                     break;
 
-                case ClassificationFlags.OptionEight:
+                case ClassificationFlags.Namespace:
                     yield return NamespaceTag;
                     break;
             }
@@ -585,7 +585,7 @@ namespace DradaVia.VisualAssist.Classification
                         // #ifdef, #else or #elif. Other preprocessor tokens get no tags.
                         if (tokenString.StartsWith("if") || tokenString.StartsWith("el"))
                         {
-                            flags |= ClassificationFlags.OptionSix;
+                            flags |= ClassificationFlags.Macro;
                             OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
                             tags.Add(new TagSpan<ColorTag>(currentSpan, MacroTag));
                             return tags.Count;
@@ -610,13 +610,13 @@ namespace DradaVia.VisualAssist.Classification
 
                 if (colorattr.Bold)
                 {
-                    flags |= ClassificationFlags.OptionSixteen;
+                    flags |= ClassificationFlags.Bold;
                     tags.Add(new TagSpan<ColorTag>(currentSpan, BoldTag));
                 }
 
                 if (colorattr.Italic)
                 {
-                    flags |= ClassificationFlags.OptionThirtyTwo;
+                    flags |= ClassificationFlags.Italic;
                     tags.Add(new TagSpan<ColorTag>(currentSpan, ItalicTag));
                 }
 
@@ -650,12 +650,12 @@ namespace DradaVia.VisualAssist.Classification
                         // "int" becomes a keyword and "Foo" becomes a class.
                         if (Char.IsLower(symbol[0]))
                         {
-                            flags |= ClassificationFlags.OptionFour;
+                            flags |= ClassificationFlags.Keyword;
                             tags.Add(new TagSpan<ColorTag>(currentSpan, KeywordTag));
                         }
                         else
                         {
-                            flags |= ClassificationFlags.OptionThree;
+                            flags |= ClassificationFlags.Class;
                             tags.Add(new TagSpan<ColorTag>(currentSpan, ClassTag));
                         }
                         OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
@@ -664,7 +664,7 @@ namespace DradaVia.VisualAssist.Classification
 
                     if (CppSymbolTable.IsMacroToken(symbol))
                     {
-                        flags |= ClassificationFlags.OptionSix;
+                        flags |= ClassificationFlags.Macro;
                         tags.Add(new TagSpan<ColorTag>(currentSpan, MacroTag));
                         OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
                         return tags.Count;
@@ -685,7 +685,7 @@ namespace DradaVia.VisualAssist.Classification
 
                                 if (currentLineText[checkColumn] == ':')
                                 {
-                                    flags |= ClassificationFlags.OptionSix;
+                                    flags |= ClassificationFlags.Macro;
                                     tags.Add(new TagSpan<ColorTag>(currentSpan, MacroTag));
                                     OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
                                     return tags.Count;
@@ -694,7 +694,7 @@ namespace DradaVia.VisualAssist.Classification
                                 if (currentLineText[checkColumn] != '[')
                                     break;
 
-                                flags |= ClassificationFlags.OptionThree;
+                                flags |= ClassificationFlags.Class;
                                 tags.Add(new TagSpan<ColorTag>(currentSpan, ClassTag));
                                 OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
                                 return tags.Count;
@@ -711,7 +711,7 @@ namespace DradaVia.VisualAssist.Classification
                                 if (currentLineText[checkColumn] != '(')
                                     break;
 
-                                flags |= ClassificationFlags.OptionFive;
+                                flags |= ClassificationFlags.Method;
                                 tags.Add(new TagSpan<ColorTag>(currentSpan, MethodTag));
                                 OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
                                 return tags.Count;
@@ -731,42 +731,42 @@ namespace DradaVia.VisualAssist.Classification
                         {
                             case SourceKind.Unspecified:
                                 TrackColor(VAColors.C_Var);
-                                flags |= ClassificationFlags.OptionTwo;
+                                flags |= ClassificationFlags.Variable;
                                 OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
                                 tags.Add(new TagSpan<ColorTag>(currentSpan, VarTag));
                                 return tags.Count;
 
                             case SourceKind.Primary:
                                 TrackColor(VAColors.C_Type);
-                                flags |= ClassificationFlags.OptionThree;
+                                flags |= ClassificationFlags.Class;
                                 OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
                                 tags.Add(new TagSpan<ColorTag>(currentSpan, ClassTag));
                                 return tags.Count;
 
                             case SourceKind.Secondary:
                                 TrackColor(VAColors.C_Function);
-                                flags |= ClassificationFlags.OptionFive;
+                                flags |= ClassificationFlags.Method;
                                 OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
                                 tags.Add(new TagSpan<ColorTag>(currentSpan, MethodTag));
                                 return tags.Count;
 
                             case SourceKind.Tertiary:
                                 TrackColor(VAColors.C_Macro);
-                                flags |= ClassificationFlags.OptionSix;
+                                flags |= ClassificationFlags.Macro;
                                 OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
                                 tags.Add(new TagSpan<ColorTag>(currentSpan, MacroTag));
                                 return tags.Count;
 
                             case SourceKind.Quaternary:
                                 TrackColor(VAColors.C_EnumMember);
-                                flags |= ClassificationFlags.OptionSeven;
+                                flags |= ClassificationFlags.EnumMember;
                                 OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
                                 tags.Add(new TagSpan<ColorTag>(currentSpan, EnumMemberTag));
                                 return tags.Count;
 
                             case SourceKind.Quinary:
                                 TrackColor(VAColors.C_Namespace);
-                                flags |= ClassificationFlags.OptionEight;
+                                flags |= ClassificationFlags.Namespace;
                                 OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
                                 tags.Add(new TagSpan<ColorTag>(currentSpan, NamespaceTag));
                                 return tags.Count;
@@ -774,7 +774,7 @@ namespace DradaVia.VisualAssist.Classification
                             // Nonary records a flag and tracks the keyword color, but it adds no
                             // color tag. Only bold or italic tags, if any, are returned.
                             case SourceKind.Nonary:
-                                flags |= ClassificationFlags.OptionOne;
+                                flags |= ClassificationFlags.EditorKeyword;
                                 OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
                                 TrackColor(VAColors.C_Keyword);
                                 return tags.Count;
@@ -790,43 +790,43 @@ namespace DradaVia.VisualAssist.Classification
                 switch (colorattr.ColorID)
                 {
                     case VAColors.C_Var:
-                        flags |= ClassificationFlags.OptionTwo;
+                        flags |= ClassificationFlags.Variable;
                         OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
                         tags.Add(new TagSpan<ColorTag>(currentSpan, VarTag));
                         return tags.Count;
 
                     case VAColors.C_Type:
-                        flags |= ClassificationFlags.OptionThree;
+                        flags |= ClassificationFlags.Class;
                         OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
                         tags.Add(new TagSpan<ColorTag>(currentSpan, ClassTag));
                         return tags.Count;
 
                     case VAColors.C_Function:
-                        flags |= ClassificationFlags.OptionFive;
+                        flags |= ClassificationFlags.Method;
                         OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
                         tags.Add(new TagSpan<ColorTag>(currentSpan, MethodTag));
                         return tags.Count;
 
                     case VAColors.C_Macro:
-                        flags |= ClassificationFlags.OptionSix;
+                        flags |= ClassificationFlags.Macro;
                         OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
                         tags.Add(new TagSpan<ColorTag>(currentSpan, MacroTag));
                         return tags.Count;
 
                     case VAColors.C_EnumMember:
-                        flags |= ClassificationFlags.OptionSeven;
+                        flags |= ClassificationFlags.EnumMember;
                         OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
                         tags.Add(new TagSpan<ColorTag>(currentSpan, EnumMemberTag));
                         return tags.Count;
 
                     case VAColors.C_Namespace:
-                        flags |= ClassificationFlags.OptionEight;
+                        flags |= ClassificationFlags.Namespace;
                         OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
                         tags.Add(new TagSpan<ColorTag>(currentSpan, NamespaceTag));
                         return tags.Count;
 
                     case VAColors.C_Keyword:
-                        flags |= ClassificationFlags.OptionFour;
+                        flags |= ClassificationFlags.Keyword;
                         OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
                         tags.Add(new TagSpan<ColorTag>(currentSpan, KeywordTag));
                         return tags.Count;

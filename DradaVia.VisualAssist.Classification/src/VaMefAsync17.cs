@@ -335,27 +335,27 @@ namespace DradaVia.VisualAssist.Classification
   }
 
   /// <summary>
-  /// Values 3, 5, 6 and 7 are combinations of lower bits, and OptionMask covers bits 0 to 3, so
+  /// Values 3, 5, 6 and 7 are combinations of lower bits, and KindMask covers bits 0 to 3, so
   /// only 16 and 32 test as independent flags; read the low four bits as a number, not as flags.
   /// </summary>
   [Flags]
   internal enum ClassificationFlags : byte
   {
     None = 0,
-    OptionOne = 1,
-    OptionTwo = 2,
-    OptionThree = 3,
-    OptionFour = 4,
-    OptionFive = 5,
-    OptionSix = 6,
-    OptionSeven = 7,
-    OptionEight = 8,
+    EditorKeyword = 1,
+    Variable = 2,
+    Class = 3,
+    Keyword = 4,
+    Method = 5,
+    Macro = 6,
+    EnumMember = 7,
+    Namespace = 8,
     /// <summary>
-    /// Masking with 15 keeps the low field and drops OptionSixteen and OptionThirtyTwo.
+    /// Masking with 15 keeps the low field and drops Bold and Italic.
     /// </summary>
-    OptionMask = 15,
-    OptionSixteen = 16,
-    OptionThirtyTwo = 32,
+    KindMask = 15,
+    Bold = 16,
+    Italic = 32,
   }
 
   internal enum SourceKind
