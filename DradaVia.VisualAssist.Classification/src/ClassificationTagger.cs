@@ -418,13 +418,13 @@ namespace DradaVia.VisualAssist.Classification
                 if (!isIdentifier && type.IndexOf("name", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     // Names that contain "name" but not "identifier" count as identifiers only
-                    // when the classification maps below Octonary.
-                    isIdentifier = ColorMap.GetVaTypeForClassificationType(classificationType) < SourceKind.Octonary;
+                    // when the classification maps below Other.
+                    isIdentifier = ColorMap.GetVaTypeForClassificationType(classificationType) < SourceKind.Other;
                 }
             }
             else
             {
-                isIdentifier = (ColorMap.GetVaTypeForClassificationType(classificationType) < SourceKind.Octonary);
+                isIdentifier = (ColorMap.GetVaTypeForClassificationType(classificationType) < SourceKind.Other);
             }
 
             // A non-identifier classification whose name begins with "User Types" is still passed
@@ -567,16 +567,16 @@ namespace DradaVia.VisualAssist.Classification
                     return tags.Count;
                 }
 
-                SourceKind vaType = ContentSupported ? ColorMap.GetVaTypeForClassificationType(classificationType) : SourceKind.Octonary;
-                // With a supported content type, only classifications that map below Octonary are
+                SourceKind vaType = ContentSupported ? ColorMap.GetVaTypeForClassificationType(classificationType) : SourceKind.Other;
+                // With a supported content type, only classifications that map below Other are
                 // recolored. Anything at or above it keeps the editor's own coloring.
-                if (ContentSupported && vaType >= SourceKind.Octonary)
+                if (ContentSupported && vaType >= SourceKind.Other)
                 {
                     tags.Clear();
                     return 0;
                 }
 
-                if (vaType == SourceKind.Senary)
+                if (vaType == SourceKind.PreprocessorKeyword)
                 {
                     if (tokenString != null)
                     {
@@ -605,7 +605,7 @@ namespace DradaVia.VisualAssist.Classification
                 {
                     // Call to get the VA classification color if text is uncolored
                     vaType = ColorMap.GetVaTypeForClassificationType(classificationType);
-                    isIdentifier = vaType < SourceKind.Octonary;
+                    isIdentifier = vaType < SourceKind.Other;
                 }
 
                 if (colorattr.Bold)
@@ -721,59 +721,59 @@ namespace DradaVia.VisualAssist.Classification
                 }
 
                 // A mapped classification wins over the stored color. The stored-color switch
-                // below is reached only when the mapping gives no result, or gives Octonary or
+                // below is reached only when the mapping gives no result, or gives Other or
                 // above.
-                if (vaType < SourceKind.Octonary)
+                if (vaType < SourceKind.Other)
                 {
                     if (ContentSupported || isIdentifier || (colorattr.ColorID == 0))
                     {
                         switch (vaType)
                         {
-                            case SourceKind.Unspecified:
+                            case SourceKind.Variable:
                                 TrackColor(VAColors.C_Var);
                                 flags |= ClassificationFlags.Variable;
                                 OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
                                 tags.Add(new TagSpan<ColorTag>(currentSpan, VarTag));
                                 return tags.Count;
 
-                            case SourceKind.Primary:
+                            case SourceKind.Class:
                                 TrackColor(VAColors.C_Type);
                                 flags |= ClassificationFlags.Class;
                                 OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
                                 tags.Add(new TagSpan<ColorTag>(currentSpan, ClassTag));
                                 return tags.Count;
 
-                            case SourceKind.Secondary:
+                            case SourceKind.Method:
                                 TrackColor(VAColors.C_Function);
                                 flags |= ClassificationFlags.Method;
                                 OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
                                 tags.Add(new TagSpan<ColorTag>(currentSpan, MethodTag));
                                 return tags.Count;
 
-                            case SourceKind.Tertiary:
+                            case SourceKind.Macro:
                                 TrackColor(VAColors.C_Macro);
                                 flags |= ClassificationFlags.Macro;
                                 OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
                                 tags.Add(new TagSpan<ColorTag>(currentSpan, MacroTag));
                                 return tags.Count;
 
-                            case SourceKind.Quaternary:
+                            case SourceKind.EnumMember:
                                 TrackColor(VAColors.C_EnumMember);
                                 flags |= ClassificationFlags.EnumMember;
                                 OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
                                 tags.Add(new TagSpan<ColorTag>(currentSpan, EnumMemberTag));
                                 return tags.Count;
 
-                            case SourceKind.Quinary:
+                            case SourceKind.Namespace:
                                 TrackColor(VAColors.C_Namespace);
                                 flags |= ClassificationFlags.Namespace;
                                 OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
                                 tags.Add(new TagSpan<ColorTag>(currentSpan, NamespaceTag));
                                 return tags.Count;
 
-                            // Nonary records a flag and tracks the keyword color, but it adds no
+                            // Keyword records a flag and tracks the keyword color, but it adds no
                             // color tag. Only bold or italic tags, if any, are returned.
-                            case SourceKind.Nonary:
+                            case SourceKind.Keyword:
                                 flags |= ClassificationFlags.EditorKeyword;
                                 OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
                                 TrackColor(VAColors.C_Keyword);

@@ -8,54 +8,53 @@ namespace DradaVia.VisualAssist.Classification
 {
     /// <summary>
     /// Maps the editor's classification types to the <see cref="SourceKind" /> that
-    /// ClassificationTagger colours them with: Unspecified variable, Primary class, Secondary method,
-    /// Tertiary macro, Quaternary enum member, Quinary namespace, Senary preprocessor keyword,
-    /// Septenary a plain identifier (the stored symbol colour decides), Nonary keyword, and
-    /// Octonary anything the editor keeps colouring itself. A type not named in the table takes the
-    /// kind of its first base type that is; results are cached per type.
+    /// ClassificationTagger colours them with: each kind names what it colours, Identifier is a
+    /// plain identifier (the stored symbol colour decides), and Other is anything the editor keeps
+    /// colouring itself. A type not named in the table takes the kind of its first base type that
+    /// is; results are cached per type.
     /// </summary>
     internal class TokenColorCache
     {
         private static readonly Dictionary<string, SourceKind> CommonKinds = new Dictionary<string, SourceKind>(StringComparer.OrdinalIgnoreCase)
         {
-            { "local name", SourceKind.Unspecified },
-            { "parameter name", SourceKind.Unspecified },
-            { "field name", SourceKind.Unspecified },
-            { "constant name", SourceKind.Unspecified },
-            { "property name", SourceKind.Unspecified },
-            { "event name", SourceKind.Unspecified },
-            { "class name", SourceKind.Primary },
-            { "struct name", SourceKind.Primary },
-            { "interface name", SourceKind.Primary },
-            { "enum name", SourceKind.Primary },
-            { "delegate name", SourceKind.Primary },
-            { "type parameter name", SourceKind.Primary },
-            { "module name", SourceKind.Primary },
-            { "method name", SourceKind.Secondary },
-            { "extension method name", SourceKind.Secondary },
-            { "enum member name", SourceKind.Quaternary },
-            { "namespace name", SourceKind.Quinary },
-            { "preprocessor keyword", SourceKind.Senary },
-            { "identifier", SourceKind.Septenary },
-            { "keyword", SourceKind.Nonary },
+            { "local name", SourceKind.Variable },
+            { "parameter name", SourceKind.Variable },
+            { "field name", SourceKind.Variable },
+            { "constant name", SourceKind.Variable },
+            { "property name", SourceKind.Variable },
+            { "event name", SourceKind.Variable },
+            { "class name", SourceKind.Class },
+            { "struct name", SourceKind.Class },
+            { "interface name", SourceKind.Class },
+            { "enum name", SourceKind.Class },
+            { "delegate name", SourceKind.Class },
+            { "type parameter name", SourceKind.Class },
+            { "module name", SourceKind.Class },
+            { "method name", SourceKind.Method },
+            { "extension method name", SourceKind.Method },
+            { "enum member name", SourceKind.EnumMember },
+            { "namespace name", SourceKind.Namespace },
+            { "preprocessor keyword", SourceKind.PreprocessorKeyword },
+            { "identifier", SourceKind.Identifier },
+            { "keyword", SourceKind.Keyword },
         };
 
         private static readonly Dictionary<string, SourceKind> CppKinds = new Dictionary<string, SourceKind>(StringComparer.OrdinalIgnoreCase)
         {
-            { "cppLocalVariable", SourceKind.Unspecified },
-            { "cppParameter", SourceKind.Unspecified },
-            { "cppMemberField", SourceKind.Unspecified },
-            { "cppGlobalVariable", SourceKind.Unspecified },
-            { "cppStaticMemberField", SourceKind.Unspecified },
-            { "cppType", SourceKind.Primary },
-            { "cppRefType", SourceKind.Primary },
-            { "cppValueType", SourceKind.Primary },
-            { "cppFunction", SourceKind.Secondary },
-            { "cppMemberFunction", SourceKind.Secondary },
-            { "cppStaticMemberFunction", SourceKind.Secondary },
-            { "cppMacro", SourceKind.Tertiary },
-            { "cppEnumerator", SourceKind.Quaternary },
-            { "cppNamespace", SourceKind.Quinary },
+            { "cppLocalVariable", SourceKind.Variable },
+            { "cppParameter", SourceKind.Variable },
+            { "cppMemberField", SourceKind.Variable },
+            { "cppGlobalVariable", SourceKind.Variable },
+            { "cppStaticMemberField", SourceKind.Variable },
+            { "cppType", SourceKind.Class },
+            { "cppRefType", SourceKind.Class },
+            { "cppValueType", SourceKind.Class },
+            { "cppFunction", SourceKind.Method },
+            { "cppMemberFunction", SourceKind.Method },
+            { "cppStaticMemberFunction", SourceKind.Method },
+            { "cppMacro", SourceKind.Macro },
+            { "cppEnumerator", SourceKind.EnumMember },
+            { "cppNamespace", SourceKind.Namespace },
         };
 
         private readonly Dictionary<IClassificationType, SourceKind> cache = new Dictionary<IClassificationType, SourceKind>();
@@ -74,12 +73,12 @@ namespace DradaVia.VisualAssist.Classification
         public SourceKind GetVaTypeForClassificationType(IClassificationType classificationType)
         {
             if (classificationType == null)
-                return SourceKind.Octonary;
+                return SourceKind.Other;
 
             if (cache.TryGetValue(classificationType, out SourceKind kind))
                 return kind;
 
-            kind = Lookup(classificationType) ?? SourceKind.Octonary;
+            kind = Lookup(classificationType) ?? SourceKind.Other;
 
             if (cache.Count >= capacity)
                 cache.Clear();

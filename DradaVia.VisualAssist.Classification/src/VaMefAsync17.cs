@@ -360,20 +360,20 @@ namespace DradaVia.VisualAssist.Classification
 
   internal enum SourceKind
   {
-    Unspecified = 0,
-    Primary = 1,
-    Secondary = 2,
-    Tertiary = 3,
-    Quaternary = 4,
-    Quinary = 5,
-    Senary = 6,
-    Septenary = 7,
-    Octonary = 8,
+    Variable = 0,
+    Class = 1,
+    Method = 2,
+    Macro = 3,
+    EnumMember = 4,
+    Namespace = 5,
+    PreprocessorKeyword = 6,
+    Identifier = 7,
+    Other = 8,
     /// <summary>
-    /// Shares the value 8 with Octonary, so ToString and switch cases cannot tell them apart.
+    /// Shares the value 8 with Other, so ToString and switch cases cannot tell them apart.
     /// </summary>
-    OctonaryAlias = 8,
-    Nonary = 9,
+    OtherAlias = 8,
+    Keyword = 9,
     Denary = 10,
   }
 
