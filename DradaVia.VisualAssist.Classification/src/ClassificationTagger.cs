@@ -50,7 +50,7 @@ namespace DradaVia.VisualAssist.Classification
 
         protected int MaxSnapshotLength;
         protected bool IsTagging;
-        protected bool IsVsBuffer;
+        protected bool IsCppBuffer;
         protected bool HasAlternateTagging;
         protected bool ContentSupported;
 
@@ -115,7 +115,7 @@ namespace DradaVia.VisualAssist.Classification
 
             // Both buffer kinds need the adapter. Without it, C++ symbol handling and stored-color
             // tagging both stay off.
-            IsVsBuffer = VsTextBuffer != null && CppSymbolTable.IsCppBuffer(VsTextBuffer);
+            IsCppBuffer = VsTextBuffer != null && CppSymbolTable.IsCppBuffer(VsTextBuffer);
             HasAlternateTagging = VsTextBuffer != null && CtfFiles.IsCtfFile(VsTextBuffer);
 
             Services = services;
@@ -406,7 +406,7 @@ namespace DradaVia.VisualAssist.Classification
 
             // In a C++ buffer every classification is treated as an identifier candidate, and
             // isUserType stays false.
-            if (IsVsBuffer)
+            if (IsCppBuffer)
                 return true;
 
             bool isIdentifier;
@@ -429,7 +429,7 @@ namespace DradaVia.VisualAssist.Classification
 
             // A non-identifier classification whose name begins with "User Types" is still passed
             // through, marked as a user type.
-            if (!IsVsBuffer && !isIdentifier && classificationType.Classification.IndexOf("User Types") == 0)
+            if (!IsCppBuffer && !isIdentifier && classificationType.Classification.IndexOf("User Types") == 0)
                 isUserType = true;
 
             return isIdentifier;
@@ -548,7 +548,7 @@ namespace DradaVia.VisualAssist.Classification
                     currentLineTextHashValue = currentLineText.GetHashCode();
                     currentLine = line;
 
-                    if (IsVsBuffer)
+                    if (IsCppBuffer)
                     {
                         tokenString = ClassifierServices.CloseCommentsAndStrings(currentLineText, true);
                     }
@@ -620,7 +620,7 @@ namespace DradaVia.VisualAssist.Classification
                     tags.Add(new TagSpan<ColorTag>(currentSpan, ItalicTag));
                 }
 
-                if (!IsVsBuffer && isUserType)
+                if (!IsCppBuffer && isUserType)
                 {
                     OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
                     // Tokens flagged as user types stop here with only the bold or italic tags, if
@@ -640,7 +640,7 @@ namespace DradaVia.VisualAssist.Classification
                 // A non-null tokenString means this call read a new line. Symbol-table checks run
                 // only on later tokens of a line already read, so the first token of each line
                 // falls through to the stored-color and classification mapping below.
-                if (IsVsBuffer && tokenString == null && CppSymbolTable.IsLoaded())
+                if (IsCppBuffer && tokenString == null && CppSymbolTable.IsLoaded())
                 {
                     string symbol = currentSpan.GetText();
                     if (CppSymbolTable.IsTypeToken(symbol))
