@@ -508,12 +508,12 @@ namespace DradaVia.VisualAssist.Classification
         }
 
         // isUserType is set to true for symbols where it is known the user type is desired
-        private int GetClassificationTags(List<TagSpan<ColorTag>> tags, IClassificationType classificationType, SnapshotSpan currentSpan, VaSettings settings, bool isUserType, ref string tokenString, ref ITextSnapshotLine currentLine, ref string currentLineText, ref int currentLineTextHashValue)
+        private int GetClassificationTags(List<TagSpan<ColorTag>> tags, IClassificationType classificationType, SnapshotSpan currentSpan, VaSettings settings, bool isUserType, ref string lineCode, ref ITextSnapshotLine currentLine, ref string currentLineText, ref int currentLineTextHashValue)
         {
             try
             {
                 tags.Clear();
-                tokenString = null;
+                lineCode = null;
 
                 ITextSnapshotLine line;
 
@@ -550,7 +550,7 @@ namespace DradaVia.VisualAssist.Classification
 
                     if (IsCppBuffer)
                     {
-                        tokenString = ClassifierServices.CloseCommentsAndStrings(currentLineText, true);
+                        lineCode = ClassifierServices.CloseCommentsAndStrings(currentLineText, true);
                     }
                 }
 
@@ -578,12 +578,12 @@ namespace DradaVia.VisualAssist.Classification
 
                 if (vaType == SourceKind.PreprocessorKeyword)
                 {
-                    if (tokenString != null)
+                    if (lineCode != null)
                     {
                         // A preprocessor-kind token is colored as a macro only when the line text,
                         // after CloseCommentsAndStrings, starts with "if" or "el", such as #if,
                         // #ifdef, #else or #elif. Other preprocessor tokens get no tags.
-                        if (tokenString.StartsWith("if") || tokenString.StartsWith("el"))
+                        if (lineCode.StartsWith("if") || lineCode.StartsWith("el"))
                         {
                             flags |= ClassificationFlags.Macro;
                             OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
@@ -637,10 +637,10 @@ namespace DradaVia.VisualAssist.Classification
                     return 0;
                 }
 
-                // A non-null tokenString means this call read a new line. Symbol-table checks run
+                // A non-null lineCode means this call read a new line. Symbol-table checks run
                 // only on later tokens of a line already read, so the first token of each line
                 // falls through to the stored-color and classification mapping below.
-                if (IsCppBuffer && tokenString == null && CppSymbolTable.IsLoaded())
+                if (IsCppBuffer && lineCode == null && CppSymbolTable.IsLoaded())
                 {
                     string symbol = currentSpan.GetText();
                     if (CppSymbolTable.IsTypeToken(symbol))
@@ -882,7 +882,7 @@ namespace DradaVia.VisualAssist.Classification
 
             // The line cache is kept across classifications, which mostly cover one token each, so
             // only the first token of a line reads its line text.
-            string tokenString = null;
+            string lineCode = null;
             ITextSnapshotLine currentLine = null;
             string currentLineText = String.Empty;
             int currentLineTextHashValue = 0;
@@ -899,7 +899,7 @@ namespace DradaVia.VisualAssist.Classification
 
                 foreach (var currentSpan in EliminateChangedSpans(classification.Span.GetSpans(textBufferSnapshot)))
                 {
-                    if (GetClassificationTags(tags, classification.Tag.ClassificationType, currentSpan, settings, isUserType, ref tokenString, ref currentLine, ref currentLineText, ref currentLineTextHashValue) <= 0)
+                    if (GetClassificationTags(tags, classification.Tag.ClassificationType, currentSpan, settings, isUserType, ref lineCode, ref currentLine, ref currentLineText, ref currentLineTextHashValue) <= 0)
                     {
                         continue;
                     }
