@@ -848,7 +848,7 @@ namespace DradaVia.VisualAssist.Classification
         /// <param name="cancel">The cancellation token.</param>
         private IEnumerable<TagSpan<ColorTag>> GetAtomTagsForBuffer(IEnumerable<IMappingTagSpan<IClassificationTag>> classifications, VaSettings settings, ITextSnapshot textBufferSnapshot, CancellationToken cancel)
         {
-            IEnumerable<SnapshotSpan> EliminateChangedSpans(IEnumerable<SnapshotSpan> atoms)
+            IEnumerable<SnapshotSpan> EliminatePunctuationSpans(IEnumerable<SnapshotSpan> atoms)
             {
                 foreach (var atom in atoms)
                 {
@@ -897,7 +897,7 @@ namespace DradaVia.VisualAssist.Classification
                 if (!(IsIdentifierType(classification.Tag.ClassificationType, out var isUserType) || isUserType))
                     continue;
 
-                foreach (var currentSpan in EliminateChangedSpans(classification.Span.GetSpans(textBufferSnapshot)))
+                foreach (var currentSpan in EliminatePunctuationSpans(classification.Span.GetSpans(textBufferSnapshot)))
                 {
                     if (GetClassificationTags(tags, classification.Tag.ClassificationType, currentSpan, settings, isUserType, ref lineCode, ref currentLine, ref currentLineText, ref currentLineTextHashValue) <= 0)
                     {
