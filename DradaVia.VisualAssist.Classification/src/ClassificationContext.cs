@@ -2,7 +2,7 @@ namespace DradaVia.VisualAssist.Classification
 {
     /// <summary>
     /// Where a classification is shown. The value is handed to the symbol-colour service as the
-    /// line id, and the editor tagger passes 1 there, so Editor is 1.
+    /// line id; the editor tagger passes Editor there.
     /// </summary>
     public enum ClassificationContext
     {

@@ -597,7 +597,7 @@ namespace DradaVia.VisualAssist.Classification
                 }
 
                 bool isIdentifier = false;
-                VAMEF_ColorAttribute colorattr = new VAMEF_ColorAttribute(VsTextBuffer, currentLineText, tokenColumn, 0, 1);
+                VAMEF_ColorAttribute colorattr = new VAMEF_ColorAttribute(VsTextBuffer, currentLineText, tokenColumn, 0, (int)ClassificationContext.Editor);
                 // The stored color is used directly when one exists. The classification mapping is
                 // consulted only when the text has no color, meaning a ColorID of 0, Text or
                 // Undefined.
