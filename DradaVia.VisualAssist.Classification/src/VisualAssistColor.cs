@@ -399,7 +399,7 @@ namespace DradaVia.VisualAssist.Classification {
                 startIdx, 
                 stopIdx,
                 context,
-                (IList<ClassificationSpan> a1, VAMEF_ColorAttribute? color, Span token_span, ClassificationContext a4) => {
+                (IList<ClassificationSpan> classifications, VAMEF_ColorAttribute? color, Span token_span, ClassificationContext token_context) => {
                     // construct rich text classification
                     var token_on_view_span = new Span( lineSpan.Start.Position + token_span.Start, token_span.Length);
                     // The token is mapped from line offsets to snapshot positions and clipped to
@@ -410,12 +410,12 @@ namespace DradaVia.VisualAssist.Classification {
                     // Bold, italic and colour are added as separate overlapping spans, so one
                     // token can carry up to three classifications.
                     if(color != null && color.Value.Bold)
-                        a1.Add(new ClassificationSpan(final_span.Value, boldType));
+                        classifications.Add(new ClassificationSpan(final_span.Value, boldType));
                     if(color != null && color.Value.Italic)
-                        a1.Add(new ClassificationSpan( final_span.Value, m_classtypeVax11Italic));
-                    var crt = color?.ResolveClassificationType(classificationTypeRegistry, a4, currentTheme);
-                    if( crt != null)
-                        a1.Add(new ClassificationSpan(final_span.Value, crt));
+                        classifications.Add(new ClassificationSpan( final_span.Value, m_classtypeVax11Italic));
+                    var resolved_type = color?.ResolveClassificationType(classificationTypeRegistry, token_context, currentTheme);
+                    if( resolved_type != null)
+                        classifications.Add(new ClassificationSpan(final_span.Value, resolved_type));
                 }, 
                 include_unclassified: false, 
                 max_length);
