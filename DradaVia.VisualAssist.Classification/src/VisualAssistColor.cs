@@ -485,25 +485,24 @@ namespace DradaVia.VisualAssist.Classification {
         /// requests share state. Content types not listed get no classifier.
         /// </summary>
         public IClassifier GetClassifier(ITextBuffer buffer) {
-            var res = classificationTypeRegistry as IClassificationTypeRegistryService;
-            if(res == null)
+            if(classificationTypeRegistry == null)
                 return null;
 
             if( buffer != null && buffer.ContentType.TypeName != null ) {
                 switch( buffer.ContentType.TypeName ) {
                     case "FindResults":
-                        return buffer.Properties.GetOrCreateSingletonProperty(()=>new FindResultsClassifier(res)); // find symbol results
+                        return buffer.Properties.GetOrCreateSingletonProperty(()=>new FindResultsClassifier(classificationTypeRegistry)); // find symbol results
                     case "BuildOutput":
                     case "BuildOrderOutput":
-                        return buffer.Properties.GetOrCreateSingletonProperty(()=>new BuildOutputClassifier(res)); // compiler output
+                        return buffer.Properties.GetOrCreateSingletonProperty(()=>new BuildOutputClassifier(classificationTypeRegistry)); // compiler output
                     case "quickinfo":
                     case "AvrGCC":
-                        return buffer.Properties.GetOrCreateSingletonProperty(()=>new TooltipClassifier(res, false)); // quick info + method tips
+                        return buffer.Properties.GetOrCreateSingletonProperty(()=>new TooltipClassifier(classificationTypeRegistry, false)); // quick info + method tips
                     default:
                         // Parameter-info buffers are matched by base type rather than by exact
                         // name, so derived content types are also covered.
                         if(buffer.ContentType.IsOfType("sighelp"))
-                            return buffer.Properties.GetOrCreateSingletonProperty(()=>new TooltipClassifier(res, true)); // parameter info
+                            return buffer.Properties.GetOrCreateSingletonProperty(()=>new TooltipClassifier(classificationTypeRegistry, true)); // parameter info
                         break;
                 }
             }
