@@ -50,7 +50,7 @@ namespace DradaVia.VisualAssist.Classification
 
         protected int MaxSnapshotLength;
         protected bool IsTagging;
-        protected bool IsVsBuffer;
+        protected bool IsCppBuffer;
         protected bool HasAlternateTagging;
         protected bool ContentSupported;
 
@@ -115,7 +115,7 @@ namespace DradaVia.VisualAssist.Classification
 
             // Both buffer kinds need the adapter. Without it, C++ symbol handling and stored-color
             // tagging both stay off.
-            IsVsBuffer = VsTextBuffer != null && CppSymbolTable.IsCppBuffer(VsTextBuffer);
+            IsCppBuffer = VsTextBuffer != null && CppSymbolTable.IsCppBuffer(VsTextBuffer);
             HasAlternateTagging = VsTextBuffer != null && CtfFiles.IsCtfFile(VsTextBuffer);
 
             Services = services;
@@ -406,7 +406,7 @@ namespace DradaVia.VisualAssist.Classification
 
             // In a C++ buffer every classification is treated as an identifier candidate, and
             // isUserType stays false.
-            if (IsVsBuffer)
+            if (IsCppBuffer)
                 return true;
 
             bool isIdentifier;
@@ -418,18 +418,18 @@ namespace DradaVia.VisualAssist.Classification
                 if (!isIdentifier && type.IndexOf("name", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     // Names that contain "name" but not "identifier" count as identifiers only
-                    // when the classification maps below Octonary.
-                    isIdentifier = ColorMap.GetVaTypeForClassificationType(classificationType) < SourceKind.Octonary;
+                    // when the classification maps below Other.
+                    isIdentifier = ColorMap.GetVaTypeForClassificationType(classificationType) < SourceKind.Other;
                 }
             }
             else
             {
-                isIdentifier = (ColorMap.GetVaTypeForClassificationType(classificationType) < SourceKind.Octonary);
+                isIdentifier = (ColorMap.GetVaTypeForClassificationType(classificationType) < SourceKind.Other);
             }
 
             // A non-identifier classification whose name begins with "User Types" is still passed
             // through, marked as a user type.
-            if (!IsVsBuffer && !isIdentifier && classificationType.Classification.IndexOf("User Types") == 0)
+            if (!IsCppBuffer && !isIdentifier && classificationType.Classification.IndexOf("User Types") == 0)
                 isUserType = true;
 
             return isIdentifier;
@@ -464,56 +464,56 @@ namespace DradaVia.VisualAssist.Classification
         private IEnumerable<ColorTag> GetClassificationTags(ClassificationFlags flags)
         {
             // The style bits are independent of the kind. A token can carry bold, italic and a
-            // single kind tag, taken from the bits under OptionMask.
-            if (flags.HasFlag(ClassificationFlags.OptionSixteen))
+            // single kind tag, taken from the bits under KindMask.
+            if (flags.HasFlag(ClassificationFlags.Bold))
             {
                 yield return BoldTag;
             }
 
-            if (flags.HasFlag(ClassificationFlags.OptionThirtyTwo))
+            if (flags.HasFlag(ClassificationFlags.Italic))
             {
                 yield return ItalicTag;
             }
 
-            switch (flags & ClassificationFlags.OptionMask)
+            switch (flags & ClassificationFlags.KindMask)
             {
-                case ClassificationFlags.OptionTwo:
+                case ClassificationFlags.Variable:
                     yield return VarTag;
                     break;
 
-                case ClassificationFlags.OptionThree:
+                case ClassificationFlags.Class:
                     yield return ClassTag;
                     break;
 
-                case ClassificationFlags.OptionFour:
+                case ClassificationFlags.Keyword:
                     yield return KeywordTag;
                     break;
 
-                case ClassificationFlags.OptionFive:
+                case ClassificationFlags.Method:
                     yield return MethodTag;
                     break;
 
-                case ClassificationFlags.OptionSix:
+                case ClassificationFlags.Macro:
                     yield return MacroTag;
                     break;
 
-                case ClassificationFlags.OptionSeven:
+                case ClassificationFlags.EnumMember:
                     yield return EnumMemberTag;
                     break;
 
-                case ClassificationFlags.OptionEight:
+                case ClassificationFlags.Namespace:
                     yield return NamespaceTag;
                     break;
             }
         }
 
         // isUserType is set to true for symbols where it is known the user type is desired
-        private int GetClassificationTags(List<TagSpan<ColorTag>> tags, IClassificationType classificationType, SnapshotSpan currentSpan, VaSettings settings, bool isUserType, ref string tokenString, ref ITextSnapshotLine currentLine, ref string currentLineText, ref int currentLineTextHashValue)
+        private int GetClassificationTags(List<TagSpan<ColorTag>> tags, IClassificationType classificationType, SnapshotSpan currentSpan, VaSettings settings, bool isUserType, ref string lineCode, ref ITextSnapshotLine currentLine, ref string currentLineText, ref int currentLineTextHashValue)
         {
             try
             {
                 tags.Clear();
-                tokenString = null;
+                lineCode = null;
 
                 ITextSnapshotLine line;
 
@@ -548,9 +548,9 @@ namespace DradaVia.VisualAssist.Classification
                     currentLineTextHashValue = currentLineText.GetHashCode();
                     currentLine = line;
 
-                    if (IsVsBuffer)
+                    if (IsCppBuffer)
                     {
-                        tokenString = ClassifierServices.CloseCommentsAndStrings(currentLineText, true);
+                        lineCode = ClassifierServices.CloseCommentsAndStrings(currentLineText, true);
                     }
                 }
 
@@ -567,25 +567,25 @@ namespace DradaVia.VisualAssist.Classification
                     return tags.Count;
                 }
 
-                SourceKind vaType = ContentSupported ? ColorMap.GetVaTypeForClassificationType(classificationType) : SourceKind.Octonary;
-                // With a supported content type, only classifications that map below Octonary are
+                SourceKind vaType = ContentSupported ? ColorMap.GetVaTypeForClassificationType(classificationType) : SourceKind.Other;
+                // With a supported content type, only classifications that map below Other are
                 // recolored. Anything at or above it keeps the editor's own coloring.
-                if (ContentSupported && vaType >= SourceKind.Octonary)
+                if (ContentSupported && vaType >= SourceKind.Other)
                 {
                     tags.Clear();
                     return 0;
                 }
 
-                if (vaType == SourceKind.Senary)
+                if (vaType == SourceKind.PreprocessorKeyword)
                 {
-                    if (tokenString != null)
+                    if (lineCode != null)
                     {
                         // A preprocessor-kind token is colored as a macro only when the line text,
                         // after CloseCommentsAndStrings, starts with "if" or "el", such as #if,
                         // #ifdef, #else or #elif. Other preprocessor tokens get no tags.
-                        if (tokenString.StartsWith("if") || tokenString.StartsWith("el"))
+                        if (lineCode.StartsWith("if") || lineCode.StartsWith("el"))
                         {
-                            flags |= ClassificationFlags.OptionSix;
+                            flags |= ClassificationFlags.Macro;
                             OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
                             tags.Add(new TagSpan<ColorTag>(currentSpan, MacroTag));
                             return tags.Count;
@@ -597,7 +597,7 @@ namespace DradaVia.VisualAssist.Classification
                 }
 
                 bool isIdentifier = false;
-                VAMEF_ColorAttribute colorattr = new VAMEF_ColorAttribute(VsTextBuffer, currentLineText, tokenColumn, 0, 1);
+                VAMEF_ColorAttribute colorattr = new VAMEF_ColorAttribute(VsTextBuffer, currentLineText, tokenColumn, 0, (int)ClassificationContext.Editor);
                 // The stored color is used directly when one exists. The classification mapping is
                 // consulted only when the text has no color, meaning a ColorID of 0, Text or
                 // Undefined.
@@ -605,22 +605,22 @@ namespace DradaVia.VisualAssist.Classification
                 {
                     // Call to get the VA classification color if text is uncolored
                     vaType = ColorMap.GetVaTypeForClassificationType(classificationType);
-                    isIdentifier = vaType < SourceKind.Octonary;
+                    isIdentifier = vaType < SourceKind.Other;
                 }
 
                 if (colorattr.Bold)
                 {
-                    flags |= ClassificationFlags.OptionSixteen;
+                    flags |= ClassificationFlags.Bold;
                     tags.Add(new TagSpan<ColorTag>(currentSpan, BoldTag));
                 }
 
                 if (colorattr.Italic)
                 {
-                    flags |= ClassificationFlags.OptionThirtyTwo;
+                    flags |= ClassificationFlags.Italic;
                     tags.Add(new TagSpan<ColorTag>(currentSpan, ItalicTag));
                 }
 
-                if (!IsVsBuffer && isUserType)
+                if (!IsCppBuffer && isUserType)
                 {
                     OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
                     // Tokens flagged as user types stop here with only the bold or italic tags, if
@@ -637,10 +637,10 @@ namespace DradaVia.VisualAssist.Classification
                     return 0;
                 }
 
-                // A non-null tokenString means this call read a new line. Symbol-table checks run
+                // A non-null lineCode means this call read a new line. Symbol-table checks run
                 // only on later tokens of a line already read, so the first token of each line
                 // falls through to the stored-color and classification mapping below.
-                if (IsVsBuffer && tokenString == null && CppSymbolTable.IsLoaded())
+                if (IsCppBuffer && lineCode == null && CppSymbolTable.IsLoaded())
                 {
                     string symbol = currentSpan.GetText();
                     if (CppSymbolTable.IsTypeToken(symbol))
@@ -650,12 +650,12 @@ namespace DradaVia.VisualAssist.Classification
                         // "int" becomes a keyword and "Foo" becomes a class.
                         if (Char.IsLower(symbol[0]))
                         {
-                            flags |= ClassificationFlags.OptionFour;
+                            flags |= ClassificationFlags.Keyword;
                             tags.Add(new TagSpan<ColorTag>(currentSpan, KeywordTag));
                         }
                         else
                         {
-                            flags |= ClassificationFlags.OptionThree;
+                            flags |= ClassificationFlags.Class;
                             tags.Add(new TagSpan<ColorTag>(currentSpan, ClassTag));
                         }
                         OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
@@ -664,7 +664,7 @@ namespace DradaVia.VisualAssist.Classification
 
                     if (CppSymbolTable.IsMacroToken(symbol))
                     {
-                        flags |= ClassificationFlags.OptionSix;
+                        flags |= ClassificationFlags.Macro;
                         tags.Add(new TagSpan<ColorTag>(currentSpan, MacroTag));
                         OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
                         return tags.Count;
@@ -685,7 +685,7 @@ namespace DradaVia.VisualAssist.Classification
 
                                 if (currentLineText[checkColumn] == ':')
                                 {
-                                    flags |= ClassificationFlags.OptionSix;
+                                    flags |= ClassificationFlags.Macro;
                                     tags.Add(new TagSpan<ColorTag>(currentSpan, MacroTag));
                                     OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
                                     return tags.Count;
@@ -694,7 +694,7 @@ namespace DradaVia.VisualAssist.Classification
                                 if (currentLineText[checkColumn] != '[')
                                     break;
 
-                                flags |= ClassificationFlags.OptionThree;
+                                flags |= ClassificationFlags.Class;
                                 tags.Add(new TagSpan<ColorTag>(currentSpan, ClassTag));
                                 OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
                                 return tags.Count;
@@ -711,7 +711,7 @@ namespace DradaVia.VisualAssist.Classification
                                 if (currentLineText[checkColumn] != '(')
                                     break;
 
-                                flags |= ClassificationFlags.OptionFive;
+                                flags |= ClassificationFlags.Method;
                                 tags.Add(new TagSpan<ColorTag>(currentSpan, MethodTag));
                                 OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
                                 return tags.Count;
@@ -721,60 +721,60 @@ namespace DradaVia.VisualAssist.Classification
                 }
 
                 // A mapped classification wins over the stored color. The stored-color switch
-                // below is reached only when the mapping gives no result, or gives Octonary or
+                // below is reached only when the mapping gives no result, or gives Other or
                 // above.
-                if (vaType < SourceKind.Octonary)
+                if (vaType < SourceKind.Other)
                 {
                     if (ContentSupported || isIdentifier || (colorattr.ColorID == 0))
                     {
                         switch (vaType)
                         {
-                            case SourceKind.Unspecified:
+                            case SourceKind.Variable:
                                 TrackColor(VAColors.C_Var);
-                                flags |= ClassificationFlags.OptionTwo;
+                                flags |= ClassificationFlags.Variable;
                                 OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
                                 tags.Add(new TagSpan<ColorTag>(currentSpan, VarTag));
                                 return tags.Count;
 
-                            case SourceKind.Primary:
+                            case SourceKind.Class:
                                 TrackColor(VAColors.C_Type);
-                                flags |= ClassificationFlags.OptionThree;
+                                flags |= ClassificationFlags.Class;
                                 OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
                                 tags.Add(new TagSpan<ColorTag>(currentSpan, ClassTag));
                                 return tags.Count;
 
-                            case SourceKind.Secondary:
+                            case SourceKind.Method:
                                 TrackColor(VAColors.C_Function);
-                                flags |= ClassificationFlags.OptionFive;
+                                flags |= ClassificationFlags.Method;
                                 OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
                                 tags.Add(new TagSpan<ColorTag>(currentSpan, MethodTag));
                                 return tags.Count;
 
-                            case SourceKind.Tertiary:
+                            case SourceKind.Macro:
                                 TrackColor(VAColors.C_Macro);
-                                flags |= ClassificationFlags.OptionSix;
+                                flags |= ClassificationFlags.Macro;
                                 OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
                                 tags.Add(new TagSpan<ColorTag>(currentSpan, MacroTag));
                                 return tags.Count;
 
-                            case SourceKind.Quaternary:
+                            case SourceKind.EnumMember:
                                 TrackColor(VAColors.C_EnumMember);
-                                flags |= ClassificationFlags.OptionSeven;
+                                flags |= ClassificationFlags.EnumMember;
                                 OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
                                 tags.Add(new TagSpan<ColorTag>(currentSpan, EnumMemberTag));
                                 return tags.Count;
 
-                            case SourceKind.Quinary:
+                            case SourceKind.Namespace:
                                 TrackColor(VAColors.C_Namespace);
-                                flags |= ClassificationFlags.OptionEight;
+                                flags |= ClassificationFlags.Namespace;
                                 OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
                                 tags.Add(new TagSpan<ColorTag>(currentSpan, NamespaceTag));
                                 return tags.Count;
 
-                            // Nonary records a flag and tracks the keyword color, but it adds no
+                            // Keyword records a flag and tracks the keyword color, but it adds no
                             // color tag. Only bold or italic tags, if any, are returned.
-                            case SourceKind.Nonary:
-                                flags |= ClassificationFlags.OptionOne;
+                            case SourceKind.Keyword:
+                                flags |= ClassificationFlags.EditorKeyword;
                                 OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
                                 TrackColor(VAColors.C_Keyword);
                                 return tags.Count;
@@ -790,43 +790,43 @@ namespace DradaVia.VisualAssist.Classification
                 switch (colorattr.ColorID)
                 {
                     case VAColors.C_Var:
-                        flags |= ClassificationFlags.OptionTwo;
+                        flags |= ClassificationFlags.Variable;
                         OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
                         tags.Add(new TagSpan<ColorTag>(currentSpan, VarTag));
                         return tags.Count;
 
                     case VAColors.C_Type:
-                        flags |= ClassificationFlags.OptionThree;
+                        flags |= ClassificationFlags.Class;
                         OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
                         tags.Add(new TagSpan<ColorTag>(currentSpan, ClassTag));
                         return tags.Count;
 
                     case VAColors.C_Function:
-                        flags |= ClassificationFlags.OptionFive;
+                        flags |= ClassificationFlags.Method;
                         OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
                         tags.Add(new TagSpan<ColorTag>(currentSpan, MethodTag));
                         return tags.Count;
 
                     case VAColors.C_Macro:
-                        flags |= ClassificationFlags.OptionSix;
+                        flags |= ClassificationFlags.Macro;
                         OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
                         tags.Add(new TagSpan<ColorTag>(currentSpan, MacroTag));
                         return tags.Count;
 
                     case VAColors.C_EnumMember:
-                        flags |= ClassificationFlags.OptionSeven;
+                        flags |= ClassificationFlags.EnumMember;
                         OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
                         tags.Add(new TagSpan<ColorTag>(currentSpan, EnumMemberTag));
                         return tags.Count;
 
                     case VAColors.C_Namespace:
-                        flags |= ClassificationFlags.OptionEight;
+                        flags |= ClassificationFlags.Namespace;
                         OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
                         tags.Add(new TagSpan<ColorTag>(currentSpan, NamespaceTag));
                         return tags.Count;
 
                     case VAColors.C_Keyword:
-                        flags |= ClassificationFlags.OptionFour;
+                        flags |= ClassificationFlags.Keyword;
                         OnClassified(line.LineNumber, tokenColumn, currentLineTextHashValue, flags);
                         tags.Add(new TagSpan<ColorTag>(currentSpan, KeywordTag));
                         return tags.Count;
@@ -848,7 +848,7 @@ namespace DradaVia.VisualAssist.Classification
         /// <param name="cancel">The cancellation token.</param>
         private IEnumerable<TagSpan<ColorTag>> GetAtomTagsForBuffer(IEnumerable<IMappingTagSpan<IClassificationTag>> classifications, VaSettings settings, ITextSnapshot textBufferSnapshot, CancellationToken cancel)
         {
-            IEnumerable<SnapshotSpan> EliminateChangedSpans(IEnumerable<SnapshotSpan> atoms)
+            IEnumerable<SnapshotSpan> EliminatePunctuationSpans(IEnumerable<SnapshotSpan> atoms)
             {
                 foreach (var atom in atoms)
                 {
@@ -882,7 +882,7 @@ namespace DradaVia.VisualAssist.Classification
 
             // The line cache is kept across classifications, which mostly cover one token each, so
             // only the first token of a line reads its line text.
-            string tokenString = null;
+            string lineCode = null;
             ITextSnapshotLine currentLine = null;
             string currentLineText = String.Empty;
             int currentLineTextHashValue = 0;
@@ -897,9 +897,9 @@ namespace DradaVia.VisualAssist.Classification
                 if (!(IsIdentifierType(classification.Tag.ClassificationType, out var isUserType) || isUserType))
                     continue;
 
-                foreach (var currentSpan in EliminateChangedSpans(classification.Span.GetSpans(textBufferSnapshot)))
+                foreach (var currentSpan in EliminatePunctuationSpans(classification.Span.GetSpans(textBufferSnapshot)))
                 {
-                    if (GetClassificationTags(tags, classification.Tag.ClassificationType, currentSpan, settings, isUserType, ref tokenString, ref currentLine, ref currentLineText, ref currentLineTextHashValue) <= 0)
+                    if (GetClassificationTags(tags, classification.Tag.ClassificationType, currentSpan, settings, isUserType, ref lineCode, ref currentLine, ref currentLineText, ref currentLineTextHashValue) <= 0)
                     {
                         continue;
                     }

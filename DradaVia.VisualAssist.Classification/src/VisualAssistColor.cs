@@ -399,7 +399,7 @@ namespace DradaVia.VisualAssist.Classification {
                 startIdx, 
                 stopIdx,
                 context,
-                (IList<ClassificationSpan> a1, VAMEF_ColorAttribute? color, Span token_span, ClassificationContext a4) => {
+                (IList<ClassificationSpan> classifications, VAMEF_ColorAttribute? color, Span token_span, ClassificationContext token_context) => {
                     // construct rich text classification
                     var token_on_view_span = new Span( lineSpan.Start.Position + token_span.Start, token_span.Length);
                     // The token is mapped from line offsets to snapshot positions and clipped to
@@ -410,12 +410,12 @@ namespace DradaVia.VisualAssist.Classification {
                     // Bold, italic and colour are added as separate overlapping spans, so one
                     // token can carry up to three classifications.
                     if(color != null && color.Value.Bold)
-                        a1.Add(new ClassificationSpan(final_span.Value, boldType));
+                        classifications.Add(new ClassificationSpan(final_span.Value, boldType));
                     if(color != null && color.Value.Italic)
-                        a1.Add(new ClassificationSpan( final_span.Value, m_classtypeVax11Italic));
-                    var crt = color?.ResolveClassificationType(classificationTypeRegistry, a4, currentTheme);
-                    if( crt != null)
-                        a1.Add(new ClassificationSpan(final_span.Value, crt));
+                        classifications.Add(new ClassificationSpan( final_span.Value, m_classtypeVax11Italic));
+                    var resolved_type = color?.ResolveClassificationType(classificationTypeRegistry, token_context, currentTheme);
+                    if( resolved_type != null)
+                        classifications.Add(new ClassificationSpan(final_span.Value, resolved_type));
                 }, 
                 include_unclassified: false, 
                 max_length);
@@ -485,25 +485,24 @@ namespace DradaVia.VisualAssist.Classification {
         /// requests share state. Content types not listed get no classifier.
         /// </summary>
         public IClassifier GetClassifier(ITextBuffer buffer) {
-            var res = classificationTypeRegistry as IClassificationTypeRegistryService;
-            if(res == null)
+            if(classificationTypeRegistry == null)
                 return null;
 
             if( buffer != null && buffer.ContentType.TypeName != null ) {
                 switch( buffer.ContentType.TypeName ) {
                     case "FindResults":
-                        return buffer.Properties.GetOrCreateSingletonProperty(()=>new FindResultsClassifier(res)); // find symbol results
+                        return buffer.Properties.GetOrCreateSingletonProperty(()=>new FindResultsClassifier(classificationTypeRegistry)); // find symbol results
                     case "BuildOutput":
                     case "BuildOrderOutput":
-                        return buffer.Properties.GetOrCreateSingletonProperty(()=>new BuildOutputClassifier(res)); // compiler output
+                        return buffer.Properties.GetOrCreateSingletonProperty(()=>new BuildOutputClassifier(classificationTypeRegistry)); // compiler output
                     case "quickinfo":
                     case "AvrGCC":
-                        return buffer.Properties.GetOrCreateSingletonProperty(()=>new TooltipClassifier(res, false)); // quick info + method tips
+                        return buffer.Properties.GetOrCreateSingletonProperty(()=>new TooltipClassifier(classificationTypeRegistry, false)); // quick info + method tips
                     default:
                         // Parameter-info buffers are matched by base type rather than by exact
                         // name, so derived content types are also covered.
                         if(buffer.ContentType.IsOfType("sighelp"))
-                            return buffer.Properties.GetOrCreateSingletonProperty(()=>new TooltipClassifier(res, true)); // parameter info
+                            return buffer.Properties.GetOrCreateSingletonProperty(()=>new TooltipClassifier(classificationTypeRegistry, true)); // parameter info
                         break;
                 }
             }

@@ -335,45 +335,45 @@ namespace DradaVia.VisualAssist.Classification
   }
 
   /// <summary>
-  /// Values 3, 5, 6 and 7 are combinations of lower bits, and OptionMask covers bits 0 to 3, so
+  /// Values 3, 5, 6 and 7 are combinations of lower bits, and KindMask covers bits 0 to 3, so
   /// only 16 and 32 test as independent flags; read the low four bits as a number, not as flags.
   /// </summary>
   [Flags]
   internal enum ClassificationFlags : byte
   {
     None = 0,
-    OptionOne = 1,
-    OptionTwo = 2,
-    OptionThree = 3,
-    OptionFour = 4,
-    OptionFive = 5,
-    OptionSix = 6,
-    OptionSeven = 7,
-    OptionEight = 8,
+    EditorKeyword = 1,
+    Variable = 2,
+    Class = 3,
+    Keyword = 4,
+    Method = 5,
+    Macro = 6,
+    EnumMember = 7,
+    Namespace = 8,
     /// <summary>
-    /// Masking with 15 keeps the low field and drops OptionSixteen and OptionThirtyTwo.
+    /// Masking with 15 keeps the low field and drops Bold and Italic.
     /// </summary>
-    OptionMask = 15,
-    OptionSixteen = 16,
-    OptionThirtyTwo = 32,
+    KindMask = 15,
+    Bold = 16,
+    Italic = 32,
   }
 
   internal enum SourceKind
   {
-    Unspecified = 0,
-    Primary = 1,
-    Secondary = 2,
-    Tertiary = 3,
-    Quaternary = 4,
-    Quinary = 5,
-    Senary = 6,
-    Septenary = 7,
-    Octonary = 8,
+    Variable = 0,
+    Class = 1,
+    Method = 2,
+    Macro = 3,
+    EnumMember = 4,
+    Namespace = 5,
+    PreprocessorKeyword = 6,
+    Identifier = 7,
+    Other = 8,
     /// <summary>
-    /// Shares the value 8 with Octonary, so ToString and switch cases cannot tell them apart.
+    /// Shares the value 8 with Other, so ToString and switch cases cannot tell them apart.
     /// </summary>
-    OctonaryAlias = 8,
-    Nonary = 9,
+    OtherAlias = 8,
+    Keyword = 9,
     Denary = 10,
   }
 
