@@ -599,7 +599,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 		{
 			byte[] debug_stdout_data = null;
 			byte[] debug_yaml_data = null;
-			if (PwServerState.Instance.IsAccepting)
+			if (PwServerState.Instance.StoreDebugOutput)
 			{
 				int debug_stdout_orig_size;
 				int debug_yaml_orig_size;
@@ -819,7 +819,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 		/// </summary>
 		private bool ConfirmBeforeParsing()
 		{
-			if (!PwServerState.Instance.IsRunning)
+			if (!PwServerState.Instance.ConfirmEachParse)
 				return true;
 
 			string previousStatus = progressStatusString;
@@ -895,7 +895,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 					tempDir = Path.Combine(PwServerState.Instance.ErrorText, $"CIPW_{_projectItemId}");
 					using (TimingScope.StartTiming7())
 					{
-						SourceManager_client.Initialize(tempDir, PwServerState.Instance.IsStopping);
+						SourceManager_client.Initialize(tempDir, PwServerState.Instance.ConfirmFlagToParser);
 					}
 					using (TimingScope.StartTiming8())
 					{

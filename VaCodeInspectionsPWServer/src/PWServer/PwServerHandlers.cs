@@ -138,11 +138,11 @@ namespace TelvoVan.VaCodeInspections.PWServer
 			PwServerState state = PwServerState.Instance;
 			using (state.AcquireWriteLock())
 			{
-				state.TimeoutSeconds = m.FanoutThreshold ?? state.TimeoutSeconds;
-				state.Count = m.FanoutPolicy ?? state.Count;
-				state.IsRunning = m.ConfirmEachParse ?? state.IsRunning;
-				state.IsStopping = m.ConfirmFlagToParser ?? state.IsStopping;
-				state.IsAccepting = m.StoreDebugOutput ?? state.IsAccepting;
+				state.FanoutThreshold = m.FanoutThreshold ?? state.FanoutThreshold;
+				state.FanoutPolicy = m.FanoutPolicy ?? state.FanoutPolicy;
+				state.ConfirmEachParse = m.ConfirmEachParse ?? state.ConfirmEachParse;
+				state.ConfirmFlagToParser = m.ConfirmFlagToParser ?? state.ConfirmFlagToParser;
+				state.StoreDebugOutput = m.StoreDebugOutput ?? state.StoreDebugOutput;
 			}
 		}
 

@@ -16,9 +16,9 @@ namespace TelvoVan.VaCodeInspections.PWServer {
     public string ErrorText;
     public CheckersConfig CheckerSettings = null;
     public string ProjectText = null;
-    public int Count;
-    public volatile bool IsRunning = false;
-    public volatile bool IsStopping = false;
+    public int FanoutPolicy;
+    public volatile bool ConfirmEachParse = false;
+    public volatile bool ConfirmFlagToParser = false;
     public volatile bool IsReady = false;
     public bool IsDirty = false;
     public Mutex InstanceMutex;
@@ -45,8 +45,8 @@ namespace TelvoVan.VaCodeInspections.PWServer {
     public bool IsActive = true;
     public string DatabaseName = PWCIDbContext.dbName;
     public string TempFolder = "temp";
-    public int TimeoutSeconds = 20;
-    public volatile bool IsAccepting = true;
+    public int FanoutThreshold = 20;
+    public volatile bool StoreDebugOutput = true;
     /// <summary>
     /// Pending updates are keyed by solution and project; the SortedList keeps each project's
     /// updates ordered by their integer key, whatever order they arrive in.

@@ -1957,11 +1957,10 @@ namespace TelvoVan.VaCodeInspections.PWServer
             int threshold, policy;
             using (ReadLockScope readLock = state.AcquireReadLock())
             {
-                // The threshold and policy are read from state fields whose names do not describe
-                // them. A threshold of 0 or less turns the fan-out check off. Policy 1 queues, 2
+                // A threshold of 0 or less turns the fan-out check off. Policy 1 queues, 2
                 // defers, 3 asks, and any other value defers unless this is a save.
-                threshold = state.TimeoutSeconds;
-                policy = state.Count;
+                threshold = state.FanoutThreshold;
+                policy = state.FanoutPolicy;
             }
             if (!skipFanOutCheck && threshold > 0 && affectedIds.Count > threshold)
             {

@@ -369,7 +369,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
       builder.AppendLine("Solution:     " + (solution ?? "(none)"));
       builder.AppendLine("Build target: " + (buildTarget ?? "(none)"));
       builder.AppendLine("Database:     " + (databaseName ?? "(none)"));
-      builder.AppendLine("Debug output stored: " + (state.IsAccepting ? "yes" : "NO - see the Debug tools options"));
+      builder.AppendLine("Debug output stored: " + (state.StoreDebugOutput ? "yes" : "NO - see the Debug tools options"));
       builder.AppendLine();
     }
 
