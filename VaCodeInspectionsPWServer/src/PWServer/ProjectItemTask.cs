@@ -892,7 +892,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 				using (TimingScope.StartTiming3())
 				{
 					InvokeOnServer.RegisterServerRestartingCallback(instanceName, OnServerRestarting);
-					tempDir = Path.Combine(PwServerState.Instance.ErrorText, $"CIPW_{_projectItemId}");
+					tempDir = Path.Combine(PwServerState.Instance.TempDir, $"CIPW_{_projectItemId}");
 					using (TimingScope.StartTiming7())
 					{
 						SourceManager_client.Initialize(tempDir, PwServerState.Instance.ConfirmFlagToParser);

@@ -121,7 +121,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 			using (state.AcquireWriteLock())
 			{
 				state.CheckerSettings = config;
-				state.ProjectText = hashId;
+				state.CheckersConfigHashId = hashId;
 			}
 			SolutionManager.PersistCheckersConfig(config);
 		}
@@ -150,13 +150,13 @@ namespace TelvoVan.VaCodeInspections.PWServer
 		{
 			_ = Database;
 			using (new ReadLockScope(InspectionDatabase.DatabaseLock))
-				return new ExportDb.ReturnValue { Ok = PWCIDbContext.ExportDatabase(PwServerState.Instance.InputText, m.TargetPath) };
+				return new ExportDb.ReturnValue { Ok = PWCIDbContext.ExportDatabase(PwServerState.Instance.DatabasePath, m.TargetPath) };
 		}
 
 		public static BackupDb.ReturnValue BackupDb(BackupDb m)
 		{
 			_ = Database;
-			return new BackupDb.ReturnValue { BackupPath = PWCIDbContext.BackupDatabase(PwServerState.Instance.InputText) };
+			return new BackupDb.ReturnValue { BackupPath = PWCIDbContext.BackupDatabase(PwServerState.Instance.DatabasePath) };
 		}
 
 		public static CollectSupportInfo.ReturnValue CollectSupportInfo(CollectSupportInfo m)

@@ -4,18 +4,18 @@ using System.Threading;
 
 namespace TelvoVan.VaCodeInspections.PWServer {
   internal class PwServerState: LockedBase {
-    public string ServerName;
-    public string ServerLabel;
-    public string ServerKey;
-    public Guid ServerId;
-    public string SourceText;
-    public string TargetText;
-    public string OutputText;
-    public string InputText;
-    public string LastMessage;
-    public string ErrorText;
+    public string SolutionName;
+    public string SolutionDir;
+    public string SolutionFilePath;
+    public Guid SolutionId;
+    public string CacheDir;
+    public string SolutionCacheDir;
+    public string DatabaseDir;
+    public string DatabasePath;
+    public string TargetName;
+    public string TempDir;
     public CheckersConfig CheckerSettings = null;
-    public string ProjectText = null;
+    public string CheckersConfigHashId = null;
     public int FanoutPolicy;
     public volatile bool ConfirmEachParse = false;
     public volatile bool ConfirmFlagToParser = false;

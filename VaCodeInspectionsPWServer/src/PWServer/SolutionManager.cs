@@ -128,34 +128,34 @@ namespace TelvoVan.VaCodeInspections.PWServer
                 state.ReleaseInstanceMutex();
                 try
                 {
-                    state.ServerName = request.SolutionName;
-                    state.ServerKey = Path.GetFullPath(request.SolutionFilePath);
-                    state.ServerLabel = Path.GetDirectoryName(state.ServerKey);
-                    state.ServerId = request.SolutionId;
+                    state.SolutionName = request.SolutionName;
+                    state.SolutionFilePath = Path.GetFullPath(request.SolutionFilePath);
+                    state.SolutionDir = Path.GetDirectoryName(state.SolutionFilePath);
+                    state.SolutionId = request.SolutionId;
                     string cacheDir = Path.Combine(Path.GetFullPath(request.CacheRoot), PwServerState.DbIdentifier);
                     string intermediateDir = NormalizeSubdirectory(request.IntermediateSubdir);
-                    state.SourceText = intermediateDir == null ? cacheDir : Path.Combine(cacheDir, intermediateDir);
-                    state.LastMessage = request.TargetName;
+                    state.CacheDir = intermediateDir == null ? cacheDir : Path.Combine(cacheDir, intermediateDir);
+                    state.TargetName = request.TargetName;
                     // Active requires a name, a solution path, a non-empty id and a cache folder.
                     // When any of these is missing, no folders or mutex are created.
-                    state.IsActive = !string.IsNullOrEmpty(state.ServerName) && !string.IsNullOrEmpty(state.ServerKey) && state.ServerId != Guid.Empty && !string.IsNullOrEmpty(state.SourceText);
+                    state.IsActive = !string.IsNullOrEmpty(state.SolutionName) && !string.IsNullOrEmpty(state.SolutionFilePath) && state.SolutionId != Guid.Empty && !string.IsNullOrEmpty(state.CacheDir);
                     if (state.IsActive)
                     {
                         // The folder name combines a sanitized solution name with a hash of the
                         // lowercased solution path. Two solutions with the same name in different
                         // places therefore get separate databases, and changes in path case do not
                         // split one solution's database.
-                        state.TargetText = Path.Combine(state.SourceText, ServerUtils.SanitizeFileName(state.ServerName, '_') + "_" + ServerUtils.ComputeSha256Folded(state.ServerKey.ToLowerInvariant()));
+                        state.SolutionCacheDir = Path.Combine(state.CacheDir, ServerUtils.SanitizeFileName(state.SolutionName, '_') + "_" + ServerUtils.ComputeSha256Folded(state.SolutionFilePath.ToLowerInvariant()));
                         string databaseSubdir = NormalizeSubdirectory(request.DatabaseSubdir);
-                        state.OutputText = databaseSubdir == null ? state.TargetText : Path.Combine(state.TargetText, databaseSubdir);
-                        state.InputText = Path.Combine(state.OutputText, PWCIDbContext.dbName);
-                        Directory.CreateDirectory(state.OutputText);
-                        state.ErrorText = Path.Combine(state.OutputText, state.TempFolder);
-                        Directory.CreateDirectory(state.ErrorText);
+                        state.DatabaseDir = databaseSubdir == null ? state.SolutionCacheDir : Path.Combine(state.SolutionCacheDir, databaseSubdir);
+                        state.DatabasePath = Path.Combine(state.DatabaseDir, PWCIDbContext.dbName);
+                        Directory.CreateDirectory(state.DatabaseDir);
+                        state.TempDir = Path.Combine(state.DatabaseDir, state.TempFolder);
+                        Directory.CreateDirectory(state.TempDir);
                         // The mutex name is derived from a hash of the lowercased database folder
                         // and uses the Global\ prefix. This makes it machine-wide, so a second
                         // server process opening the same database fails to acquire it.
-                        string mutexName = "Global\\VaPWCI_" + ServerUtils.ComputeSha256Folded(state.TargetText.ToLowerInvariant());
+                        string mutexName = "Global\\VaPWCI_" + ServerUtils.ComputeSha256Folded(state.SolutionCacheDir.ToLowerInvariant());
                         Mutex mutex = new Mutex(false, mutexName);
                         try
                         {
@@ -192,9 +192,9 @@ namespace TelvoVan.VaCodeInspections.PWServer
             using (ReadLockScope readLock = state.AcquireReadLock())
             {
                 initialized = state.IsActive;
-                solutionName = state.ServerName;
-                targetName = state.LastMessage;
-                databaseDir = state.OutputText;
+                solutionName = state.SolutionName;
+                targetName = state.TargetName;
+                databaseDir = state.DatabaseDir;
             }
             if (initialized)
             {
@@ -246,8 +246,8 @@ namespace TelvoVan.VaCodeInspections.PWServer
             string solutionFile, solutionDir, newBase;
             using (ReadLockScope readLock = state.AcquireReadLock())
             {
-                solutionFile = state.ServerKey;
-                solutionDir = state.ServerLabel;
+                solutionFile = state.SolutionFilePath;
+                solutionDir = state.SolutionDir;
             }
             // The directory captured at initialization is preferred. The directory of the solution
             // file is the fallback.
@@ -469,7 +469,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
             int deleted, failed;
             using (ReadLockScope readLock = state.AcquireReadLock())
             {
-                tempDir = state.ErrorText;
+                tempDir = state.TempDir;
             }
             if (string.IsNullOrWhiteSpace(tempDir) || !Directory.Exists(tempDir))
             {
@@ -918,7 +918,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
                         return;
                     }
                     state.CheckerSettings = config;
-                    state.ProjectText = hashId;
+                    state.CheckersConfigHashId = hashId;
                 }
                 PwServerLog.LogInfo("Solution", "Restored persisted checkers config (hash " + hashId + ").");
             }
@@ -947,8 +947,8 @@ namespace TelvoVan.VaCodeInspections.PWServer
                 bool isInitialImport;
                 using (ReadLockScope readLock = state.AcquireReadLock())
                 {
-                    solutionDir = state.ServerLabel;
-                    checkersHash = state.ProjectText;
+                    solutionDir = state.SolutionDir;
+                    checkersHash = state.CheckersConfigHashId;
                 }
                 // This probe runs before the write lock is taken. Its only purpose is to decide on
                 // preloading file content.

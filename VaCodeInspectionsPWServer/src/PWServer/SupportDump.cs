@@ -108,8 +108,8 @@ namespace TelvoVan.VaCodeInspections.PWServer
       PwServerState state = PwServerState.Instance;
       using (ReadLockScope scope = state.AcquireReadLock())
       {
-        dumpRoot = state.OutputText;
-        settingsDir = state.TargetText;
+        dumpRoot = state.DatabaseDir;
+        settingsDir = state.SolutionCacheDir;
       }
       if (string.IsNullOrEmpty(dumpRoot))
       {
@@ -359,9 +359,9 @@ namespace TelvoVan.VaCodeInspections.PWServer
       string databaseName;
       using (ReadLockScope scope = state.AcquireReadLock())
       {
-        solution = state.ServerKey;
-        buildTarget = state.LastMessage;
-        databaseName = state.InputText;
+        solution = state.SolutionFilePath;
+        buildTarget = state.TargetName;
+        databaseName = state.DatabasePath;
       }
       builder.AppendLine("Visual Assist - project-wide code inspections: support information (" + kind + ")");
       builder.AppendLine("Collected:    " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));

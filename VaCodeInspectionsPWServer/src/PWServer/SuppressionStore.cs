@@ -37,7 +37,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 			string value;
 			using (ReadLockScope scope = state.AcquireReadLock())
 			{
-				value = state.TargetText;
+				value = state.SolutionCacheDir;
 			}
 			if (!string.IsNullOrEmpty(value))
 			{
@@ -52,7 +52,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 			PwServerState state = PwServerState.Instance;
 			using (ReadLockScope scope = state.AcquireReadLock())
 			{
-				return state.ServerLabel;
+				return state.SolutionDir;
 			}
 		}
 

@@ -461,7 +461,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 			string databasePath;
 			using (settings.AcquireReadLock())
 			{
-				databasePath = settings.InputText;
+				databasePath = settings.DatabasePath;
 			}
 			if (!string.IsNullOrWhiteSpace(databasePath))
 			{
@@ -477,8 +477,8 @@ namespace TelvoVan.VaCodeInspections.PWServer
 				string databaseDir, databasePath;
 				using (settings.AcquireReadLock())
 				{
-					databaseDir = settings.OutputText;
-					databasePath = settings.InputText;
+					databaseDir = settings.DatabaseDir;
+					databasePath = settings.DatabasePath;
 				}
 				// The trace log is set up even when the database path is empty, so the abort below
 				// is recorded in the file.
