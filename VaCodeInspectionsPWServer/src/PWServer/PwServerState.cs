@@ -20,12 +20,12 @@ namespace TelvoVan.VaCodeInspections.PWServer {
     public volatile bool ConfirmEachParse = false;
     public volatile bool ConfirmFlagToParser = false;
     public volatile bool IsReady = false;
-    public bool IsDirty = false;
+    public bool AcceptAsNew = false;
     public Mutex InstanceMutex;
-    public volatile bool IsConnected = false;
-    public volatile bool IsBusy = false;
-    public volatile bool IsClosed = false;
-    public bool IsEnabled = false;
+    public volatile bool IsDatabaseLockedElsewhere = false;
+    public volatile bool IsRecovered = false;
+    public volatile bool IsDatabaseEmpty = false;
+    public bool IsUpdateBatchOpen = false;
 
     /// <summary>
     /// Takes the mutex out of the field before releasing it, so a second call finds null and does

@@ -170,14 +170,14 @@ namespace TelvoVan.VaCodeInspections.PWServer
                         if (state.IsActive)
                         {
                             state.InstanceMutex = mutex;
-                            state.IsConnected = false;
+                            state.IsDatabaseLockedElsewhere = false;
                         }
                         else
                         {
                             // When the mutex is owned elsewhere, the handle is disposed and the
-                            // server is marked connected rather than active, so this instance does
-                            // not open the database.
-                            state.IsConnected = true;
+                            // server is marked as locked out rather than active, so this instance
+                            // does not open the database.
+                            state.IsDatabaseLockedElsewhere = true;
                             mutex.Dispose();
                         }
                     }
@@ -536,10 +536,10 @@ namespace TelvoVan.VaCodeInspections.PWServer
                             PwServerLog.LogInfo("Solution", string.Format("Reconciled {0} item(s) whose results reflected unsaved buffers no longer present.", reconciled));
                         }
                     }
-                    // IsClosed means the database has no files yet. The import uses the same test
+                    // IsDatabaseEmpty means the database has no files yet. The import uses the same test
                     // to detect a first import.
-                    PwServerState.Instance.IsClosed = !db.Files.Any();
-                    PwServerState.Instance.IsBusy = true;
+                    PwServerState.Instance.IsDatabaseEmpty = !db.Files.Any();
+                    PwServerState.Instance.IsRecovered = true;
                 }
             }
         }
@@ -596,13 +596,13 @@ namespace TelvoVan.VaCodeInspections.PWServer
             using (WriteLockScope writeLock = state.AcquireWriteLock())
             {
                 state.PendingUpdates.Clear();
-                state.IsEnabled = true;
-                state.IsDirty = acceptAsNew;
+                state.IsUpdateBatchOpen = true;
+                state.AcceptAsNew = acceptAsNew;
             }
         }
 
         /// <summary>
-        /// Stores one part of a project's update. It is ignored unless a batch is open (IsEnabled).
+        /// Stores one part of a project's update. It is ignored unless a batch is open (IsUpdateBatchOpen).
         /// Parts are keyed by project name and Guid, so a malformed Guid falls back to Guid.Empty.
         /// </summary>
         public static void QueueSolutionProject(UpdateSolutionProject message)
@@ -612,7 +612,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
                 PwServerState state = PwServerState.Instance;
                 using (WriteLockScope writeLock = state.AcquireWriteLock())
                 {
-                    if (!state.IsEnabled)
+                    if (!state.IsUpdateBatchOpen)
                     {
                         return;
                     }
@@ -648,9 +648,9 @@ namespace TelvoVan.VaCodeInspections.PWServer
                 using (WriteLockScope writeLock = state.AcquireWriteLock())
                 {
                     // A batch end with no open batch does nothing except clear the accept flag.
-                    if (!state.IsEnabled)
+                    if (!state.IsUpdateBatchOpen)
                     {
-                        state.IsDirty = false;
+                        state.AcceptAsNew = false;
                         return;
                     }
                     try
@@ -688,9 +688,9 @@ namespace TelvoVan.VaCodeInspections.PWServer
                     }
                     finally
                     {
-                        acceptAsNew = state.IsDirty;
-                        state.IsDirty = false;
-                        state.IsEnabled = false;
+                        acceptAsNew = state.AcceptAsNew;
+                        state.AcceptAsNew = false;
+                        state.IsUpdateBatchOpen = false;
                         state.PendingUpdates.Clear();
                     }
                 }
@@ -701,7 +701,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
                 return;
             }
             // The task is labelled initial when the database holds no files yet.
-            string taskName = PwServerState.Instance.IsClosed ? "UpdateSolutionProcess (initial)" : "UpdateSolutionProcess";
+            string taskName = PwServerState.Instance.IsDatabaseEmpty ? "UpdateSolutionProcess (initial)" : "UpdateSolutionProcess";
             // The import runs later on the task queue, outside the state lock. The lists and flags
             // it needs were captured above.
             TaskQueue.GetInstance().Enqueue(new CancellableActionTask(taskName, token => ImportSolution(projects, message.IsIncrementalUpdate, acceptAsNew, token), null, null), TaskQueue.TaskPriority.High);
@@ -1401,7 +1401,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
                             Interlocked.Add(ref SessionStats.SaveTicks, Stopwatch.GetTimestamp() - saveStart);
                             if (isInitialImport)
                             {
-                                PwServerState.Instance.IsClosed = !db.Files.Any();
+                                PwServerState.Instance.IsDatabaseEmpty = !db.Files.Any();
                             }
                             if (removedItems.Count > 0)
                             {
