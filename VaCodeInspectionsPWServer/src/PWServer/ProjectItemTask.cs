@@ -61,7 +61,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 
 		private volatile string projectName;
 
-		private readonly ProjectItemDirtyState requeuePriority;
+		private readonly ProjectItemDirtyState queueReason;
 
 		private ValueCache.Snapshot bufferSnapshot;
 
@@ -69,10 +69,10 @@ namespace TelvoVan.VaCodeInspections.PWServer
 
 		private volatile int fixesCount = -1;
 
-		public ProjectItemTask(dbProjectItem item, ProjectItemDirtyState reQueuePriority = ProjectItemDirtyState.NotDirty)
+		public ProjectItemTask(dbProjectItem item, ProjectItemDirtyState queueReason = ProjectItemDirtyState.NotDirty)
 		{
 			projectItem = item;
-			requeuePriority = reQueuePriority;
+			this.queueReason = queueReason;
 			CaptureProjectName();
 		}
 
@@ -151,7 +151,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 					// Show what we have, skip what isn't loaded.
 				}
 
-				string reason = DescribeDirtyState(requeuePriority);
+				string reason = DescribeDirtyState(queueReason);
 				if (!string.IsNullOrEmpty(reason))
 					sb.AppendLine("Reason: " + reason);
 
@@ -339,7 +339,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 
 			dbConfiguration configuration;
 			string projDir;
-			string projectNameHolder;
+			string ownerProjectName;
 			using (TimingScope.StartTiming26())
 			using (new WriteLockScope(InspectionDatabase.DatabaseLock))
 			using (TimingScope.StartTiming22())
@@ -364,7 +364,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 
 				// Find the owning project's ProjectFile path (if any), to compute project-relative display names.
 				var ownerProject = db.Projects.Find(item.ProjectId);
-				projectNameHolder = ownerProject?.Name;
+				ownerProjectName = ownerProject?.Name;
 				projDir = string.Empty;
 				if (ownerProject != null)
 				{
@@ -388,9 +388,9 @@ namespace TelvoVan.VaCodeInspections.PWServer
 					titleChanged = true;
 				}
 			}
-			if (String.IsNullOrEmpty(projectName) && !String.IsNullOrEmpty(projectNameHolder))
+			if (String.IsNullOrEmpty(projectName) && !String.IsNullOrEmpty(ownerProjectName))
 			{
-				projectName = projectNameHolder;
+				projectName = ownerProjectName;
 				titleChanged = true;
 			}
 			if (titleChanged)
@@ -456,28 +456,28 @@ namespace TelvoVan.VaCodeInspections.PWServer
 						UpdateIncludedFileAnchors(database, parseResults);
 					}
 
-					int fixesCountCnt = parseResults.Fixes?.Count ?? 0;
-					fixesCount = fixesCountCnt;
+					int fixCount = parseResults.Fixes?.Count ?? 0;
+					fixesCount = fixCount;
 					// Status codes of 100 and above count as failure; the uint cast also turns
 					// negative codes into large values, so they count as failure too.
 					parseFailed = (uint)parseResults.info.success >= 100u;
 					progressStatusString = !parseFailed
-						? $"{fixesCountCnt} fix{(fixesCountCnt == 1 ? "" : "es")}"
-						: $"{parseResults.info.success}, {fixesCountCnt} fix{(fixesCountCnt == 1 ? "" : "es")}";
+						? $"{fixCount} fix{(fixCount == 1 ? "" : "es")}"
+						: $"{parseResults.info.success}, {fixCount} fix{(fixCount == 1 ? "" : "es")}";
 					if (parseFailed)
 						parseFailureReason = parseResults.info.success.ToString();
 
-					string dirtyReasonHolder = DescribeDirtyState(requeuePriority);
-					string dirtyClause = string.IsNullOrEmpty(dirtyReasonHolder) ? "" : " [" + dirtyReasonHolder + "]";
+					string reasonText = DescribeDirtyState(queueReason);
+					string dirtyClause = string.IsNullOrEmpty(reasonText) ? "" : " [" + reasonText + "]";
 					if ((uint)parseResults.info.success >= 100u)
 					{
 						PwServerLog.LogWarning("Process",
-							$"item {_projectItemId} ({FilePath}){dirtyClause} finished with failure status={parseResults.info.success}, {fixesCountCnt} fix{(fixesCountCnt == 1 ? "" : "es")}");
+							$"item {_projectItemId} ({FilePath}){dirtyClause} finished with failure status={parseResults.info.success}, {fixCount} fix{(fixCount == 1 ? "" : "es")}");
 					}
 					else
 					{
 						PwServerLog.LogInfo("Process",
-							$"finished item {_projectItemId} ({FilePath}){dirtyClause}: status={parseResults.info.success}, {fixesCountCnt} fix{(fixesCountCnt == 1 ? "" : "es")}");
+							$"finished item {_projectItemId} ({FilePath}){dirtyClause}: status={parseResults.info.success}, {fixCount} fix{(fixCount == 1 ? "" : "es")}");
 					}
 					LogStderrMessages(parseResults.info.debug_stderr);
 				}
@@ -541,7 +541,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 									// A cancelled item keeps the reason it was queued for, or
 									// ParseFailed when it had none, so that it is picked up again
 									// later.
-									ownItem.DirtyState |= requeuePriority != ProjectItemDirtyState.NotDirty ? requeuePriority : ProjectItemDirtyState.ParseFailed;
+									ownItem.DirtyState |= queueReason != ProjectItemDirtyState.NotDirty ? queueReason : ProjectItemDirtyState.ParseFailed;
 									SolutionManager.ProjectItemChangeTracker.MarkChanged(ownItem);
 									db.SaveChanges();
 								}
@@ -1129,9 +1129,9 @@ namespace TelvoVan.VaCodeInspections.PWServer
 		}
 
 		/// <summary>Raises the child server to normal priority once a normal-priority slot is free.</summary>
-		internal override void Write(TaskBase task, bool skip)
+		internal override void Write(TaskBase task, bool added)
 		{
-			if (skip)
+			if (added)
 				return;
 
 			System.Diagnostics.Process child = childProcess;
