@@ -608,8 +608,8 @@ namespace TelvoVan.VaCodeInspections.PWServer
 					debug_stdout_data = ServerUtils.CompressText(parseResults.info.debug_stdout, out debug_stdout_orig_size);
 					debug_yaml_data = ServerUtils.CompressText(parseResults.info.debug_yaml, out debug_yaml_orig_size);
 				}
-				Interlocked.Add(ref SessionStats.BytesIn, (long)(debug_stdout_orig_size + debug_yaml_orig_size));
-				Interlocked.Add(ref SessionStats.BytesOut, (long)((debug_stdout_data?.Length ?? 0) + (debug_yaml_data?.Length ?? 0)));
+				Interlocked.Add(ref SessionStats.BytesIn, debug_stdout_orig_size + debug_yaml_orig_size);
+				Interlocked.Add(ref SessionStats.BytesOut, (debug_stdout_data?.Length ?? 0) + (debug_yaml_data?.Length ?? 0));
 			}
 
 			using (new WriteLockScope(InspectionDatabase.DatabaseLock))
@@ -801,7 +801,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 				command.CommandText = "INSERT INTO ProjectItemDependencies (ProjectItemId, DependsOnFileId, DependencyType) VALUES ($item, $file, $type)";
 				AddParameter("$item", _projectItemId);
 				DbParameter fileParameter = AddParameter("$file", 0);
-				AddParameter("$type", 1);
+				AddParameter("$type", (int)ProjectItemDependencyType.IncludedFile);
 				// One prepared statement is run once per file with only the file id changed; it
 				// runs in the caller's transaction.
 				command.Prepare();
@@ -957,10 +957,10 @@ namespace TelvoVan.VaCodeInspections.PWServer
 						AttachChildProcess(instanceName);
 
 					string error = null;
-					// 5 and 16 are always set; 8 is added when the configuration reads UTF-8
-					// without a BOM (DefaultUtf8 when there is no configuration), and 32 when the
-					// local cache is off.
-					ParseFlags flags = (ParseFlags)(5 | ((configuration?.UTF8IfNoBom ?? DefaultUtf8) ? 8 : 0) | 16 | (ParserDefaults.UseLocalCache ? 0 : 32));
+					// Check, Fixes and Includes are always set; Utf8IfNoBom is added when the
+					// configuration reads UTF-8 without a BOM (DefaultUtf8 when there is no
+					// configuration), and NoLocalCache when the local cache is off.
+					ParseFlags flags = ParseFlags.Check | ParseFlags.Fixes | ((configuration?.UTF8IfNoBom ?? DefaultUtf8) ? ParseFlags.Utf8IfNoBom : ParseFlags.None) | ParseFlags.Includes | (ParserDefaults.UseLocalCache ? ParseFlags.None : ParseFlags.NoLocalCache);
 					Dictionary<string, string> bufferValues = bufferSnapshot.GetValues();
 					ParseResultsSketch parseResults;
 					using (TimingScope.StartTiming5())
