@@ -61,7 +61,7 @@ namespace TelvoVan.VaCodeInspections.PWServer {
         }
 
         // implement IDisposable
-        protected override void Dispose2(bool disposing) {
+        protected override void Dispose(bool disposing) {
             // The sources are released only on explicit dispose. The finalizer path goes straight
             // to the base.
             if (disposing) {
@@ -71,7 +71,7 @@ namespace TelvoVan.VaCodeInspections.PWServer {
                 cancellationSource?.Dispose();
             }
 
-            base.Dispose2(disposing);
+            base.Dispose(disposing);
         }
     }
 

@@ -32,9 +32,9 @@ namespace TelvoVan.VaCodeInspections.PWServer {
         public readonly Guid Id = Guid.NewGuid();
 
         /// <summary>
-        /// The default hint is 3. ToJson casts this value to TaskQueue.TaskPriority to report it.
+        /// The default hint is Normal. ToJson casts this value to TaskQueue.TaskPriority to report it.
         /// </summary>
-        private int m_ScheduledPriority = 3;
+        private int m_ScheduledPriority = (int)TaskQueue.TaskPriority.Normal;
 
         private readonly object stateLock = new object();
         /// <summary>
@@ -312,7 +312,7 @@ namespace TelvoVan.VaCodeInspections.PWServer {
             return JsonConvert.SerializeObject(ret);
         }
 
-        private EventHandler disposed;
+        private EventHandler stateChanged;
 
         /// <summary>
         /// "Adds" another <see cref="EventHandler"/> to the list of event handlers that are called by
@@ -325,9 +325,9 @@ namespace TelvoVan.VaCodeInspections.PWServer {
             // lost. Combining with a null list yields just the handler.
             EventHandler initialHandler, computedHandler;
             do {
-                initialHandler = disposed;
+                initialHandler = stateChanged;
                 computedHandler = (EventHandler)Delegate.Combine(initialHandler, handler);
-            } while(initialHandler != Interlocked.CompareExchange(ref disposed, computedHandler, initialHandler));
+            } while(initialHandler != Interlocked.CompareExchange(ref stateChanged, computedHandler, initialHandler));
         }
 
         /// <summary>
@@ -337,11 +337,11 @@ namespace TelvoVan.VaCodeInspections.PWServer {
         public void RemoveStateChangedHandler(EventHandler handler) {
             EventHandler initialHandler, computedHandler;
             do {
-                initialHandler = disposed;
+                initialHandler = stateChanged;
                 // Delegate.Remove drops the last matching registration. The list becomes null once
                 // the final handler is removed.
                 computedHandler = (EventHandler)Delegate.Remove(initialHandler, handler);
-            } while(initialHandler != Interlocked.CompareExchange(ref disposed, computedHandler, initialHandler));
+            } while(initialHandler != Interlocked.CompareExchange(ref stateChanged, computedHandler, initialHandler));
         }
 
         /// <summary>
@@ -350,7 +350,7 @@ namespace TelvoVan.VaCodeInspections.PWServer {
         protected virtual void RaiseStateChanged() {
             // The field is read once by the null-conditional call, so a handler removed
             // concurrently cannot cause a null invocation.
-            disposed?.Invoke(this, EventArgs.Empty);
+            stateChanged?.Invoke(this, EventArgs.Empty);
         }
 
         /// <summary>
@@ -363,12 +363,12 @@ namespace TelvoVan.VaCodeInspections.PWServer {
         /// <see langword="false"/> if called from the destructor.
         /// <para>
         /// When set, this also tells the implementing class to clean up all event handlers.</para></param>
-        protected virtual void Dispose2(bool disposing) {
+        protected virtual void Dispose(bool disposing) {
             // Repeated calls do nothing. Handlers are released only when disposing is true; the
             // finalizer path leaves them alone.
             if(!IsDisposed) {
                 if (disposing) {
-                    disposed = null;
+                    stateChanged = null;
                 }
                 IsDisposed = true;
             }
@@ -377,15 +377,15 @@ namespace TelvoVan.VaCodeInspections.PWServer {
         bool IsDisposed = false;
 
         ~TaskBase() {
-            Dispose2(false);
+            Dispose(false);
         }
 
         /// <summary>
         /// Marks this object as disposed, either from the destructor or from a call to <see cref="Dispose()"/>.
         /// </summary>
         public void Dispose() {
-            Dispose2(true);
-            // After an explicit dispose the finalizer is suppressed, so Dispose2 is not run a
+            Dispose(true);
+            // After an explicit dispose the finalizer is suppressed, so Dispose(bool) is not run a
             // second time.
             GC.SuppressFinalize(this);
         }
