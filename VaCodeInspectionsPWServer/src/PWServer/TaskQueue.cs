@@ -452,7 +452,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 			// Database backup is skipped when the database path is blank.
 			Enqueue(new CancellableActionTask("BackupDatabase", BackupDatabase), TaskPriority.High);
 			Enqueue(new CancellableActionTask("InitializeAndUpgradeDatabase", InitializeDatabase), TaskPriority.High);
-			Enqueue(new CancellableActionTask("ResetInterruptedProcessingStates", () => SolutionManager.RecoverInterruptedItems(), (string)null, (string)null), TaskPriority.High);
+			Enqueue(new CancellableActionTask("ResetInterruptedProcessingStates", () => SolutionManager.RecoverInterruptedItems(), null, null), TaskPriority.High);
 		}
 
 		private void BackupDatabase()
@@ -540,7 +540,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 		/// Raised when a task changes state. Any change moves the task out of the running set and
 		/// into completedTasks, which wakes RunLoop.
 		/// </summary>
-		private void OnTaskStateChanged(object? sender, EventArgs e)
+		private void OnTaskStateChanged(object sender, EventArgs e)
 		{
 			if (sender is TaskBase task)
 			{
@@ -806,49 +806,49 @@ namespace TelvoVan.VaCodeInspections.PWServer
 			List<TaskBase> list = new List<TaskBase>();
 			lock (finishedTasks)
 			{
-				foreach (TaskBase item in finishedTasks)
+				foreach (TaskBase task in finishedTasks)
 				{
-					if (ids.Add(item.Id))
+					if (ids.Add(task.Id))
 					{
-						list.Add(item);
+						list.Add(task);
 					}
 				}
 			}
 
-			foreach (TaskBase item2 in completedTasks)
+			foreach (TaskBase task in completedTasks)
 			{
-				if (ids.Add(item2.Id))
+				if (ids.Add(task.Id))
 				{
-					list.Add(item2);
+					list.Add(task);
 				}
 			}
 
-			foreach (TaskBase item3 in runningTasks.GetTasks())
+			foreach (TaskBase task in runningTasks.GetTasks())
 			{
-				if (ids.Add(item3.Id))
+				if (ids.Add(task.Id))
 				{
-					list.Add(item3);
+					list.Add(task);
 				}
 			}
 
 			foreach (BlockingCollection<TaskBase> coll in new[] { deferredTasks, controlTasks, topTasks, highTasks, normalTasks, lowTasks })
 			{
-				foreach (TaskBase item4 in coll)
+				foreach (TaskBase task in coll)
 				{
-					if (ids.Add(item4.Id))
+					if (ids.Add(task.Id))
 					{
-						list.Add(item4);
+						list.Add(task);
 					}
 				}
 			}
 
 			lock (snoozedTasks)
 			{
-				foreach (TaskBase item5 in snoozedTasks.Values)
+				foreach (TaskBase task in snoozedTasks.Values)
 				{
-					if (ids.Add(item5.Id))
+					if (ids.Add(task.Id))
 					{
-						list.Add(item5);
+						list.Add(task);
 					}
 				}
 			}
@@ -862,19 +862,19 @@ namespace TelvoVan.VaCodeInspections.PWServer
 		/// </summary>
 		public List<string> ApplyAction(string action, IEnumerable<Guid> taskIds, string[] args)
 		{
-			List<string> list = new();
-			List<string> list2 = new();
-			Dictionary<Guid, TaskBase> dictionary = new();
-			foreach (TaskBase item in Snapshot())
+			List<string> errors = new();
+			List<string> appliedNames = new();
+			Dictionary<Guid, TaskBase> tasksById = new();
+			foreach (TaskBase task in Snapshot())
 			{
-				dictionary[item.Id] = item;
+				tasksById[task.Id] = task;
 			}
 
-			foreach (Guid item2 in taskIds)
+			foreach (Guid taskId in taskIds)
 			{
-				if (!dictionary.TryGetValue(item2, out TaskBase value))
+				if (!tasksById.TryGetValue(taskId, out TaskBase task))
 				{
-					list.Add(string.Format("Task {0} not found.", item2));
+					errors.Add(string.Format("Task {0} not found.", taskId));
 					continue;
 				}
 
@@ -883,59 +883,59 @@ namespace TelvoVan.VaCodeInspections.PWServer
 					case "snooze":
 						// Snoozing changes only the state. The queued reference stays, and RunLoop
 						// skips it because the task is not Pending.
-						if (!value.TryTransition(TaskBase.States.Pending, TaskBase.States.Snoozed))
+						if (!task.TryTransition(TaskBase.States.Pending, TaskBase.States.Snoozed))
 						{
-							list.Add(string.Format("Task {0} is not pending (state={1}).", item2, value.State));
+							errors.Add(string.Format("Task {0} is not pending (state={1}).", taskId, task.State));
 							continue;
 						}
 
 						lock (snoozedTasks)
 						{
-							snoozedTasks[value.Id] = value;
+							snoozedTasks[task.Id] = task;
 						}
 
-						list2.Add(value.Name);
+						appliedNames.Add(task.Name);
 						break;
 					case "resume":
-						if (!value.TryTransition(TaskBase.States.Snoozed, TaskBase.States.Pending))
+						if (!task.TryTransition(TaskBase.States.Snoozed, TaskBase.States.Pending))
 						{
-							list.Add(string.Format("Task {0} is not snoozed (state={1}).", item2, value.State));
+							errors.Add(string.Format("Task {0} is not snoozed (state={1}).", taskId, task.State));
 							continue;
 						}
 
 						lock (snoozedTasks)
 						{
-							snoozedTasks.Remove(value.Id);
+							snoozedTasks.Remove(task.Id);
 						}
 
 						// Removes the handler before Enqueue adds it again, so only one
 						// subscription remains.
-						value.RemoveStateChangedHandler(OnTaskStateChanged);
-						Enqueue(value, (TaskPriority)value.ScheduledPriority);
-						list2.Add(value.Name);
+						task.RemoveStateChangedHandler(OnTaskStateChanged);
+						Enqueue(task, (TaskPriority)task.ScheduledPriority);
+						appliedNames.Add(task.Name);
 						break;
 					case "moveToFront":
-						if (value.State != TaskBase.States.Pending)
+						if (task.State != TaskBase.States.Pending)
 						{
-							list.Add(string.Format("Task {0} is not pending (state={1}).", item2, value.State));
+							errors.Add(string.Format("Task {0} is not pending (state={1}).", taskId, task.State));
 							continue;
 						}
 
 						// No state change here. The task runs from whichever copy is taken first,
 						// and the other copy is skipped as not Pending.
-						topTasks.Add(value);
-						list2.Add(value.Name);
+						topTasks.Add(task);
+						appliedNames.Add(task.Name);
 						break;
 					default:
 						{
-							string text = value.GetUnsupportedActionMessage(action, args);
+							string text = task.GetUnsupportedActionMessage(action, args);
 							if (text != null)
 							{
-								list.Add(text);
+								errors.Add(text);
 							}
 							else
 							{
-								list2.Add(value.Name);
+								appliedNames.Add(task.Name);
 							}
 
 							break;
@@ -943,31 +943,31 @@ namespace TelvoVan.VaCodeInspections.PWServer
 				}
 			}
 
-			if (list2.Count > 0 || list.Count > 0)
+			if (appliedNames.Count > 0 || errors.Count > 0)
 			{
-				var names = list2.Take(5).ToList();
-				if (list2.Count > 5) names.Add(string.Format("+{0} more", list2.Count - 5));
-				string taskText = list2.Count > 0
-					? string.Format(" on {0} task(s): {1}", list2.Count, string.Join(", ", names))
+				var names = appliedNames.Take(5).ToList();
+				if (appliedNames.Count > 5) names.Add(string.Format("+{0} more", appliedNames.Count - 5));
+				string taskText = appliedNames.Count > 0
+					? string.Format(" on {0} task(s): {1}", appliedNames.Count, string.Join(", ", names))
 					: "";
-				string errorText = list.Count > 0
-					? string.Format(" ({0} failed: {1})", list.Count, string.Join("; ", list.Take(5)))
+				string errorText = errors.Count > 0
+					? string.Format(" ({0} failed: {1})", errors.Count, string.Join("; ", errors.Take(5)))
 					: "";
 				PwServerLog.LogInfo("Queue", $"Task action '{action}'{taskText}{errorText}.");
 			}
 
-			return list;
+			return errors;
 		}
 
 		private void RunLoop()
 		{
 			// Completions-only source set, used while paused or saturated. Index 0 of both arrays
 			// is completedTasks, so completions are always taken first.
-			BlockingCollection<TaskBase>[] array = new[] { completedTasks };
+			BlockingCollection<TaskBase>[] completionsOnly = new[] { completedTasks };
 			var executableSources = new[] { completedTasks, deferredTasks, controlTasks, topTasks, highTasks, normalTasks, lowTasks };
 			BlockingCollection<TaskBase>[] takeables;
 			TaskBase item;
-			int num;
+			int sourceIndex;
 			try
 			{
 				while (true)
@@ -983,23 +983,23 @@ namespace TelvoVan.VaCodeInspections.PWServer
 							continue;
 						}
 
-						takeables = array;
+						takeables = completionsOnly;
 					}
 					else
 					{
 						// Paused with running or completed tasks: only completions are taken, so
 						// running tasks still retire and the loop can sleep on the gate once they
 						// are gone.
-						takeables = ((deferredTasks.Count > 0 && runningTasks.GetCount() > 0 || runningTasks.AnyTask((task) => task.IsBlocking) || runningTasks.GetCount() >= concurrencyLimit) ? array : executableSources);
+						takeables = ((deferredTasks.Count > 0 && runningTasks.GetCount() > 0 || runningTasks.AnyTask((task) => task.IsBlocking) || runningTasks.GetCount() >= concurrencyLimit) ? completionsOnly : executableSources);
 					}
 
 					try
 					{
-						num = BlockingCollection<TaskBase>.TakeFromAny(takeables, out item, cancellationToken);
+						sourceIndex = BlockingCollection<TaskBase>.TakeFromAny(takeables, out item, cancellationToken);
 						// TakeFromAny returns the index into takeables. When takeables is the
 						// completions-only array, the only possible index is 0, so 1..6 always
 						// means a task from one of the six executable sources.
-						if (num >= 1 && num <= 6)
+						if (sourceIndex >= 1 && sourceIndex <= 6)
 						{
 							// Skips tasks that were snoozed, already started or otherwise moved on
 							// while queued. moveToFront adds a second reference to topTasks, so
@@ -1053,7 +1053,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 								runGate.Reset();
 							}
 						}
-						else if (num == 0)
+						else if (sourceIndex == 0)
 						{
 							try
 							{
@@ -1069,9 +1069,9 @@ namespace TelvoVan.VaCodeInspections.PWServer
 									finishedTasks.Add(item);
 								}
 							}
-							catch (Exception ex2)
+							catch (Exception ex)
 							{
-								PwServerLog.LogError("Queue", string.Format("OnDone failed for task '{0}': {1}", item.Name, ex2));
+								PwServerLog.LogError("Queue", string.Format("OnDone failed for task '{0}': {1}", item.Name, ex));
 							}
 						}
 					}
@@ -1135,9 +1135,9 @@ namespace TelvoVan.VaCodeInspections.PWServer
 					while (drainable.TryTake(out _)) { }
 				}
 
-				foreach (TaskBase item2 in runningTasks.GetTasks())
+				foreach (TaskBase task in runningTasks.GetTasks())
 				{
-					(item2 as ProjectItemTask)?.KillServer();
+					(task as ProjectItemTask)?.KillServer();
 				}
 
 				runningTasks.RemoveAll(concurrencyLimit);
