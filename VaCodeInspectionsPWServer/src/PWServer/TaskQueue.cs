@@ -622,8 +622,8 @@ namespace TelvoVan.VaCodeInspections.PWServer
 		}
 
 		/// <summary>
-		/// The result is always between 1 and maximum. For example, with maximum = 10, Stage3 gives
-		/// 3, Stage4 gives 2, and Stage1 gives 1. A maximum below 1 is raised to 1.
+		/// The result is always between 1 and maximum. For example, with maximum = 10, Third gives
+		/// 3, Quarter gives 2, and One gives 1. A maximum below 1 is raised to 1.
 		/// </summary>
 		internal static int ComputeConcurrency(WorkerStage stage, int requested, int maximum)
 		{
@@ -634,14 +634,14 @@ namespace TelvoVan.VaCodeInspections.PWServer
 
 			int value = stage switch
 			{
-				WorkerStage.Stage0 => maximum,
-				WorkerStage.Stage1 => 1,
-				WorkerStage.Stage2 => maximum / 2,
-				WorkerStage.Stage3 => maximum / 3,
-				WorkerStage.Stage4 => maximum / 4,
-				WorkerStage.Stage5 => maximum * 2 / 3,
-				WorkerStage.Stage6 => maximum * 3 / 4,
-				WorkerStage.Stage7 => requested > 0 ? requested : maximum,
+				WorkerStage.All => maximum,
+				WorkerStage.One => 1,
+				WorkerStage.Half => maximum / 2,
+				WorkerStage.Third => maximum / 3,
+				WorkerStage.Quarter => maximum / 4,
+				WorkerStage.TwoThirds => maximum * 2 / 3,
+				WorkerStage.ThreeQuarters => maximum * 3 / 4,
+				WorkerStage.Custom => requested > 0 ? requested : maximum,
 				_ => maximum,
 			};
 
@@ -659,8 +659,8 @@ namespace TelvoVan.VaCodeInspections.PWServer
 		}
 
 		/// <summary>
-		/// The result is always between 0 and maximum. For example, with maximum = 10, Stage8 gives
-		/// 9 and Stage7 gives requested clamped to 0..10. Unknown stages give 0.
+		/// The result is always between 0 and maximum. For example, with maximum = 10, AllButOne gives
+		/// 9 and Custom gives requested clamped to 0..10. Unknown stages give 0.
 		/// </summary>
 		internal static int ComputeLimit(QueueStage stage, int requested, int maximum)
 		{
@@ -671,15 +671,15 @@ namespace TelvoVan.VaCodeInspections.PWServer
 
 			int value = stage switch
 			{
-				QueueStage.Stage0 => maximum,
-				QueueStage.Stage8 => maximum - 1,
-				QueueStage.Stage1 => 0,
-				QueueStage.Stage2 => maximum / 2,
-				QueueStage.Stage3 => maximum / 3,
-				QueueStage.Stage4 => maximum / 4,
-				QueueStage.Stage5 => maximum * 2 / 3,
-				QueueStage.Stage6 => maximum * 3 / 4,
-				QueueStage.Stage7 => requested,
+				QueueStage.All => maximum,
+				QueueStage.AllButOne => maximum - 1,
+				QueueStage.Zero => 0,
+				QueueStage.Half => maximum / 2,
+				QueueStage.Third => maximum / 3,
+				QueueStage.Quarter => maximum / 4,
+				QueueStage.TwoThirds => maximum * 2 / 3,
+				QueueStage.ThreeQuarters => maximum * 3 / 4,
+				QueueStage.Custom => requested,
 				_ => 0,
 			};
 

@@ -3,13 +3,13 @@ namespace TelvoVan.VaCodeInspections.PWServer {
     /// <summary>
     /// Values are explicit integers from 0 to 7.
     /// </summary>
-    Stage0 = 0,
-    Stage1 = 1,
-    Stage2 = 2,
-    Stage3 = 3,
-    Stage4 = 4,
-    Stage5 = 5,
-    Stage6 = 6,
-    Stage7 = 7,
+    All = 0,
+    One = 1,
+    Half = 2,
+    Third = 3,
+    Quarter = 4,
+    TwoThirds = 5,
+    ThreeQuarters = 6,
+    Custom = 7,
   }
 }
