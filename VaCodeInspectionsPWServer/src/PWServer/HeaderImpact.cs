@@ -8,7 +8,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 		public int Id;
 
 		/// <summary>
-		/// When merged, this is set to the number of headers, not the number of affected files.
+		/// When merged, this is set to the count of the merged ItemIds.
 		/// </summary>
 		public int FileCount;
 
@@ -18,7 +18,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 		/// A merge replaces these lists with new ones, so a list a caller passed in is not changed
 		/// afterwards.
 		/// </summary>
-		public List<int> HeaderIds;
+		public List<int> ItemIds;
 
 		public List<int> FileIds;
 

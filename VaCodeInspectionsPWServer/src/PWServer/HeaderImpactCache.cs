@@ -20,47 +20,47 @@ namespace TelvoVan.VaCodeInspections.PWServer
 		private static int nextId = 1;
 
 		/// <summary>
-		/// Records a header change. If its headers overlap an entry not yet handed out, they are merged into that entry.
+		/// Records a header change. If its affected items overlap an entry not yet handed out, they are merged into that entry.
 		/// </summary>
 		/// <returns>The id of the entry</returns>
-		public static int Remember(int fileCount, string message, List<int> headerIds, List<int> fileIds)
+		public static int Remember(int fileCount, string message, List<int> itemIds, List<int> fileIds)
 		{
-			headerIds = headerIds ?? new List<int>();
+			itemIds = itemIds ?? new List<int>();
 			fileIds = fileIds ?? new List<int>();
 			lock (syncRoot)
 			{
-				if (headerIds.Count > 0)
+				if (itemIds.Count > 0)
 				{
-					foreach (HeaderImpact item in entries)
+					foreach (HeaderImpact entry in entries)
 					{
-						// The closure captures headerIds after the null default is applied above,
+						// The closure captures itemIds after the null default is applied above,
 						// so it never sees null.
-						if (!item.IsReturned && item.HeaderIds != null && item.HeaderIds.Any((int file) => headerIds.Contains(file)))
+						if (!entry.IsReturned && entry.ItemIds != null && entry.ItemIds.Any((int itemId) => itemIds.Contains(itemId)))
 						{
-							item.HeaderIds = item.HeaderIds.Union(headerIds).ToList();
-							item.FileIds = (item.FileIds ?? new List<int>()).Union(fileIds).ToList();
-							item.FileCount = item.HeaderIds.Count;
-							item.Message = string.Format("A header change affects {0} file{1}. The answer is remembered for this header.", item.FileCount, (item.FileCount == 1) ? "" : "s");
-							return item.Id;
+							entry.ItemIds = entry.ItemIds.Union(itemIds).ToList();
+							entry.FileIds = (entry.FileIds ?? new List<int>()).Union(fileIds).ToList();
+							entry.FileCount = entry.ItemIds.Count;
+							entry.Message = string.Format("A header change affects {0} file{1}. The answer is remembered for this header.", entry.FileCount, (entry.FileCount == 1) ? "" : "s");
+							return entry.Id;
 						}
 					}
 				}
-				int num = nextId++;
+				int id = nextId++;
 				entries.Add(new HeaderImpact
 				{
-					Id = num,
+					Id = id,
 					FileCount = fileCount,
 					Message = message,
-					HeaderIds = headerIds,
+					ItemIds = itemIds,
 					FileIds = fileIds
 				});
 				// The list is in insertion order, so removing from the front drops the oldest
 				// entries. Merged entries do not move to the back.
-				while (entries.Count > 20)
+				while (entries.Count > MaxEntries)
 				{
 					entries.RemoveAt(0);
 				}
-				return num;
+				return id;
 			}
 		}
 
@@ -71,9 +71,9 @@ namespace TelvoVan.VaCodeInspections.PWServer
 			{
 				// Marking entries as returned freezes their contents, so a caller holding the
 				// snapshot does not see them change through later merges.
-				foreach (HeaderImpact item in entries)
+				foreach (HeaderImpact entry in entries)
 				{
-					item.IsReturned = true;
+					entry.IsReturned = true;
 				}
 				return new List<HeaderImpact>(entries);
 			}
@@ -86,7 +86,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 			// entry instead of merging.
 			lock (syncRoot)
 			{
-				HeaderImpact impact = entries.FirstOrDefault((HeaderImpact l) => l.Id == id);
+				HeaderImpact impact = entries.FirstOrDefault((HeaderImpact entry) => entry.Id == id);
 				if (impact != null)
 				{
 					entries.Remove(impact);

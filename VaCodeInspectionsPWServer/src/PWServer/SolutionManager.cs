@@ -1473,7 +1473,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
         public static void AnswerFanOutQuestion(int questionId, int answer)
         {
             HeaderImpact impact = HeaderImpactCache.TakeById(questionId);
-            if (impact == null || impact.HeaderIds == null || impact.HeaderIds.Count == 0)
+            if (impact == null || impact.ItemIds == null || impact.ItemIds.Count == 0)
             {
                 return;
             }
@@ -1499,9 +1499,9 @@ namespace TelvoVan.VaCodeInspections.PWServer
                 {
                     using (PWCIDbContext db = database.CreateContext())
                     {
-                        // HeaderIds holds project item ids, namely the affected items recorded
-                        // when the question was parked.
-                        List<int> itemIds = impact.HeaderIds;
+                        // ItemIds holds the ids of the affected project items recorded when
+                        // the question was parked.
+                        List<int> itemIds = impact.ItemIds;
                         List<dbProjectItem> items = db.ProjectItems
                             .Include(pi => pi.File)
                             .Include(pi => pi.Project)
