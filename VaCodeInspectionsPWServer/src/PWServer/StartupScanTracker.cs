@@ -15,7 +15,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 	{
 		/// <summary>
 		/// These five names are the keys under which the first-scan figures are stored as
-		/// variables, and they must match the literals used when loading and saving.
+		/// variables.
 		/// </summary>
 		internal const string FirstScanItems = "FirstScanItems";
 
@@ -95,22 +95,22 @@ namespace TelvoVan.VaCodeInspections.PWServer
 			{
 				// The database reads happen outside the lock, so the lock is held only while the
 				// fields are assigned.
-				string value = context.Vars.Find(new object[1] { "FirstScanItems" })?.Value;
-				string value2 = context.Vars.Find(new object[1] { "FirstScan_ms" })?.Value;
-				string value3 = context.Vars.Find(new object[1] { "FirstScanAt" })?.Value;
-				string value4 = context.Vars.Find(new object[1] { "FirstScanSlotsBusy_ms" })?.Value;
-				string value5 = context.Vars.Find(new object[1] { "FirstScanSlotsCap_ms" })?.Value;
+				string itemsText = context.Vars.Find(FirstScanItems)?.Value;
+				string msText = context.Vars.Find(FirstScan_ms)?.Value;
+				string atText = context.Vars.Find(FirstScanAt)?.Value;
+				string busyMsText = context.Vars.Find(FirstScanSlotsBusy_ms)?.Value;
+				string capMsText = context.Vars.Find(FirstScanSlotsCap_ms)?.Value;
 				lock (syncRoot)
 				{
-					long result;
-					savedItems = (long.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out result) ? result : 0);
-					long result2;
-					savedMs = (long.TryParse(value2, NumberStyles.Integer, CultureInfo.InvariantCulture, out result2) ? result2 : 0);
-					long result3;
-					savedSlotsBusyMs = (long.TryParse(value4, NumberStyles.Integer, CultureInfo.InvariantCulture, out result3) ? result3 : 0);
-					long result4;
-					savedSlotsCapMs = (long.TryParse(value5, NumberStyles.Integer, CultureInfo.InvariantCulture, out result4) ? result4 : 0);
-					savedAt = value3 ?? "";
+					long items;
+					savedItems = (long.TryParse(itemsText, NumberStyles.Integer, CultureInfo.InvariantCulture, out items) ? items : 0);
+					long ms;
+					savedMs = (long.TryParse(msText, NumberStyles.Integer, CultureInfo.InvariantCulture, out ms) ? ms : 0);
+					long busyMs;
+					savedSlotsBusyMs = (long.TryParse(busyMsText, NumberStyles.Integer, CultureInfo.InvariantCulture, out busyMs) ? busyMs : 0);
+					long capMs;
+					savedSlotsCapMs = (long.TryParse(capMsText, NumberStyles.Integer, CultureInfo.InvariantCulture, out capMs) ? capMs : 0);
+					savedAt = atText ?? "";
 				}
 			}
 			catch
@@ -139,7 +139,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 				startBusyTicks = Interlocked.Read(ref SessionStats.QueueBusyTicks);
 				startCapacityTicks = Interlocked.Read(ref SessionStats.QueueCapacityTicks);
 			}
-			PwServerLog.LogDetail("Startup", (firstScan ? "first scan" : "startup catch-up") + " started.");
+			PwServerLog.LogDetail("Startup", (firstScan ? FirstScanLabel : CatchUpLabel) + " started.");
 		}
 
 		/// <summary>
@@ -182,22 +182,22 @@ namespace TelvoVan.VaCodeInspections.PWServer
 				firstReport = !reported;
 				reported = true;
 			}
-			string text = (firstScan ? "first scan" : "startup catch-up");
+			string label = (firstScan ? FirstScanLabel : CatchUpLabel);
 			if (firstReport)
 			{
 				if (items == 0L)
 				{
-					PwServerLog.LogInfo("Startup", AssignFirstLetterToUpper(text) + " complete: nothing needed reparsing (" + FormatDuration(elapsedMs) + ").");
+					PwServerLog.LogInfo("Startup", Capitalize(label) + " complete: nothing needed reparsing (" + FormatDuration(elapsedMs) + ").");
 				}
 				else
 				{
 					// items is nonzero in this branch, so the average cannot divide by zero.
-					PwServerLog.LogInfo("Startup", string.Format("{0} complete: {1} item(s) in {2}", AssignFirstLetterToUpper(text), items, FormatDuration(elapsedMs)) + string.Format(" (avg {0} ms/item{1}).", elapsedMs / items, FormatSlotUsage(busyMs, capMs)));
+					PwServerLog.LogInfo("Startup", string.Format("{0} complete: {1} item(s) in {2}", Capitalize(label), items, FormatDuration(elapsedMs)) + string.Format(" (avg {0} ms/item{1}).", elapsedMs / items, FormatSlotUsage(busyMs, capMs)));
 				}
 			}
 			else
 			{
-				PwServerLog.LogInfo("Startup", string.Format("{0}: a later solution batch added {1} item(s); total now {2} in {3}.", AssignFirstLetterToUpper(text), added, items, FormatDuration(elapsedMs)));
+				PwServerLog.LogInfo("Startup", string.Format("{0}: a later solution batch added {1} item(s); total now {2} in {3}.", Capitalize(label), added, items, FormatDuration(elapsedMs)));
 			}
 			// Only a first scan that actually parsed something is stored; a catch-up, or a scan
 			// with nothing to parse, leaves the stored figures alone.
@@ -242,7 +242,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 			}
 			if (counted)
 			{
-				PwServerLog.LogInfo("Startup", AssignFirstLetterToUpper(firstScan ? "first scan" : "startup catch-up") + " interrupted by the user" + string.Format(" ({0}) after {1} item(s) in {2}; the parsing continues, but this load has no clean figure.", reason, items, FormatDuration(elapsedMs)));
+				PwServerLog.LogInfo("Startup", Capitalize(firstScan ? FirstScanLabel : CatchUpLabel) + " interrupted by the user" + string.Format(" ({0}) after {1} item(s) in {2}; the parsing continues, but this load has no clean figure.", reason, items, FormatDuration(elapsedMs)));
 			}
 			else
 			{
@@ -294,7 +294,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 			{
 				// Example: 3000 ms busy out of 4000 ms capacity gives ", slots 75% busy". A
 				// capacity of 0 adds nothing, which avoids a division by zero.
-				return string.Format(CultureInfo.InvariantCulture, ", slots {0:0}% busy", 100.0 * (double)busyMs / (double)capacityMs);
+				return string.Format(CultureInfo.InvariantCulture, ", slots {0:0}% busy", 100.0 * busyMs / capacityMs);
 			}
 			return "";
 		}
@@ -307,14 +307,14 @@ namespace TelvoVan.VaCodeInspections.PWServer
 		{
 			if (database != null)
 			{
-				string value = DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture);
+				string scanAt = DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture);
 				try
 				{
-					database.SetVariable("FirstScanItems", items.ToString(CultureInfo.InvariantCulture));
-					database.SetVariable("FirstScan_ms", elapsedMs.ToString(CultureInfo.InvariantCulture));
-					database.SetVariable("FirstScanAt", value);
-					database.SetVariable("FirstScanSlotsBusy_ms", busyMs.ToString(CultureInfo.InvariantCulture));
-					database.SetVariable("FirstScanSlotsCap_ms", capacityMs.ToString(CultureInfo.InvariantCulture));
+					database.SetVariable(FirstScanItems, items.ToString(CultureInfo.InvariantCulture));
+					database.SetVariable(FirstScan_ms, elapsedMs.ToString(CultureInfo.InvariantCulture));
+					database.SetVariable(FirstScanAt, scanAt);
+					database.SetVariable(FirstScanSlotsBusy_ms, busyMs.ToString(CultureInfo.InvariantCulture));
+					database.SetVariable(FirstScanSlotsCap_ms, capacityMs.ToString(CultureInfo.InvariantCulture));
 				}
 				catch (Exception ex)
 				{
@@ -327,12 +327,12 @@ namespace TelvoVan.VaCodeInspections.PWServer
 					savedMs = elapsedMs;
 					savedSlotsBusyMs = busyMs;
 					savedSlotsCapMs = capacityMs;
-					savedAt = value;
+					savedAt = scanAt;
 				}
 			}
 		}
 
-		private static string AssignFirstLetterToUpper(string s)
+		private static string Capitalize(string s)
 		{
 			if (!string.IsNullOrEmpty(s))
 			{
@@ -353,10 +353,10 @@ namespace TelvoVan.VaCodeInspections.PWServer
 			}
 			if (ms < 60000)
 			{
-				return string.Format(CultureInfo.InvariantCulture, "{0:0.0} s", (double)ms / 1000.0);
+				return string.Format(CultureInfo.InvariantCulture, "{0:0.0} s", ms / 1000.0);
 			}
-			long num = ms / 1000;
-			return string.Format(CultureInfo.InvariantCulture, "{0}m {1:00}s", num / 60, num % 60);
+			long seconds = ms / 1000;
+			return string.Format(CultureInfo.InvariantCulture, "{0}m {1:00}s", seconds / 60, seconds % 60);
 		}
 	}
 }
