@@ -67,7 +67,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
                 long stamp;
                 if (!ProjectItemChangeTracker.stamps.TryGetValue(itemId, out stamp))
                 {
-                    return (long) 0;
+                    return 0;
                 }
                 return stamp;
             }
@@ -745,42 +745,42 @@ namespace TelvoVan.VaCodeInspections.PWServer
         /// </summary>
         public static string GetCanonicalPath(string path, string baseDir = null)
         {
-            string str1;
+            string combined;
 
             try
             {
-                str1 = path;
+                combined = path;
                 if (!string.IsNullOrWhiteSpace(baseDir))
                 {
                     // A rooted path passed as path wins over baseDir, because Path.Combine
                     // discards the base when the second argument is rooted.
-                    str1 = Path.Combine(baseDir, str1);
+                    combined = Path.Combine(baseDir, combined);
                 }
                 // Only absolute paths without '~' are cached. A relative path depends on the
                 // current directory, and '~' may be a short 8.3 name that GetFullPath does not
                 // expand, so neither has a stable result.
-                bool flag1 = ServerUtils.IsAbsolutePath(str1) && -1 == str1.IndexOf('~');
-                string result;
-                if (flag1 && SolutionManager.CanonicalPathCache.TryGetValue(str1, out result))
+                bool cacheable = ServerUtils.IsAbsolutePath(combined) && -1 == combined.IndexOf('~');
+                string cached;
+                if (cacheable && SolutionManager.CanonicalPathCache.TryGetValue(combined, out cached))
                 {
-                    return result;
+                    return cached;
                 }
                 // Example: "C:\Src\Proj\..\a.H\" becomes "c:\src\a.h". A relative path is resolved
                 // against the current directory.
-                string result1 = Path.GetFullPath(str1).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+                string canonical = Path.GetFullPath(combined).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                 if (OperatingSystem.IsWindows())
-                    result1 = result1.ToLower();
-                if (flag1)
+                    canonical = canonical.ToLower();
+                if (cacheable)
                 {
-                    SolutionManager.CanonicalPathCache[str1] = result1;
+                    SolutionManager.CanonicalPathCache[combined] = canonical;
                 }
-                return result1;
+                return canonical;
             }
             catch
             {
-                str1 = path;
+                combined = path;
             }
-            return str1;
+            return combined;
         }
 
         /// <summary>
@@ -1758,8 +1758,8 @@ namespace TelvoVan.VaCodeInspections.PWServer
             watch.Stop();
             Interlocked.Add(ref SessionStats.ManualReparseMs, watch.ElapsedMilliseconds);
             Interlocked.Increment(ref SessionStats.ManualReparses);
-            Interlocked.Add(ref SessionStats.QueuedFiles, (long)paths.Count);
-            Interlocked.Add(ref SessionStats.QueuedItems, (long)queuedCount);
+            Interlocked.Add(ref SessionStats.QueuedFiles, paths.Count);
+            Interlocked.Add(ref SessionStats.QueuedItems, queuedCount);
             SessionStats.StartSession();
             PwServerLog.LogInfo("Solution", string.Format("Reparse requested for {0} file(s): queued {1} item(s).", paths.Count, queuedCount));
             if (queuedCount > 0)
@@ -2007,7 +2007,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
                         Interlocked.Increment(ref SessionStats.FanoutRaised);
                         SessionStats.StartSession();
                         PwServerLog.LogInfo("Dependency", string.Format("Fan-out {0} > threshold {1}: policy=Ask -> parked question #{2}.", affectedIds.Count, threshold, questionId));
-                        return ((long)affectedIds.Count, passes);
+                        return (affectedIds.Count, passes);
                     }
                     if (allAnswered)
                     {
@@ -2044,7 +2044,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
                     {
                         db.SaveChanges();
                     }
-                    return ((long)affectedIds.Count, passes);
+                    return (affectedIds.Count, passes);
                 }
             }
 
@@ -2072,7 +2072,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
             {
                 PwServerLog.LogInfo("Queue", string.Format("Queued {0} item(s) for reparse at {1} priority: {2}.", queue.Count, priority, ProjectItemTask.SummarizeDirtyReasons(queue.Select(entry => entry.Reason))));
             }
-            return ((long)affectedIds.Count, passes);
+            return (affectedIds.Count, passes);
         }
     }
 }
