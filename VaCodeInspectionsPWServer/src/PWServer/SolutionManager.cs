@@ -1973,11 +1973,11 @@ namespace TelvoVan.VaCodeInspections.PWServer
                     foreach (int fileId in changedFileIds)
                     {
                         int remembered = FileStateRegistry.GetState(fileId);
-                        if (remembered != 0)
+                        if (remembered != FileStateRegistry.Clean)
                         {
                             answered++;
                         }
-                        if (remembered == 2)
+                        if (remembered == FileStateRegistry.Stale)
                         {
                             ignored++;
                         }
