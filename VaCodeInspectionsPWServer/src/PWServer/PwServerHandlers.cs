@@ -58,7 +58,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 			return new GetQueueState.ReturnValue
 			{
 				RunningCount = stats.RunningCount, ControlCount = stats.ControlCount, TopCount = stats.TopCount, HighCount = stats.HighCount,
-				NormalCount = stats.NormalCount, LowCount = stats.LowCount, Running = stats.Messages, RunState = stats.RunState,
+				NormalCount = stats.NormalCount, LowCount = stats.LowCount, Running = stats.RunningNames, RunState = stats.RunState,
 				Tasks = tasks, Messages = queue.DrainMessages(),
 			};
 		}

@@ -154,7 +154,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 
 			public int LowCount;
 
-			public List<string> Messages;
+			public List<string> RunningNames;
 
 			public PWQueueRunState RunState;
 
@@ -711,7 +711,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 			HighCount = highTasks.Count,
 			NormalCount = normalTasks.Count,
 			LowCount = lowTasks.Count,
-			Messages = runningTasks.GetNames(),
+			RunningNames = runningTasks.GetNames(),
 			RunState = runState,
 		};
 
