@@ -61,7 +61,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 
 		private volatile string projectName;
 
-		private readonly ProjectItemDirtyState requeuePriority;
+		private readonly ProjectItemDirtyState queueReason;
 
 		private ValueCache.Snapshot bufferSnapshot;
 
@@ -69,10 +69,10 @@ namespace TelvoVan.VaCodeInspections.PWServer
 
 		private volatile int fixesCount = -1;
 
-		public ProjectItemTask(dbProjectItem item, ProjectItemDirtyState reQueuePriority = ProjectItemDirtyState.NotDirty)
+		public ProjectItemTask(dbProjectItem item, ProjectItemDirtyState queueReason = ProjectItemDirtyState.NotDirty)
 		{
 			projectItem = item;
-			requeuePriority = reQueuePriority;
+			this.queueReason = queueReason;
 			CaptureProjectName();
 		}
 
@@ -151,7 +151,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 					// Show what we have, skip what isn't loaded.
 				}
 
-				string reason = DescribeDirtyState(requeuePriority);
+				string reason = DescribeDirtyState(queueReason);
 				if (!string.IsNullOrEmpty(reason))
 					sb.AppendLine("Reason: " + reason);
 
@@ -339,7 +339,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 
 			dbConfiguration configuration;
 			string projDir;
-			string projectNameHolder;
+			string ownerProjectName;
 			using (TimingScope.StartTiming26())
 			using (new WriteLockScope(InspectionDatabase.DatabaseLock))
 			using (TimingScope.StartTiming22())
@@ -364,7 +364,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 
 				// Find the owning project's ProjectFile path (if any), to compute project-relative display names.
 				var ownerProject = db.Projects.Find(item.ProjectId);
-				projectNameHolder = ownerProject?.Name;
+				ownerProjectName = ownerProject?.Name;
 				projDir = string.Empty;
 				if (ownerProject != null)
 				{
@@ -388,9 +388,9 @@ namespace TelvoVan.VaCodeInspections.PWServer
 					titleChanged = true;
 				}
 			}
-			if (String.IsNullOrEmpty(projectName) && !String.IsNullOrEmpty(projectNameHolder))
+			if (String.IsNullOrEmpty(projectName) && !String.IsNullOrEmpty(ownerProjectName))
 			{
-				projectName = projectNameHolder;
+				projectName = ownerProjectName;
 				titleChanged = true;
 			}
 			if (titleChanged)
@@ -456,28 +456,28 @@ namespace TelvoVan.VaCodeInspections.PWServer
 						UpdateIncludedFileAnchors(database, parseResults);
 					}
 
-					int fixesCountCnt = parseResults.Fixes?.Count ?? 0;
-					fixesCount = fixesCountCnt;
+					int fixCount = parseResults.Fixes?.Count ?? 0;
+					fixesCount = fixCount;
 					// Status codes of 100 and above count as failure; the uint cast also turns
 					// negative codes into large values, so they count as failure too.
 					parseFailed = (uint)parseResults.info.success >= 100u;
 					progressStatusString = !parseFailed
-						? $"{fixesCountCnt} fix{(fixesCountCnt == 1 ? "" : "es")}"
-						: $"{parseResults.info.success}, {fixesCountCnt} fix{(fixesCountCnt == 1 ? "" : "es")}";
+						? $"{fixCount} fix{(fixCount == 1 ? "" : "es")}"
+						: $"{parseResults.info.success}, {fixCount} fix{(fixCount == 1 ? "" : "es")}";
 					if (parseFailed)
 						parseFailureReason = parseResults.info.success.ToString();
 
-					string dirtyReasonHolder = DescribeDirtyState(requeuePriority);
-					string dirtyClause = string.IsNullOrEmpty(dirtyReasonHolder) ? "" : " [" + dirtyReasonHolder + "]";
+					string reasonText = DescribeDirtyState(queueReason);
+					string dirtyClause = string.IsNullOrEmpty(reasonText) ? "" : " [" + reasonText + "]";
 					if ((uint)parseResults.info.success >= 100u)
 					{
 						PwServerLog.LogWarning("Process",
-							$"item {_projectItemId} ({FilePath}){dirtyClause} finished with failure status={parseResults.info.success}, {fixesCountCnt} fix{(fixesCountCnt == 1 ? "" : "es")}");
+							$"item {_projectItemId} ({FilePath}){dirtyClause} finished with failure status={parseResults.info.success}, {fixCount} fix{(fixCount == 1 ? "" : "es")}");
 					}
 					else
 					{
 						PwServerLog.LogInfo("Process",
-							$"finished item {_projectItemId} ({FilePath}){dirtyClause}: status={parseResults.info.success}, {fixesCountCnt} fix{(fixesCountCnt == 1 ? "" : "es")}");
+							$"finished item {_projectItemId} ({FilePath}){dirtyClause}: status={parseResults.info.success}, {fixCount} fix{(fixCount == 1 ? "" : "es")}");
 					}
 					LogStderrMessages(parseResults.info.debug_stderr);
 				}
@@ -541,7 +541,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 									// A cancelled item keeps the reason it was queued for, or
 									// ParseFailed when it had none, so that it is picked up again
 									// later.
-									ownItem.DirtyState |= requeuePriority != ProjectItemDirtyState.NotDirty ? requeuePriority : ProjectItemDirtyState.ParseFailed;
+									ownItem.DirtyState |= queueReason != ProjectItemDirtyState.NotDirty ? queueReason : ProjectItemDirtyState.ParseFailed;
 									SolutionManager.ProjectItemChangeTracker.MarkChanged(ownItem);
 									db.SaveChanges();
 								}
@@ -599,7 +599,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 		{
 			byte[] debug_stdout_data = null;
 			byte[] debug_yaml_data = null;
-			if (PwServerState.Instance.IsAccepting)
+			if (PwServerState.Instance.StoreDebugOutput)
 			{
 				int debug_stdout_orig_size;
 				int debug_yaml_orig_size;
@@ -608,8 +608,8 @@ namespace TelvoVan.VaCodeInspections.PWServer
 					debug_stdout_data = ServerUtils.CompressText(parseResults.info.debug_stdout, out debug_stdout_orig_size);
 					debug_yaml_data = ServerUtils.CompressText(parseResults.info.debug_yaml, out debug_yaml_orig_size);
 				}
-				Interlocked.Add(ref SessionStats.BytesIn, (long)(debug_stdout_orig_size + debug_yaml_orig_size));
-				Interlocked.Add(ref SessionStats.BytesOut, (long)((debug_stdout_data?.Length ?? 0) + (debug_yaml_data?.Length ?? 0)));
+				Interlocked.Add(ref SessionStats.BytesIn, debug_stdout_orig_size + debug_yaml_orig_size);
+				Interlocked.Add(ref SessionStats.BytesOut, (debug_stdout_data?.Length ?? 0) + (debug_yaml_data?.Length ?? 0));
 			}
 
 			using (new WriteLockScope(InspectionDatabase.DatabaseLock))
@@ -801,7 +801,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 				command.CommandText = "INSERT INTO ProjectItemDependencies (ProjectItemId, DependsOnFileId, DependencyType) VALUES ($item, $file, $type)";
 				AddParameter("$item", _projectItemId);
 				DbParameter fileParameter = AddParameter("$file", 0);
-				AddParameter("$type", 1);
+				AddParameter("$type", (int)ProjectItemDependencyType.IncludedFile);
 				// One prepared statement is run once per file with only the file id changed; it
 				// runs in the caller's transaction.
 				command.Prepare();
@@ -819,7 +819,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 		/// </summary>
 		private bool ConfirmBeforeParsing()
 		{
-			if (!PwServerState.Instance.IsRunning)
+			if (!PwServerState.Instance.ConfirmEachParse)
 				return true;
 
 			string previousStatus = progressStatusString;
@@ -892,10 +892,10 @@ namespace TelvoVan.VaCodeInspections.PWServer
 				using (TimingScope.StartTiming3())
 				{
 					InvokeOnServer.RegisterServerRestartingCallback(instanceName, OnServerRestarting);
-					tempDir = Path.Combine(PwServerState.Instance.ErrorText, $"CIPW_{_projectItemId}");
+					tempDir = Path.Combine(PwServerState.Instance.TempDir, $"CIPW_{_projectItemId}");
 					using (TimingScope.StartTiming7())
 					{
-						SourceManager_client.Initialize(tempDir, PwServerState.Instance.IsStopping);
+						SourceManager_client.Initialize(tempDir, PwServerState.Instance.ConfirmFlagToParser);
 					}
 					using (TimingScope.StartTiming8())
 					{
@@ -957,10 +957,10 @@ namespace TelvoVan.VaCodeInspections.PWServer
 						AttachChildProcess(instanceName);
 
 					string error = null;
-					// 5 and 16 are always set; 8 is added when the configuration reads UTF-8
-					// without a BOM (DefaultUtf8 when there is no configuration), and 32 when the
-					// local cache is off.
-					ParseFlags flags = (ParseFlags)(5 | ((configuration?.UTF8IfNoBom ?? DefaultUtf8) ? 8 : 0) | 16 | (ParserDefaults.UseLocalCache ? 0 : 32));
+					// Check, Fixes and Includes are always set; Utf8IfNoBom is added when the
+					// configuration reads UTF-8 without a BOM (DefaultUtf8 when there is no
+					// configuration), and NoLocalCache when the local cache is off.
+					ParseFlags flags = ParseFlags.Check | ParseFlags.Fixes | ((configuration?.UTF8IfNoBom ?? DefaultUtf8) ? ParseFlags.Utf8IfNoBom : ParseFlags.None) | ParseFlags.Includes | (ParserDefaults.UseLocalCache ? ParseFlags.None : ParseFlags.NoLocalCache);
 					Dictionary<string, string> bufferValues = bufferSnapshot.GetValues();
 					ParseResultsSketch parseResults;
 					using (TimingScope.StartTiming5())
@@ -1129,9 +1129,9 @@ namespace TelvoVan.VaCodeInspections.PWServer
 		}
 
 		/// <summary>Raises the child server to normal priority once a normal-priority slot is free.</summary>
-		internal override void Write(TaskBase task, bool skip)
+		internal override void Write(TaskBase task, bool added)
 		{
-			if (skip)
+			if (added)
 				return;
 
 			System.Diagnostics.Process child = childProcess;

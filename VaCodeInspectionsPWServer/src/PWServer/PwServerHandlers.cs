@@ -58,7 +58,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 			return new GetQueueState.ReturnValue
 			{
 				RunningCount = stats.RunningCount, ControlCount = stats.ControlCount, TopCount = stats.TopCount, HighCount = stats.HighCount,
-				NormalCount = stats.NormalCount, LowCount = stats.LowCount, Running = stats.Messages, RunState = stats.RunState,
+				NormalCount = stats.NormalCount, LowCount = stats.LowCount, Running = stats.RunningNames, RunState = stats.RunState,
 				Tasks = tasks, Messages = queue.DrainMessages(),
 			};
 		}
@@ -121,7 +121,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 			using (state.AcquireWriteLock())
 			{
 				state.CheckerSettings = config;
-				state.ProjectText = hashId;
+				state.CheckersConfigHashId = hashId;
 			}
 			SolutionManager.PersistCheckersConfig(config);
 		}
@@ -138,11 +138,11 @@ namespace TelvoVan.VaCodeInspections.PWServer
 			PwServerState state = PwServerState.Instance;
 			using (state.AcquireWriteLock())
 			{
-				state.TimeoutSeconds = m.FanoutThreshold ?? state.TimeoutSeconds;
-				state.Count = m.FanoutPolicy ?? state.Count;
-				state.IsRunning = m.ConfirmEachParse ?? state.IsRunning;
-				state.IsStopping = m.ConfirmFlagToParser ?? state.IsStopping;
-				state.IsAccepting = m.StoreDebugOutput ?? state.IsAccepting;
+				state.FanoutThreshold = m.FanoutThreshold ?? state.FanoutThreshold;
+				state.FanoutPolicy = m.FanoutPolicy ?? state.FanoutPolicy;
+				state.ConfirmEachParse = m.ConfirmEachParse ?? state.ConfirmEachParse;
+				state.ConfirmFlagToParser = m.ConfirmFlagToParser ?? state.ConfirmFlagToParser;
+				state.StoreDebugOutput = m.StoreDebugOutput ?? state.StoreDebugOutput;
 			}
 		}
 
@@ -150,13 +150,13 @@ namespace TelvoVan.VaCodeInspections.PWServer
 		{
 			_ = Database;
 			using (new ReadLockScope(InspectionDatabase.DatabaseLock))
-				return new ExportDb.ReturnValue { Ok = PWCIDbContext.ExportDatabase(PwServerState.Instance.InputText, m.TargetPath) };
+				return new ExportDb.ReturnValue { Ok = PWCIDbContext.ExportDatabase(PwServerState.Instance.DatabasePath, m.TargetPath) };
 		}
 
 		public static BackupDb.ReturnValue BackupDb(BackupDb m)
 		{
 			_ = Database;
-			return new BackupDb.ReturnValue { BackupPath = PWCIDbContext.BackupDatabase(PwServerState.Instance.InputText) };
+			return new BackupDb.ReturnValue { BackupPath = PWCIDbContext.BackupDatabase(PwServerState.Instance.DatabasePath) };
 		}
 
 		public static CollectSupportInfo.ReturnValue CollectSupportInfo(CollectSupportInfo m)

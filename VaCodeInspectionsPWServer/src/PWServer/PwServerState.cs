@@ -4,28 +4,28 @@ using System.Threading;
 
 namespace TelvoVan.VaCodeInspections.PWServer {
   internal class PwServerState: LockedBase {
-    public string ServerName;
-    public string ServerLabel;
-    public string ServerKey;
-    public Guid ServerId;
-    public string SourceText;
-    public string TargetText;
-    public string OutputText;
-    public string InputText;
-    public string LastMessage;
-    public string ErrorText;
+    public string SolutionName;
+    public string SolutionDir;
+    public string SolutionFilePath;
+    public Guid SolutionId;
+    public string CacheDir;
+    public string SolutionCacheDir;
+    public string DatabaseDir;
+    public string DatabasePath;
+    public string TargetName;
+    public string TempDir;
     public CheckersConfig CheckerSettings = null;
-    public string ProjectText = null;
-    public int Count;
-    public volatile bool IsRunning = false;
-    public volatile bool IsStopping = false;
+    public string CheckersConfigHashId = null;
+    public int FanoutPolicy;
+    public volatile bool ConfirmEachParse = false;
+    public volatile bool ConfirmFlagToParser = false;
     public volatile bool IsReady = false;
-    public bool IsDirty = false;
+    public bool AcceptAsNew = false;
     public Mutex InstanceMutex;
-    public volatile bool IsConnected = false;
-    public volatile bool IsBusy = false;
-    public volatile bool IsClosed = false;
-    public bool IsEnabled = false;
+    public volatile bool IsDatabaseLockedElsewhere = false;
+    public volatile bool IsRecovered = false;
+    public volatile bool IsDatabaseEmpty = false;
+    public bool IsUpdateBatchOpen = false;
 
     /// <summary>
     /// Takes the mutex out of the field before releasing it, so a second call finds null and does
@@ -45,8 +45,8 @@ namespace TelvoVan.VaCodeInspections.PWServer {
     public bool IsActive = true;
     public string DatabaseName = PWCIDbContext.dbName;
     public string TempFolder = "temp";
-    public int TimeoutSeconds = 20;
-    public volatile bool IsAccepting = true;
+    public int FanoutThreshold = 20;
+    public volatile bool StoreDebugOutput = true;
     /// <summary>
     /// Pending updates are keyed by solution and project; the SortedList keeps each project's
     /// updates ordered by their integer key, whatever order they arrive in.

@@ -67,7 +67,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
                 long stamp;
                 if (!ProjectItemChangeTracker.stamps.TryGetValue(itemId, out stamp))
                 {
-                    return (long) 0;
+                    return 0;
                 }
                 return stamp;
             }
@@ -128,34 +128,34 @@ namespace TelvoVan.VaCodeInspections.PWServer
                 state.ReleaseInstanceMutex();
                 try
                 {
-                    state.ServerName = request.SolutionName;
-                    state.ServerKey = Path.GetFullPath(request.SolutionFilePath);
-                    state.ServerLabel = Path.GetDirectoryName(state.ServerKey);
-                    state.ServerId = request.SolutionId;
+                    state.SolutionName = request.SolutionName;
+                    state.SolutionFilePath = Path.GetFullPath(request.SolutionFilePath);
+                    state.SolutionDir = Path.GetDirectoryName(state.SolutionFilePath);
+                    state.SolutionId = request.SolutionId;
                     string cacheDir = Path.Combine(Path.GetFullPath(request.CacheRoot), PwServerState.DbIdentifier);
                     string intermediateDir = NormalizeSubdirectory(request.IntermediateSubdir);
-                    state.SourceText = intermediateDir == null ? cacheDir : Path.Combine(cacheDir, intermediateDir);
-                    state.LastMessage = request.TargetName;
+                    state.CacheDir = intermediateDir == null ? cacheDir : Path.Combine(cacheDir, intermediateDir);
+                    state.TargetName = request.TargetName;
                     // Active requires a name, a solution path, a non-empty id and a cache folder.
                     // When any of these is missing, no folders or mutex are created.
-                    state.IsActive = !string.IsNullOrEmpty(state.ServerName) && !string.IsNullOrEmpty(state.ServerKey) && state.ServerId != Guid.Empty && !string.IsNullOrEmpty(state.SourceText);
+                    state.IsActive = !string.IsNullOrEmpty(state.SolutionName) && !string.IsNullOrEmpty(state.SolutionFilePath) && state.SolutionId != Guid.Empty && !string.IsNullOrEmpty(state.CacheDir);
                     if (state.IsActive)
                     {
                         // The folder name combines a sanitized solution name with a hash of the
                         // lowercased solution path. Two solutions with the same name in different
                         // places therefore get separate databases, and changes in path case do not
                         // split one solution's database.
-                        state.TargetText = Path.Combine(state.SourceText, ServerUtils.SanitizeFileName(state.ServerName, '_') + "_" + ServerUtils.ComputeSha256Folded(state.ServerKey.ToLowerInvariant()));
+                        state.SolutionCacheDir = Path.Combine(state.CacheDir, ServerUtils.SanitizeFileName(state.SolutionName, '_') + "_" + ServerUtils.ComputeSha256Folded(state.SolutionFilePath.ToLowerInvariant()));
                         string databaseSubdir = NormalizeSubdirectory(request.DatabaseSubdir);
-                        state.OutputText = databaseSubdir == null ? state.TargetText : Path.Combine(state.TargetText, databaseSubdir);
-                        state.InputText = Path.Combine(state.OutputText, PWCIDbContext.dbName);
-                        Directory.CreateDirectory(state.OutputText);
-                        state.ErrorText = Path.Combine(state.OutputText, state.TempFolder);
-                        Directory.CreateDirectory(state.ErrorText);
+                        state.DatabaseDir = databaseSubdir == null ? state.SolutionCacheDir : Path.Combine(state.SolutionCacheDir, databaseSubdir);
+                        state.DatabasePath = Path.Combine(state.DatabaseDir, PWCIDbContext.dbName);
+                        Directory.CreateDirectory(state.DatabaseDir);
+                        state.TempDir = Path.Combine(state.DatabaseDir, state.TempFolder);
+                        Directory.CreateDirectory(state.TempDir);
                         // The mutex name is derived from a hash of the lowercased database folder
                         // and uses the Global\ prefix. This makes it machine-wide, so a second
                         // server process opening the same database fails to acquire it.
-                        string mutexName = "Global\\VaPWCI_" + ServerUtils.ComputeSha256Folded(state.TargetText.ToLowerInvariant());
+                        string mutexName = "Global\\VaPWCI_" + ServerUtils.ComputeSha256Folded(state.SolutionCacheDir.ToLowerInvariant());
                         Mutex mutex = new Mutex(false, mutexName);
                         try
                         {
@@ -170,14 +170,14 @@ namespace TelvoVan.VaCodeInspections.PWServer
                         if (state.IsActive)
                         {
                             state.InstanceMutex = mutex;
-                            state.IsConnected = false;
+                            state.IsDatabaseLockedElsewhere = false;
                         }
                         else
                         {
                             // When the mutex is owned elsewhere, the handle is disposed and the
-                            // server is marked connected rather than active, so this instance does
-                            // not open the database.
-                            state.IsConnected = true;
+                            // server is marked as locked out rather than active, so this instance
+                            // does not open the database.
+                            state.IsDatabaseLockedElsewhere = true;
                             mutex.Dispose();
                         }
                     }
@@ -192,9 +192,9 @@ namespace TelvoVan.VaCodeInspections.PWServer
             using (ReadLockScope readLock = state.AcquireReadLock())
             {
                 initialized = state.IsActive;
-                solutionName = state.ServerName;
-                targetName = state.LastMessage;
-                databaseDir = state.OutputText;
+                solutionName = state.SolutionName;
+                targetName = state.TargetName;
+                databaseDir = state.DatabaseDir;
             }
             if (initialized)
             {
@@ -246,8 +246,8 @@ namespace TelvoVan.VaCodeInspections.PWServer
             string solutionFile, solutionDir, newBase;
             using (ReadLockScope readLock = state.AcquireReadLock())
             {
-                solutionFile = state.ServerKey;
-                solutionDir = state.ServerLabel;
+                solutionFile = state.SolutionFilePath;
+                solutionDir = state.SolutionDir;
             }
             // The directory captured at initialization is preferred. The directory of the solution
             // file is the fallback.
@@ -469,7 +469,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
             int deleted, failed;
             using (ReadLockScope readLock = state.AcquireReadLock())
             {
-                tempDir = state.ErrorText;
+                tempDir = state.TempDir;
             }
             if (string.IsNullOrWhiteSpace(tempDir) || !Directory.Exists(tempDir))
             {
@@ -536,10 +536,10 @@ namespace TelvoVan.VaCodeInspections.PWServer
                             PwServerLog.LogInfo("Solution", string.Format("Reconciled {0} item(s) whose results reflected unsaved buffers no longer present.", reconciled));
                         }
                     }
-                    // IsClosed means the database has no files yet. The import uses the same test
+                    // IsDatabaseEmpty means the database has no files yet. The import uses the same test
                     // to detect a first import.
-                    PwServerState.Instance.IsClosed = !db.Files.Any();
-                    PwServerState.Instance.IsBusy = true;
+                    PwServerState.Instance.IsDatabaseEmpty = !db.Files.Any();
+                    PwServerState.Instance.IsRecovered = true;
                 }
             }
         }
@@ -596,13 +596,13 @@ namespace TelvoVan.VaCodeInspections.PWServer
             using (WriteLockScope writeLock = state.AcquireWriteLock())
             {
                 state.PendingUpdates.Clear();
-                state.IsEnabled = true;
-                state.IsDirty = acceptAsNew;
+                state.IsUpdateBatchOpen = true;
+                state.AcceptAsNew = acceptAsNew;
             }
         }
 
         /// <summary>
-        /// Stores one part of a project's update. It is ignored unless a batch is open (IsEnabled).
+        /// Stores one part of a project's update. It is ignored unless a batch is open (IsUpdateBatchOpen).
         /// Parts are keyed by project name and Guid, so a malformed Guid falls back to Guid.Empty.
         /// </summary>
         public static void QueueSolutionProject(UpdateSolutionProject message)
@@ -612,7 +612,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
                 PwServerState state = PwServerState.Instance;
                 using (WriteLockScope writeLock = state.AcquireWriteLock())
                 {
-                    if (!state.IsEnabled)
+                    if (!state.IsUpdateBatchOpen)
                     {
                         return;
                     }
@@ -648,9 +648,9 @@ namespace TelvoVan.VaCodeInspections.PWServer
                 using (WriteLockScope writeLock = state.AcquireWriteLock())
                 {
                     // A batch end with no open batch does nothing except clear the accept flag.
-                    if (!state.IsEnabled)
+                    if (!state.IsUpdateBatchOpen)
                     {
-                        state.IsDirty = false;
+                        state.AcceptAsNew = false;
                         return;
                     }
                     try
@@ -688,9 +688,9 @@ namespace TelvoVan.VaCodeInspections.PWServer
                     }
                     finally
                     {
-                        acceptAsNew = state.IsDirty;
-                        state.IsDirty = false;
-                        state.IsEnabled = false;
+                        acceptAsNew = state.AcceptAsNew;
+                        state.AcceptAsNew = false;
+                        state.IsUpdateBatchOpen = false;
                         state.PendingUpdates.Clear();
                     }
                 }
@@ -701,7 +701,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
                 return;
             }
             // The task is labelled initial when the database holds no files yet.
-            string taskName = PwServerState.Instance.IsClosed ? "UpdateSolutionProcess (initial)" : "UpdateSolutionProcess";
+            string taskName = PwServerState.Instance.IsDatabaseEmpty ? "UpdateSolutionProcess (initial)" : "UpdateSolutionProcess";
             // The import runs later on the task queue, outside the state lock. The lists and flags
             // it needs were captured above.
             TaskQueue.GetInstance().Enqueue(new CancellableActionTask(taskName, token => ImportSolution(projects, message.IsIncrementalUpdate, acceptAsNew, token), null, null), TaskQueue.TaskPriority.High);
@@ -745,42 +745,42 @@ namespace TelvoVan.VaCodeInspections.PWServer
         /// </summary>
         public static string GetCanonicalPath(string path, string baseDir = null)
         {
-            string str1;
+            string combined;
 
             try
             {
-                str1 = path;
+                combined = path;
                 if (!string.IsNullOrWhiteSpace(baseDir))
                 {
                     // A rooted path passed as path wins over baseDir, because Path.Combine
                     // discards the base when the second argument is rooted.
-                    str1 = Path.Combine(baseDir, str1);
+                    combined = Path.Combine(baseDir, combined);
                 }
                 // Only absolute paths without '~' are cached. A relative path depends on the
                 // current directory, and '~' may be a short 8.3 name that GetFullPath does not
                 // expand, so neither has a stable result.
-                bool flag1 = ServerUtils.IsAbsolutePath(str1) && -1 == str1.IndexOf('~');
-                string result;
-                if (flag1 && SolutionManager.CanonicalPathCache.TryGetValue(str1, out result))
+                bool cacheable = ServerUtils.IsAbsolutePath(combined) && -1 == combined.IndexOf('~');
+                string cached;
+                if (cacheable && SolutionManager.CanonicalPathCache.TryGetValue(combined, out cached))
                 {
-                    return result;
+                    return cached;
                 }
                 // Example: "C:\Src\Proj\..\a.H\" becomes "c:\src\a.h". A relative path is resolved
                 // against the current directory.
-                string result1 = Path.GetFullPath(str1).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+                string canonical = Path.GetFullPath(combined).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                 if (OperatingSystem.IsWindows())
-                    result1 = result1.ToLower();
-                if (flag1)
+                    canonical = canonical.ToLower();
+                if (cacheable)
                 {
-                    SolutionManager.CanonicalPathCache[str1] = result1;
+                    SolutionManager.CanonicalPathCache[combined] = canonical;
                 }
-                return result1;
+                return canonical;
             }
             catch
             {
-                str1 = path;
+                combined = path;
             }
-            return str1;
+            return combined;
         }
 
         /// <summary>
@@ -918,7 +918,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
                         return;
                     }
                     state.CheckerSettings = config;
-                    state.ProjectText = hashId;
+                    state.CheckersConfigHashId = hashId;
                 }
                 PwServerLog.LogInfo("Solution", "Restored persisted checkers config (hash " + hashId + ").");
             }
@@ -947,8 +947,8 @@ namespace TelvoVan.VaCodeInspections.PWServer
                 bool isInitialImport;
                 using (ReadLockScope readLock = state.AcquireReadLock())
                 {
-                    solutionDir = state.ServerLabel;
-                    checkersHash = state.ProjectText;
+                    solutionDir = state.SolutionDir;
+                    checkersHash = state.CheckersConfigHashId;
                 }
                 // This probe runs before the write lock is taken. Its only purpose is to decide on
                 // preloading file content.
@@ -1401,7 +1401,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
                             Interlocked.Add(ref SessionStats.SaveTicks, Stopwatch.GetTimestamp() - saveStart);
                             if (isInitialImport)
                             {
-                                PwServerState.Instance.IsClosed = !db.Files.Any();
+                                PwServerState.Instance.IsDatabaseEmpty = !db.Files.Any();
                             }
                             if (removedItems.Count > 0)
                             {
@@ -1473,7 +1473,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
         public static void AnswerFanOutQuestion(int questionId, int answer)
         {
             HeaderImpact impact = HeaderImpactCache.TakeById(questionId);
-            if (impact == null || impact.HeaderIds == null || impact.HeaderIds.Count == 0)
+            if (impact == null || impact.ItemIds == null || impact.ItemIds.Count == 0)
             {
                 return;
             }
@@ -1499,9 +1499,9 @@ namespace TelvoVan.VaCodeInspections.PWServer
                 {
                     using (PWCIDbContext db = database.CreateContext())
                     {
-                        // HeaderIds holds project item ids, namely the affected items recorded
-                        // when the question was parked.
-                        List<int> itemIds = impact.HeaderIds;
+                        // ItemIds holds the ids of the affected project items recorded when
+                        // the question was parked.
+                        List<int> itemIds = impact.ItemIds;
                         List<dbProjectItem> items = db.ProjectItems
                             .Include(pi => pi.File)
                             .Include(pi => pi.Project)
@@ -1758,8 +1758,8 @@ namespace TelvoVan.VaCodeInspections.PWServer
             watch.Stop();
             Interlocked.Add(ref SessionStats.ManualReparseMs, watch.ElapsedMilliseconds);
             Interlocked.Increment(ref SessionStats.ManualReparses);
-            Interlocked.Add(ref SessionStats.QueuedFiles, (long)paths.Count);
-            Interlocked.Add(ref SessionStats.QueuedItems, (long)queuedCount);
+            Interlocked.Add(ref SessionStats.QueuedFiles, paths.Count);
+            Interlocked.Add(ref SessionStats.QueuedItems, queuedCount);
             SessionStats.StartSession();
             PwServerLog.LogInfo("Solution", string.Format("Reparse requested for {0} file(s): queued {1} item(s).", paths.Count, queuedCount));
             if (queuedCount > 0)
@@ -1957,11 +1957,10 @@ namespace TelvoVan.VaCodeInspections.PWServer
             int threshold, policy;
             using (ReadLockScope readLock = state.AcquireReadLock())
             {
-                // The threshold and policy are read from state fields whose names do not describe
-                // them. A threshold of 0 or less turns the fan-out check off. Policy 1 queues, 2
+                // A threshold of 0 or less turns the fan-out check off. Policy 1 queues, 2
                 // defers, 3 asks, and any other value defers unless this is a save.
-                threshold = state.TimeoutSeconds;
-                policy = state.Count;
+                threshold = state.FanoutThreshold;
+                policy = state.FanoutPolicy;
             }
             if (!skipFanOutCheck && threshold > 0 && affectedIds.Count > threshold)
             {
@@ -1974,11 +1973,11 @@ namespace TelvoVan.VaCodeInspections.PWServer
                     foreach (int fileId in changedFileIds)
                     {
                         int remembered = FileStateRegistry.GetState(fileId);
-                        if (remembered != 0)
+                        if (remembered != FileStateRegistry.Clean)
                         {
                             answered++;
                         }
-                        if (remembered == 2)
+                        if (remembered == FileStateRegistry.Stale)
                         {
                             ignored++;
                         }
@@ -2008,7 +2007,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
                         Interlocked.Increment(ref SessionStats.FanoutRaised);
                         SessionStats.StartSession();
                         PwServerLog.LogInfo("Dependency", string.Format("Fan-out {0} > threshold {1}: policy=Ask -> parked question #{2}.", affectedIds.Count, threshold, questionId));
-                        return ((long)affectedIds.Count, passes);
+                        return (affectedIds.Count, passes);
                     }
                     if (allAnswered)
                     {
@@ -2045,7 +2044,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
                     {
                         db.SaveChanges();
                     }
-                    return ((long)affectedIds.Count, passes);
+                    return (affectedIds.Count, passes);
                 }
             }
 
@@ -2073,7 +2072,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
             {
                 PwServerLog.LogInfo("Queue", string.Format("Queued {0} item(s) for reparse at {1} priority: {2}.", queue.Count, priority, ProjectItemTask.SummarizeDirtyReasons(queue.Select(entry => entry.Reason))));
             }
-            return ((long)affectedIds.Count, passes);
+            return (affectedIds.Count, passes);
         }
     }
 }

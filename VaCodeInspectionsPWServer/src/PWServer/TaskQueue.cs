@@ -154,7 +154,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 
 			public int LowCount;
 
-			public List<string> Messages;
+			public List<string> RunningNames;
 
 			public PWQueueRunState RunState;
 
@@ -452,7 +452,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 			// Database backup is skipped when the database path is blank.
 			Enqueue(new CancellableActionTask("BackupDatabase", BackupDatabase), TaskPriority.High);
 			Enqueue(new CancellableActionTask("InitializeAndUpgradeDatabase", InitializeDatabase), TaskPriority.High);
-			Enqueue(new CancellableActionTask("ResetInterruptedProcessingStates", () => SolutionManager.RecoverInterruptedItems(), (string)null, (string)null), TaskPriority.High);
+			Enqueue(new CancellableActionTask("ResetInterruptedProcessingStates", () => SolutionManager.RecoverInterruptedItems(), null, null), TaskPriority.High);
 		}
 
 		private void BackupDatabase()
@@ -461,7 +461,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 			string databasePath;
 			using (settings.AcquireReadLock())
 			{
-				databasePath = settings.InputText;
+				databasePath = settings.DatabasePath;
 			}
 			if (!string.IsNullOrWhiteSpace(databasePath))
 			{
@@ -477,8 +477,8 @@ namespace TelvoVan.VaCodeInspections.PWServer
 				string databaseDir, databasePath;
 				using (settings.AcquireReadLock())
 				{
-					databaseDir = settings.OutputText;
-					databasePath = settings.InputText;
+					databaseDir = settings.DatabaseDir;
+					databasePath = settings.DatabasePath;
 				}
 				// The trace log is set up even when the database path is empty, so the abort below
 				// is recorded in the file.
@@ -540,7 +540,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 		/// Raised when a task changes state. Any change moves the task out of the running set and
 		/// into completedTasks, which wakes RunLoop.
 		/// </summary>
-		private void OnTaskStateChanged(object? sender, EventArgs e)
+		private void OnTaskStateChanged(object sender, EventArgs e)
 		{
 			if (sender is TaskBase task)
 			{
@@ -622,8 +622,8 @@ namespace TelvoVan.VaCodeInspections.PWServer
 		}
 
 		/// <summary>
-		/// The result is always between 1 and maximum. For example, with maximum = 10, Stage3 gives
-		/// 3, Stage4 gives 2, and Stage1 gives 1. A maximum below 1 is raised to 1.
+		/// The result is always between 1 and maximum. For example, with maximum = 10, Third gives
+		/// 3, Quarter gives 2, and One gives 1. A maximum below 1 is raised to 1.
 		/// </summary>
 		internal static int ComputeConcurrency(WorkerStage stage, int requested, int maximum)
 		{
@@ -634,14 +634,14 @@ namespace TelvoVan.VaCodeInspections.PWServer
 
 			int value = stage switch
 			{
-				WorkerStage.Stage0 => maximum,
-				WorkerStage.Stage1 => 1,
-				WorkerStage.Stage2 => maximum / 2,
-				WorkerStage.Stage3 => maximum / 3,
-				WorkerStage.Stage4 => maximum / 4,
-				WorkerStage.Stage5 => maximum * 2 / 3,
-				WorkerStage.Stage6 => maximum * 3 / 4,
-				WorkerStage.Stage7 => requested > 0 ? requested : maximum,
+				WorkerStage.All => maximum,
+				WorkerStage.One => 1,
+				WorkerStage.Half => maximum / 2,
+				WorkerStage.Third => maximum / 3,
+				WorkerStage.Quarter => maximum / 4,
+				WorkerStage.TwoThirds => maximum * 2 / 3,
+				WorkerStage.ThreeQuarters => maximum * 3 / 4,
+				WorkerStage.Custom => requested > 0 ? requested : maximum,
 				_ => maximum,
 			};
 
@@ -659,8 +659,8 @@ namespace TelvoVan.VaCodeInspections.PWServer
 		}
 
 		/// <summary>
-		/// The result is always between 0 and maximum. For example, with maximum = 10, Stage8 gives
-		/// 9 and Stage7 gives requested clamped to 0..10. Unknown stages give 0.
+		/// The result is always between 0 and maximum. For example, with maximum = 10, AllButOne gives
+		/// 9 and Custom gives requested clamped to 0..10. Unknown stages give 0.
 		/// </summary>
 		internal static int ComputeLimit(QueueStage stage, int requested, int maximum)
 		{
@@ -671,15 +671,15 @@ namespace TelvoVan.VaCodeInspections.PWServer
 
 			int value = stage switch
 			{
-				QueueStage.Stage0 => maximum,
-				QueueStage.Stage8 => maximum - 1,
-				QueueStage.Stage1 => 0,
-				QueueStage.Stage2 => maximum / 2,
-				QueueStage.Stage3 => maximum / 3,
-				QueueStage.Stage4 => maximum / 4,
-				QueueStage.Stage5 => maximum * 2 / 3,
-				QueueStage.Stage6 => maximum * 3 / 4,
-				QueueStage.Stage7 => requested,
+				QueueStage.All => maximum,
+				QueueStage.AllButOne => maximum - 1,
+				QueueStage.Zero => 0,
+				QueueStage.Half => maximum / 2,
+				QueueStage.Third => maximum / 3,
+				QueueStage.Quarter => maximum / 4,
+				QueueStage.TwoThirds => maximum * 2 / 3,
+				QueueStage.ThreeQuarters => maximum * 3 / 4,
+				QueueStage.Custom => requested,
 				_ => 0,
 			};
 
@@ -711,7 +711,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 			HighCount = highTasks.Count,
 			NormalCount = normalTasks.Count,
 			LowCount = lowTasks.Count,
-			Messages = runningTasks.GetNames(),
+			RunningNames = runningTasks.GetNames(),
 			RunState = runState,
 		};
 
@@ -806,49 +806,49 @@ namespace TelvoVan.VaCodeInspections.PWServer
 			List<TaskBase> list = new List<TaskBase>();
 			lock (finishedTasks)
 			{
-				foreach (TaskBase item in finishedTasks)
+				foreach (TaskBase task in finishedTasks)
 				{
-					if (ids.Add(item.Id))
+					if (ids.Add(task.Id))
 					{
-						list.Add(item);
+						list.Add(task);
 					}
 				}
 			}
 
-			foreach (TaskBase item2 in completedTasks)
+			foreach (TaskBase task in completedTasks)
 			{
-				if (ids.Add(item2.Id))
+				if (ids.Add(task.Id))
 				{
-					list.Add(item2);
+					list.Add(task);
 				}
 			}
 
-			foreach (TaskBase item3 in runningTasks.GetTasks())
+			foreach (TaskBase task in runningTasks.GetTasks())
 			{
-				if (ids.Add(item3.Id))
+				if (ids.Add(task.Id))
 				{
-					list.Add(item3);
+					list.Add(task);
 				}
 			}
 
 			foreach (BlockingCollection<TaskBase> coll in new[] { deferredTasks, controlTasks, topTasks, highTasks, normalTasks, lowTasks })
 			{
-				foreach (TaskBase item4 in coll)
+				foreach (TaskBase task in coll)
 				{
-					if (ids.Add(item4.Id))
+					if (ids.Add(task.Id))
 					{
-						list.Add(item4);
+						list.Add(task);
 					}
 				}
 			}
 
 			lock (snoozedTasks)
 			{
-				foreach (TaskBase item5 in snoozedTasks.Values)
+				foreach (TaskBase task in snoozedTasks.Values)
 				{
-					if (ids.Add(item5.Id))
+					if (ids.Add(task.Id))
 					{
-						list.Add(item5);
+						list.Add(task);
 					}
 				}
 			}
@@ -862,19 +862,19 @@ namespace TelvoVan.VaCodeInspections.PWServer
 		/// </summary>
 		public List<string> ApplyAction(string action, IEnumerable<Guid> taskIds, string[] args)
 		{
-			List<string> list = new();
-			List<string> list2 = new();
-			Dictionary<Guid, TaskBase> dictionary = new();
-			foreach (TaskBase item in Snapshot())
+			List<string> errors = new();
+			List<string> appliedNames = new();
+			Dictionary<Guid, TaskBase> tasksById = new();
+			foreach (TaskBase task in Snapshot())
 			{
-				dictionary[item.Id] = item;
+				tasksById[task.Id] = task;
 			}
 
-			foreach (Guid item2 in taskIds)
+			foreach (Guid taskId in taskIds)
 			{
-				if (!dictionary.TryGetValue(item2, out TaskBase value))
+				if (!tasksById.TryGetValue(taskId, out TaskBase task))
 				{
-					list.Add(string.Format("Task {0} not found.", item2));
+					errors.Add(string.Format("Task {0} not found.", taskId));
 					continue;
 				}
 
@@ -883,59 +883,59 @@ namespace TelvoVan.VaCodeInspections.PWServer
 					case "snooze":
 						// Snoozing changes only the state. The queued reference stays, and RunLoop
 						// skips it because the task is not Pending.
-						if (!value.TryTransition(TaskBase.States.Pending, TaskBase.States.Snoozed))
+						if (!task.TryTransition(TaskBase.States.Pending, TaskBase.States.Snoozed))
 						{
-							list.Add(string.Format("Task {0} is not pending (state={1}).", item2, value.State));
+							errors.Add(string.Format("Task {0} is not pending (state={1}).", taskId, task.State));
 							continue;
 						}
 
 						lock (snoozedTasks)
 						{
-							snoozedTasks[value.Id] = value;
+							snoozedTasks[task.Id] = task;
 						}
 
-						list2.Add(value.Name);
+						appliedNames.Add(task.Name);
 						break;
 					case "resume":
-						if (!value.TryTransition(TaskBase.States.Snoozed, TaskBase.States.Pending))
+						if (!task.TryTransition(TaskBase.States.Snoozed, TaskBase.States.Pending))
 						{
-							list.Add(string.Format("Task {0} is not snoozed (state={1}).", item2, value.State));
+							errors.Add(string.Format("Task {0} is not snoozed (state={1}).", taskId, task.State));
 							continue;
 						}
 
 						lock (snoozedTasks)
 						{
-							snoozedTasks.Remove(value.Id);
+							snoozedTasks.Remove(task.Id);
 						}
 
 						// Removes the handler before Enqueue adds it again, so only one
 						// subscription remains.
-						value.RemoveStateChangedHandler(OnTaskStateChanged);
-						Enqueue(value, (TaskPriority)value.ScheduledPriority);
-						list2.Add(value.Name);
+						task.RemoveStateChangedHandler(OnTaskStateChanged);
+						Enqueue(task, (TaskPriority)task.ScheduledPriority);
+						appliedNames.Add(task.Name);
 						break;
 					case "moveToFront":
-						if (value.State != TaskBase.States.Pending)
+						if (task.State != TaskBase.States.Pending)
 						{
-							list.Add(string.Format("Task {0} is not pending (state={1}).", item2, value.State));
+							errors.Add(string.Format("Task {0} is not pending (state={1}).", taskId, task.State));
 							continue;
 						}
 
 						// No state change here. The task runs from whichever copy is taken first,
 						// and the other copy is skipped as not Pending.
-						topTasks.Add(value);
-						list2.Add(value.Name);
+						topTasks.Add(task);
+						appliedNames.Add(task.Name);
 						break;
 					default:
 						{
-							string text = value.GetUnsupportedActionMessage(action, args);
+							string text = task.GetUnsupportedActionMessage(action, args);
 							if (text != null)
 							{
-								list.Add(text);
+								errors.Add(text);
 							}
 							else
 							{
-								list2.Add(value.Name);
+								appliedNames.Add(task.Name);
 							}
 
 							break;
@@ -943,31 +943,31 @@ namespace TelvoVan.VaCodeInspections.PWServer
 				}
 			}
 
-			if (list2.Count > 0 || list.Count > 0)
+			if (appliedNames.Count > 0 || errors.Count > 0)
 			{
-				var names = list2.Take(5).ToList();
-				if (list2.Count > 5) names.Add(string.Format("+{0} more", list2.Count - 5));
-				string taskText = list2.Count > 0
-					? string.Format(" on {0} task(s): {1}", list2.Count, string.Join(", ", names))
+				var names = appliedNames.Take(5).ToList();
+				if (appliedNames.Count > 5) names.Add(string.Format("+{0} more", appliedNames.Count - 5));
+				string taskText = appliedNames.Count > 0
+					? string.Format(" on {0} task(s): {1}", appliedNames.Count, string.Join(", ", names))
 					: "";
-				string errorText = list.Count > 0
-					? string.Format(" ({0} failed: {1})", list.Count, string.Join("; ", list.Take(5)))
+				string errorText = errors.Count > 0
+					? string.Format(" ({0} failed: {1})", errors.Count, string.Join("; ", errors.Take(5)))
 					: "";
 				PwServerLog.LogInfo("Queue", $"Task action '{action}'{taskText}{errorText}.");
 			}
 
-			return list;
+			return errors;
 		}
 
 		private void RunLoop()
 		{
 			// Completions-only source set, used while paused or saturated. Index 0 of both arrays
 			// is completedTasks, so completions are always taken first.
-			BlockingCollection<TaskBase>[] array = new[] { completedTasks };
+			BlockingCollection<TaskBase>[] completionsOnly = new[] { completedTasks };
 			var executableSources = new[] { completedTasks, deferredTasks, controlTasks, topTasks, highTasks, normalTasks, lowTasks };
 			BlockingCollection<TaskBase>[] takeables;
 			TaskBase item;
-			int num;
+			int sourceIndex;
 			try
 			{
 				while (true)
@@ -983,23 +983,23 @@ namespace TelvoVan.VaCodeInspections.PWServer
 							continue;
 						}
 
-						takeables = array;
+						takeables = completionsOnly;
 					}
 					else
 					{
 						// Paused with running or completed tasks: only completions are taken, so
 						// running tasks still retire and the loop can sleep on the gate once they
 						// are gone.
-						takeables = ((deferredTasks.Count > 0 && runningTasks.GetCount() > 0 || runningTasks.AnyTask((task) => task.IsBlocking) || runningTasks.GetCount() >= concurrencyLimit) ? array : executableSources);
+						takeables = ((deferredTasks.Count > 0 && runningTasks.GetCount() > 0 || runningTasks.AnyTask((task) => task.IsBlocking) || runningTasks.GetCount() >= concurrencyLimit) ? completionsOnly : executableSources);
 					}
 
 					try
 					{
-						num = BlockingCollection<TaskBase>.TakeFromAny(takeables, out item, cancellationToken);
+						sourceIndex = BlockingCollection<TaskBase>.TakeFromAny(takeables, out item, cancellationToken);
 						// TakeFromAny returns the index into takeables. When takeables is the
 						// completions-only array, the only possible index is 0, so 1..6 always
 						// means a task from one of the six executable sources.
-						if (num >= 1 && num <= 6)
+						if (sourceIndex >= 1 && sourceIndex <= 6)
 						{
 							// Skips tasks that were snoozed, already started or otherwise moved on
 							// while queued. moveToFront adds a second reference to topTasks, so
@@ -1053,7 +1053,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 								runGate.Reset();
 							}
 						}
-						else if (num == 0)
+						else if (sourceIndex == 0)
 						{
 							try
 							{
@@ -1069,9 +1069,9 @@ namespace TelvoVan.VaCodeInspections.PWServer
 									finishedTasks.Add(item);
 								}
 							}
-							catch (Exception ex2)
+							catch (Exception ex)
 							{
-								PwServerLog.LogError("Queue", string.Format("OnDone failed for task '{0}': {1}", item.Name, ex2));
+								PwServerLog.LogError("Queue", string.Format("OnDone failed for task '{0}': {1}", item.Name, ex));
 							}
 						}
 					}
@@ -1135,9 +1135,9 @@ namespace TelvoVan.VaCodeInspections.PWServer
 					while (drainable.TryTake(out _)) { }
 				}
 
-				foreach (TaskBase item2 in runningTasks.GetTasks())
+				foreach (TaskBase task in runningTasks.GetTasks())
 				{
-					(item2 as ProjectItemTask)?.KillServer();
+					(task as ProjectItemTask)?.KillServer();
 				}
 
 				runningTasks.RemoveAll(concurrencyLimit);
