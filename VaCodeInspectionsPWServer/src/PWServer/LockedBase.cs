@@ -7,21 +7,21 @@ namespace TelvoVan.VaCodeInspections.PWServer {
   /// </summary>
   internal class LockedBase {
     public ReadLockScope AcquireReadLock() {
-      return new ReadLockScope(_dbLock);
+      return new ReadLockScope(_lock);
     }
 
     public WriteLockScope AcquireWriteLock() {
-      return new WriteLockScope(_dbLock);
+      return new WriteLockScope(_lock);
     }
 
     /// <summary>
     /// Disposing while any scope still holds the lock makes ReaderWriterLockSlim throw.
     /// </summary>
     public void DisposeLock() {
-      _dbLock?.Dispose();
+      _lock?.Dispose();
     }
 
-    private readonly ReaderWriterLockSlim _dbLock = new ReaderWriterLockSlim(LockRecursionPolicy.SupportsRecursion);
+    private readonly ReaderWriterLockSlim _lock = new ReaderWriterLockSlim(LockRecursionPolicy.SupportsRecursion);
 
     public LockedBase() {
     }
