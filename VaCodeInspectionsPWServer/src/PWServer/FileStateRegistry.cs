@@ -24,7 +24,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 			{
 				if (!states.TryGetValue(fileId, out var value))
 				{
-					return 0;
+					return Clean;
 				}
 				return value;
 			}
@@ -35,7 +35,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 		{
 			// Any other value, including Clean, is ignored, so a file can return to Clean only
 			// through ClearQueued or Reset.
-			if (fileIds != null && (state == 1 || state == 2))
+			if (fileIds != null && (state == Queued || state == Stale))
 			{
 				lock (syncRoot)
 				{
@@ -60,7 +60,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 			{
 				foreach (int item in fileIds)
 				{
-					if (states.TryGetValue(item, out var value) && value == 1)
+					if (states.TryGetValue(item, out var value) && value == Queued)
 					{
 						states.Remove(item);
 					}
