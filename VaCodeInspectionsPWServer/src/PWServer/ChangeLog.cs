@@ -6,80 +6,81 @@ namespace TelvoVan.VaCodeInspections.PWServer {
 
 
 /// <summary>
-/// Client-display suppressions are deliberately transient: they are kept in
-/// memory only, bounded, and versioned by one sequence number.
+/// Changes to the stored results (re-stored or removed project items, renamed
+/// projects) are deliberately transient: they are kept in memory only, bounded,
+/// and versioned by one sequence number.
 /// </summary>
 static class ChangeLog {
-	const int ClientDisplaySuppressionLimit = 1024;
-	const int BufferProvenanceLimit = 64;
-	static long ClientDisplaySuppressionLowWater;
-	static readonly object ClientDisplaySuppressionLock = new object();
-	static readonly List<IntChangeRecord> ClientDisplaySuppressions = new List<IntChangeRecord>();
-	static readonly List<StringChangeRecord> BufferProvenanceTransitions = new List<StringChangeRecord>();
-	static long ClientDisplaySuppressionSequence = 1;
+	const int ItemChangeLimit = 1024;
+	const int ProjectRenameLimit = 64;
+	static long LowWater;
+	static readonly object SyncRoot = new object();
+	static readonly List<IntChangeRecord> ItemChanges = new List<IntChangeRecord>();
+	static readonly List<StringChangeRecord> ProjectRenames = new List<StringChangeRecord>();
+	static long Sequence = 1;
 	struct IntChangeRecord
 	{
 		public long Version;
-		public int First;
-		public int Second;
-		public string Text;
+		public int ItemId;
+		public int FirstFixId;
+		public string FilePath;
 		}
 
 	struct StringChangeRecord
 	{
 		public long Version;
-		public string Left;
-		public string Right;
+		public string OldName;
+		public string NewName;
 		}
 	/// <summary>
-	/// Remembers active editor transitions.
+	/// Remembers a project rename.
 	/// </summary>
-	public static void AddStringRecord(string aPreviousContentSha, string aContentSha)
+	public static void AddStringRecord(string aOldName, string aNewName)
 	{
-		if (string.IsNullOrEmpty(aPreviousContentSha) ||
-			string.IsNullOrEmpty(aContentSha) ||
-			aPreviousContentSha == aContentSha)
+		if (string.IsNullOrEmpty(aOldName) ||
+			string.IsNullOrEmpty(aNewName) ||
+			aOldName == aNewName)
 			return;
-		lock (ClientDisplaySuppressionLock)
+		lock (SyncRoot)
 		{
-			BufferProvenanceTransitions.Add(new StringChangeRecord {
-				Version = ++ClientDisplaySuppressionSequence,
-				Left = aPreviousContentSha,
-				Right = aContentSha });
-		while (BufferProvenanceTransitions.Count > BufferProvenanceLimit)
+			ProjectRenames.Add(new StringChangeRecord {
+				Version = ++Sequence,
+				OldName = aOldName,
+				NewName = aNewName });
+		while (ProjectRenames.Count > ProjectRenameLimit)
 		{
-			ClientDisplaySuppressionLowWater = Math.Max(ClientDisplaySuppressionLowWater, BufferProvenanceTransitions[0].Version);
-			BufferProvenanceTransitions.RemoveAt(0);
+			LowWater = Math.Max(LowWater, ProjectRenames[0].Version);
+			ProjectRenames.RemoveAt(0);
 		}
 		}
 	}
 
-	/// <summary>Remembers one direct transition.</summary>
-	public static void AddIntRecord(int aFileId, int aLine, string aCheckName)
+	/// <summary>Remembers one re-stored or removed project item.</summary>
+	public static void AddIntRecord(int aProjectItemId, int aFirstFixId, string aFilePath)
 	{
-		lock (ClientDisplaySuppressionLock)
+		lock (SyncRoot)
 		{
-			ClientDisplaySuppressions.Add(new IntChangeRecord{
-				Version = ++ClientDisplaySuppressionSequence,
-				First = aFileId,
-				Second = aLine,
-				Text = aCheckName
+			ItemChanges.Add(new IntChangeRecord{
+				Version = ++Sequence,
+				ItemId = aProjectItemId,
+				FirstFixId = aFirstFixId,
+				FilePath = aFilePath
 			});
-			while (ClientDisplaySuppressions.Count > ClientDisplaySuppressionLimit)
+			while (ItemChanges.Count > ItemChangeLimit)
 			{
-				ClientDisplaySuppressionLowWater = Math.Max(ClientDisplaySuppressionLowWater, ClientDisplaySuppressions[0].Version);
-				ClientDisplaySuppressions.RemoveAt(0);
+				LowWater = Math.Max(LowWater, ItemChanges[0].Version);
+				ItemChanges.RemoveAt(0);
 			}
 		}
 	}
 
-	/// <summary>Invalidates pending client suppressions for every file ID.</summary>
+	/// <summary>Drops the item changes, so a reader of an older version starts over.</summary>
 	public static void Reset()
 	{
-		lock (ClientDisplaySuppressionLock)
+		lock (SyncRoot)
 		{
-			ClientDisplaySuppressions.Clear();
-			ClientDisplaySuppressionLowWater = ++ClientDisplaySuppressionSequence;
+			ItemChanges.Clear();
+			LowWater = ++Sequence;
 		}
 	}
 
@@ -87,65 +88,65 @@ static class ChangeLog {
 	/// Returns the records newer than aSince. aReset is set when aSince lies outside
 	/// the range still held, so the caller has to start over.
 	/// </summary>
-	public static void GetChangesSince(long aSince, out long aCurrent, out List<(int, int)> aSuppressions, out List<(string, string)> aTransitions, out bool aReset)
+	public static void GetChangesSince(long aSince, out long aCurrent, out List<(int, int)> aItems, out List<(string, string)> aRenames, out bool aReset)
 	{
-		lock (ClientDisplaySuppressionLock)
+		lock (SyncRoot)
 		{
-			aCurrent = ClientDisplaySuppressionSequence;
-			aSuppressions = new List<(int, int)>();
-			aTransitions = new List<(string, string)>();
+			aCurrent = Sequence;
+			aItems = new List<(int, int)>();
+			aRenames = new List<(string, string)>();
 			aReset = false;
-			foreach (var transition in BufferProvenanceTransitions)
+			foreach (var rename in ProjectRenames)
 			{
-				if (transition.Version > aSince)
-					aTransitions.Add((transition.Left, transition.Right));
+				if (rename.Version > aSince)
+					aRenames.Add((rename.OldName, rename.NewName));
 			}
 			if (aSince == 0)
 				return;
-			if (aSince > ClientDisplaySuppressionSequence || aSince < ClientDisplaySuppressionLowWater)
+			if (aSince > Sequence || aSince < LowWater)
 			{
 				aReset = true;
 				return;
 			}
-			foreach (var suppression in ClientDisplaySuppressions)
+			foreach (var change in ItemChanges)
 			{
-				if (suppression.Version > aSince)
-					aSuppressions.Add((suppression.First, suppression.Second));
+				if (change.Version > aSince)
+					aItems.Add((change.ItemId, change.FirstFixId));
 			}
 		}
 	}
 
 	/// <summary>
-	/// Returns the distinct check names changed after aSince. aReset is set when the
-	/// range is no longer held or a change carries no name.
+	/// Returns the distinct file paths changed after aSince. aReset is set when the
+	/// range is no longer held or a change carries no path.
 	/// </summary>
-	public static void GetChangedNamesSince(long aSince, out long aCurrent, out List<string> aNames, out bool aReset)
+	public static void GetChangedNamesSince(long aSince, out long aCurrent, out List<string> aFilePaths, out bool aReset)
 	{
-		lock (ClientDisplaySuppressionLock)
+		lock (SyncRoot)
 		{
-			aCurrent = ClientDisplaySuppressionSequence;
-			aNames = new List<string>();
+			aCurrent = Sequence;
+			aFilePaths = new List<string>();
 			aReset = false;
 			if (aSince == 0)
 				return;
-			if (aSince > ClientDisplaySuppressionSequence || aSince < ClientDisplaySuppressionLowWater)
+			if (aSince > Sequence || aSince < LowWater)
 			{
 				aReset = true;
 				return;
 			}
 			var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-			foreach (var suppression in ClientDisplaySuppressions)
+			foreach (var change in ItemChanges)
 			{
-				if (suppression.Version <= aSince)
+				if (change.Version <= aSince)
 					continue;
-				if (string.IsNullOrEmpty(suppression.Text))
+				if (string.IsNullOrEmpty(change.FilePath))
 				{
 					aReset = true;
-					aNames.Clear();
+					aFilePaths.Clear();
 					return;
 				}
-				if (seen.Add(suppression.Text))
-					aNames.Add(suppression.Text);
+				if (seen.Add(change.FilePath))
+					aFilePaths.Add(change.FilePath);
 			}
 		}
 	}
