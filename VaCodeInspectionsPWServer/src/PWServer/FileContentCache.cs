@@ -15,7 +15,7 @@ namespace TelvoVan.VaCodeInspections.PWServer {
 /// </summary>
 internal static class FileContentCache
 {
-	static volatile Dictionary<string, string> _contents;
+	static volatile Dictionary<string, string> _hashes;
 
 	static string MakeKey(string aPath, long aLength, long aTicks)
 	{
@@ -24,10 +24,10 @@ internal static class FileContentCache
 
 	public static void Preload(IEnumerable<string> aPaths, CancellationToken aToken)
 	{
-		var loader = new ContentLoader();
+		var loader = new HashLoader();
 		var sw = Stopwatch.StartNew();
-		loader.LoadedCount = 0;
-		loader.Contents = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+		loader.HashedCount = 0;
+		loader.Hashes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 		var unique = new List<string>();
 		var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 		foreach (var path in aPaths)
@@ -37,35 +37,35 @@ internal static class FileContentCache
 		}
 		Parallel.ForEach(unique,
 			new ParallelOptions { MaxDegreeOfParallelism = Math.Max(1, Environment.ProcessorCount), CancellationToken = aToken },
-			loader.LoadFile);
-		_contents = loader.Contents;
+			loader.HashFile);
+		_hashes = loader.Hashes;
 		sw.Stop();
 		Interlocked.Increment(ref SessionStats.Prewarms);
-		Interlocked.Add(ref SessionStats.FilesHashed, (long)loader.LoadedCount);
+		Interlocked.Add(ref SessionStats.FilesHashed, loader.HashedCount);
 		Interlocked.Add(ref SessionStats.PrewarmMs, sw.ElapsedMilliseconds);
 		SessionStats.StartSession();
 	}
 
-	public static bool TryGetContent(string aPath, long aLength, long aTicks, out string aHash)
+	public static bool TryGetHash(string aPath, long aLength, long aTicks, out string aHash)
 	{
-		var contents = _contents;
-		if (contents != null)
-			return contents.TryGetValue(MakeKey(aPath, aLength, aTicks), out aHash);
+		var hashes = _hashes;
+		if (hashes != null)
+			return hashes.TryGetValue(MakeKey(aPath, aLength, aTicks), out aHash);
 		aHash = null;
 		return false;
 	}
 
 	public static void Clear()
 	{
-		_contents = null;
+		_hashes = null;
 	}
 
-	sealed class ContentLoader
+	sealed class HashLoader
 	{
-		public Dictionary<string, string> Contents;
-		public int LoadedCount;
+		public Dictionary<string, string> Hashes;
+		public int HashedCount;
 
-		internal void LoadFile(string aPath)
+		internal void HashFile(string aPath)
 		{
 			try
 			{
@@ -77,10 +77,10 @@ internal static class FileContentCache
 				string hash;
 				using (var open = fi.OpenRead())
 					hash = ServerUtils.ComputeSha256HexFromStream(open);
-				lock (Contents)
+				lock (Hashes)
 				{
-					Contents[MakeKey(fi.FullName, length, ticks)] = hash;
-					LoadedCount++;
+					Hashes[MakeKey(fi.FullName, length, ticks)] = hash;
+					HashedCount++;
 				}
 			}
 			catch

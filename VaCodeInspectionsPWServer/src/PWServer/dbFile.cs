@@ -38,8 +38,8 @@ internal class dbFile
 
 			if (Size == fi.Length && LastModified == fi.LastWriteTimeUtc)
 				return ProjectItemDirtyState.NotDirty;
-			var stream = new Lazy<string>(() => {
-				if (FileContentCache.TryGetContent(fi.FullName, fi.Length, fi.LastWriteTimeUtc.Ticks, out var cached))
+			var sha = new Lazy<string>(() => {
+				if (FileContentCache.TryGetHash(fi.FullName, fi.Length, fi.LastWriteTimeUtc.Ticks, out var cached))
 					return cached;
 				using (var open = fi.OpenRead()) {
 					return ServerUtils.ComputeSha256HexFromStream(open); }
@@ -49,19 +49,19 @@ internal class dbFile
 
 			if (LastModified != fi.LastWriteTimeUtc)
 			{
-				LastModified = (DateTimeOffset?)fi.LastWriteTimeUtc;
-				if (Sha256Hash == stream.Value)
+				LastModified = fi.LastWriteTimeUtc;
+				if (Sha256Hash == sha.Value)
 					return ProjectItemDirtyState.NotDirty;
 				ret |= ProjectItemDirtyState.FileTimeChanged;
 			}
 
 			if (Size != fi.Length)
 				ret |= ProjectItemDirtyState.FileSizeChanged;
-			if (Sha256Hash != stream.Value)
+			if (Sha256Hash != sha.Value)
 				ret |= ProjectItemDirtyState.FileSHAChanged;
 
 			Size = fi.Length;
-			Sha256Hash = stream.Value;
+			Sha256Hash = sha.Value;
 			return ret;
 		}
 		catch
