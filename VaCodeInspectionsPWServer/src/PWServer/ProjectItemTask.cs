@@ -741,7 +741,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 				{
 					// Files that were open in an editor when the parse began are stamped with the
 					// buffer's hash, and all others with the stored file hash.
-					bool fromBuffer = bufferSnapshot.TryGetValue(file.Path, out string bufferSha);
+					bool fromBuffer = bufferSnapshot.TryGetHash(file.Path, out string bufferSha);
 					string contentSha = fromBuffer ? bufferSha : file.Sha256Hash;
 					if (file.ParsedFromBuffer != fromBuffer || file.ParsedContentSha != contentSha)
 					{

@@ -38,7 +38,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
                 return values;
             }
 
-            public bool TryGetValue(string key, out string hash)
+            public bool TryGetHash(string key, out string hash)
             {
                 if (entries.TryGetValue(key, out Entry entry))
                 {
