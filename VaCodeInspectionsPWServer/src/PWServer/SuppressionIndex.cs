@@ -52,7 +52,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 			foreach (SuppressionRule item in Rules)
 			{
 				ValueTuple<string, string> entry = new ValueTuple<string, string>(item.Checker.Trim(), item.Key);
-				if (string.Equals(item.Scope, "solution", StringComparison.OrdinalIgnoreCase))
+				if (string.Equals(item.Scope, SuppressionRule.ScopeSolution, StringComparison.OrdinalIgnoreCase))
 				{
 					solutionRules.Add(entry);
 					// Wildcard rules are left out of SolutionCheckers, because that list holds
@@ -62,7 +62,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 						SolutionCheckers.Add(entry.Item1);
 					}
 				}
-				else if (string.Equals(item.Scope, "project", StringComparison.OrdinalIgnoreCase))
+				else if (string.Equals(item.Scope, SuppressionRule.ScopeProject, StringComparison.OrdinalIgnoreCase))
 				{
 					AddToBucket(projectRules, item.Target.Trim(), entry);
 				}
@@ -80,12 +80,12 @@ namespace TelvoVan.VaCodeInspections.PWServer
 		{
 			if (!string.IsNullOrEmpty(target))
 			{
-				List<ValueTuple<string, string>> value;
-				if (!buckets.TryGetValue(target, out value))
+				List<ValueTuple<string, string>> bucket;
+				if (!buckets.TryGetValue(target, out bucket))
 				{
-					buckets[target] = value = new List<ValueTuple<string, string>>();
+					buckets[target] = bucket = new List<ValueTuple<string, string>>();
 				}
-				value.Add(entry);
+				bucket.Add(entry);
 			}
 		}
 
@@ -101,11 +101,11 @@ namespace TelvoVan.VaCodeInspections.PWServer
 			{
 				return true;
 			}
-			if (project != null && projectRules.TryGetValue(project, out var value) && FindMatch(value, checker, out ruleKey))
+			if (project != null && projectRules.TryGetValue(project, out var projectBucket) && FindMatch(projectBucket, checker, out ruleKey))
 			{
 				return true;
 			}
-			if (filePath != null && fileRules.TryGetValue(filePath, out var value2) && FindMatch(value2, checker, out ruleKey))
+			if (filePath != null && fileRules.TryGetValue(filePath, out var fileBucket) && FindMatch(fileBucket, checker, out ruleKey))
 			{
 				return true;
 			}

@@ -49,11 +49,11 @@ namespace TelvoVan.VaCodeInspections.PWServer
 			{
 				return false;
 			}
-			if (string.Equals(Scope, "solution", StringComparison.OrdinalIgnoreCase))
+			if (string.Equals(Scope, ScopeSolution, StringComparison.OrdinalIgnoreCase))
 			{
 				return true;
 			}
-			if (string.Equals(Scope, "project", StringComparison.OrdinalIgnoreCase) || string.Equals(Scope, "file", StringComparison.OrdinalIgnoreCase))
+			if (string.Equals(Scope, ScopeProject, StringComparison.OrdinalIgnoreCase) || string.Equals(Scope, ScopeFile, StringComparison.OrdinalIgnoreCase))
 			{
 				return !string.IsNullOrWhiteSpace(Target);
 			}

@@ -34,14 +34,14 @@ namespace TelvoVan.VaCodeInspections.PWServer
 		private static string GetRulesFilePath()
 		{
 			PwServerState state = PwServerState.Instance;
-			string value;
+			string settingsDir;
 			using (ReadLockScope scope = state.AcquireReadLock())
 			{
-				value = state.TargetText;
+				settingsDir = state.TargetText;
 			}
-			if (!string.IsNullOrEmpty(value))
+			if (!string.IsNullOrEmpty(settingsDir))
 			{
-				return Path.Combine(value, "PWsuppressions.json");
+				return Path.Combine(settingsDir, SuppressionsFileName);
 			}
 			return null;
 		}
@@ -79,21 +79,21 @@ namespace TelvoVan.VaCodeInspections.PWServer
 		/// </summary>
 		private static void Load()
 		{
-			string text = GetRulesFilePath();
-			loaded = !string.IsNullOrEmpty(text);
-			if (!string.IsNullOrEmpty(text) && File.Exists(text))
+			string path = GetRulesFilePath();
+			loaded = !string.IsNullOrEmpty(path);
+			if (!string.IsNullOrEmpty(path) && File.Exists(path))
 			{
 				List<SuppressionRule> list = null;
 				try
 				{
-					list = JsonConvert.DeserializeObject<List<SuppressionRule>>(File.ReadAllText(text));
+					list = JsonConvert.DeserializeObject<List<SuppressionRule>>(File.ReadAllText(path));
 				}
 				catch (Exception ex)
 				{
-					PwServerLog.LogError("Suppressions", "'" + text + "' could not be read (" + ex.Message + "); it is being kept as 'PWsuppressions.json.bad' and this session starts with no suppressions.");
+					PwServerLog.LogError("Suppressions", "'" + path + "' could not be read (" + ex.Message + "); it is being kept as 'PWsuppressions.json.bad' and this session starts with no suppressions.");
 					try
 					{
-						File.Copy(text, text + ".bad", true);
+						File.Copy(path, path + ".bad", true);
 					}
 					catch
 					{
@@ -133,7 +133,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 				// Existing keys are collected first, so duplicates already stored and duplicates
 				// within the same call are both skipped.
 				HashSet<string> keys = new HashSet<string>(list.Select((SuppressionRule r) => r.Key), StringComparer.Ordinal);
-				string text = DateTime.Now.ToString("o");
+				string now = DateTime.Now.ToString("o");
 				foreach (SuppressionRule rule in valid)
 				{
 					// The copy is normalized before its key is computed: scope lowercased, checker
@@ -142,9 +142,9 @@ namespace TelvoVan.VaCodeInspections.PWServer
 					SuppressionRule copy = new SuppressionRule
 					{
 						Scope = rule.Scope.ToLowerInvariant(),
-						Target = (string.Equals(rule.Scope, "file", StringComparison.OrdinalIgnoreCase) ? RelativeTarget(rule.Target, solutionDir) : rule.Target?.Trim()),
+						Target = (string.Equals(rule.Scope, SuppressionRule.ScopeFile, StringComparison.OrdinalIgnoreCase) ? RelativeTarget(rule.Target, solutionDir) : rule.Target?.Trim()),
 						Checker = rule.Checker.Trim(),
-						Added = (string.IsNullOrEmpty(rule.Added) ? text : rule.Added)
+						Added = (string.IsNullOrEmpty(rule.Added) ? now : rule.Added)
 					};
 					if (keys.Add(copy.Key))
 					{
@@ -179,14 +179,14 @@ namespace TelvoVan.VaCodeInspections.PWServer
 			{
 				EnsureLoaded();
 				List<SuppressionRule> list = new List<SuppressionRule>();
-				HashSet<string> hashSet = new HashSet<string>(StringComparer.Ordinal);
+				HashSet<string> keys = new HashSet<string>(StringComparer.Ordinal);
 				renamed = 0;
 				foreach (SuppressionRule item in current.Rules)
 				{
 					SuppressionRule suppressionRule = item;
 					// After a rename, a rule can collide with one that already targets the new
 					// name. Deduplicating by key keeps the first of the two.
-					if (string.Equals(item.Scope, "project", StringComparison.OrdinalIgnoreCase) && string.Equals(item.Target?.Trim(), oldName, StringComparison.OrdinalIgnoreCase))
+					if (string.Equals(item.Scope, SuppressionRule.ScopeProject, StringComparison.OrdinalIgnoreCase) && string.Equals(item.Target?.Trim(), oldName, StringComparison.OrdinalIgnoreCase))
 					{
 						suppressionRule = new SuppressionRule
 						{
@@ -197,7 +197,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 						};
 						renamed++;
 					}
-					if (hashSet.Add(suppressionRule.Key))
+					if (keys.Add(suppressionRule.Key))
 					{
 						list.Add(suppressionRule);
 					}
@@ -225,20 +225,20 @@ namespace TelvoVan.VaCodeInspections.PWServer
 			{
 				return 0;
 			}
-			int num;
+			int removed;
 			lock (syncRoot)
 			{
 				EnsureLoaded();
 				List<SuppressionRule> list = current.Rules.Where((SuppressionRule r) => !keys.Contains(r.Key)).ToList();
-				num = current.Rules.Count - list.Count;
-				if (num == 0)
+				removed = current.Rules.Count - list.Count;
+				if (removed == 0)
 				{
 					return 0;
 				}
 				ApplyRules(list, GetSolutionDirectory());
 			}
-			PwServerLog.LogInfo("Suppressions", string.Format("Removed {0} suppression rule(s); {1} left.", num, current.RuleCount()));
-			return num;
+			PwServerLog.LogInfo("Suppressions", string.Format("Removed {0} suppression rule(s); {1} left.", removed, current.RuleCount()));
+			return removed;
 		}
 
 		/// <summary>
@@ -253,19 +253,19 @@ namespace TelvoVan.VaCodeInspections.PWServer
 
 		private static void SaveRules(List<SuppressionRule> rules)
 		{
-			string text = GetRulesFilePath();
-			if (!string.IsNullOrEmpty(text))
+			string path = GetRulesFilePath();
+			if (!string.IsNullOrEmpty(path))
 			{
 				try
 				{
-					Directory.CreateDirectory(Path.GetDirectoryName(text));
+					Directory.CreateDirectory(Path.GetDirectoryName(path));
 					// The file is overwritten in place. A failure is logged and not thrown, so
 					// callers still report success.
-					File.WriteAllText(text, JsonConvert.SerializeObject(rules, Formatting.Indented));
+					File.WriteAllText(path, JsonConvert.SerializeObject(rules, Formatting.Indented));
 				}
 				catch (Exception ex)
 				{
-					PwServerLog.LogError("Suppressions", "Saving '" + text + "' failed: " + ex.Message);
+					PwServerLog.LogError("Suppressions", "Saving '" + path + "' failed: " + ex.Message);
 				}
 			}
 		}
@@ -279,13 +279,13 @@ namespace TelvoVan.VaCodeInspections.PWServer
 			string result = SolutionManager.GetCanonicalPath(path, null);
 			if (!string.IsNullOrEmpty(solutionDir) && !string.IsNullOrEmpty(result))
 			{
-				string text = SolutionManager.GetCanonicalPath(solutionDir, null);
+				string baseDir = SolutionManager.GetCanonicalPath(solutionDir, null);
 				// The trailing separator stops a sibling folder with a longer name from matching
 				// as if it were inside the directory.
-				string text2 = text + Path.DirectorySeparatorChar;
-				if (result.StartsWith(text2, StringComparison.OrdinalIgnoreCase))
+				string prefix = baseDir + Path.DirectorySeparatorChar;
+				if (result.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
 				{
-					return result.Substring(text2.Length);
+					return result.Substring(prefix.Length);
 				}
 			}
 			return result;
@@ -300,7 +300,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 			{
 				return null;
 			}
-			if (!string.Equals(rule.Scope, "file", StringComparison.OrdinalIgnoreCase))
+			if (!string.Equals(rule.Scope, SuppressionRule.ScopeFile, StringComparison.OrdinalIgnoreCase))
 			{
 				return rule.Target;
 			}
