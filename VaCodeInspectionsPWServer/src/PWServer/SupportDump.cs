@@ -131,7 +131,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
       string path = null;
       try
       {
-        string folder = Path.Combine(dumpRoot, "dumps");
+        string folder = Path.Combine(dumpRoot, DumpFolderName);
         Directory.CreateDirectory(folder);
         // The name joins the sanitized subject with a timestamp to the second, so two dumps of the
         // same subject within one second map to the same path and File.Create overwrites the
