@@ -15,9 +15,9 @@ namespace TelvoVan.VaCodeInspections.IPC
 		public static readonly bool DisableOutputCache = false;
 
 
-		public static readonly int? MaxRecordCount = 10;
-		public static readonly int? RetryCount = 3;
-		public static readonly int? MinThreads = 1;
+		public static readonly int? MaxServerCrashes = 10;
+		public static readonly int? MaxRecentCrashes = 3;
+		public static readonly int? CrashWindowMinutes = 1;
 		public static string DefaultSuffix = "";
 
 		public static readonly bool EnableCheckerFilter = true;

@@ -1262,23 +1262,23 @@ namespace TelvoVan.VaCodeInspections.PWServer
 				if (TaskCancellationToken.IsCancellationRequested)
 					return false;
 
-				if (ParserDefaults.MaxRecordCount.HasValue && crashTimes.Length >= ParserDefaults.MaxRecordCount.Value)
+				if (ParserDefaults.MaxServerCrashes.HasValue && crashTimes.Length >= ParserDefaults.MaxServerCrashes.Value)
 				{
 					PwServerLog.LogError("Process", $"child clang server for item {_projectItemId} ({FilePath}) crashed {crashTimes.Length} time(s); giving up - will not restart, parses for this item will fail.");
 					return false;
 				}
 
-				if (ParserDefaults.MinThreads.HasValue)
+				if (ParserDefaults.CrashWindowMinutes.HasValue)
 				{
 					int recentCrashes = 0;
 					foreach (DateTime crashTime in crashTimes)
 					{
-						// A crash counts as recent when it lies within MinThreads minutes; more
-						// than RetryCount of those stops the restarts.
-						if ((DateTime.Now - crashTime).TotalSeconds <= ParserDefaults.MinThreads.Value * 60)
+						// A crash counts as recent when it lies within CrashWindowMinutes minutes; more
+						// than MaxRecentCrashes of those stops the restarts.
+						if ((DateTime.Now - crashTime).TotalSeconds <= ParserDefaults.CrashWindowMinutes.Value * 60)
 						{
 							recentCrashes++;
-							if (recentCrashes > ParserDefaults.RetryCount)
+							if (recentCrashes > ParserDefaults.MaxRecentCrashes)
 							{
 								PwServerLog.LogError("Process", $"child clang server for item {_projectItemId} ({FilePath}) crashed too often in a short window; giving up - will not restart, parses for this item will fail.");
 								return false;
