@@ -88,9 +88,9 @@ namespace TelvoVan.VaCodeInspections.IPC
 			// The toolset name takes precedence. The VS version string fills the year only when
 			// the toolset gives none, but its update number is always stored.
 			compilationOptions.VSVer_year = VSVer_year_from_toolsetName(compilationOptions.PlatformToolset);
-			var ver_year2 = VSVer_year_from_VSVer(compilationOptions.VSVer, out compilationOptions.VSVer_update);
+			var vsver_year = VSVer_year_from_VSVer(compilationOptions.VSVer, out compilationOptions.VSVer_update);
 			if (compilationOptions.VSVer_year == null)
-				compilationOptions.VSVer_year = ver_year2;
+				compilationOptions.VSVer_year = vsver_year;
 
 			IpcClient.Invoke<vaIPCnet.ConstructorReply, Constructor>(
 				new Constructor() { filePath = filePath, compilationOptions = compilationOptions },
@@ -106,7 +106,7 @@ namespace TelvoVan.VaCodeInspections.IPC
 		/// Captures only the digits right after a leading v or V, for example "v143" gives 143. A
 		/// name with no leading v yields no year.
 		/// </summary>
-		static readonly Lazy<Regex> RxStripX2 = new Lazy<Regex>(() => new Regex(@"(?<=^[vV])\d+", RegexOptions.Compiled));
+		static readonly Lazy<Regex> RxToolsetNumber = new Lazy<Regex>(() => new Regex(@"(?<=^[vV])\d+", RegexOptions.Compiled));
 
 		/// <summary>
 		/// Maps a toolset number to a release year by checking thresholds from newest to oldest,
@@ -118,7 +118,7 @@ namespace TelvoVan.VaCodeInspections.IPC
 			if (string.IsNullOrWhiteSpace(toolset))
 				return null;
 
-			var match = RxStripX2.Value.Match(toolset);
+			var match = RxToolsetNumber.Value.Match(toolset);
 			if (match.Success)
 				if (uint.TryParse(match.Value, out uint toolset_num))
 				{
@@ -359,7 +359,7 @@ namespace TelvoVan.VaCodeInspections.IPC
 							return null;
 						}
 
-				return Parse2(data, out skipped);
+				return ParseOnServer(data, out skipped);
 			}
 			catch (System.OperationCanceledException)
 			{
@@ -388,7 +388,7 @@ namespace TelvoVan.VaCodeInspections.IPC
 			}
 		}
 
-		protected ParseResultsSketch Parse2(ParseData data, out string skipped)
+		protected ParseResultsSketch ParseOnServer(ParseData data, out string skipped)
 		{
 			if (!data.flags.HasFlag(ParseFlags.ValidateConfig))
 				if (!ShouldFileBeParsed(sourceFilePath, compilationOptions, out skipped))
