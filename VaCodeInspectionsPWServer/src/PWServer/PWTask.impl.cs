@@ -97,7 +97,7 @@ namespace TelvoVan.VaCodeInspections.PWServer {
                 if(TryAbort())
                     return;
 
-                using(TimingScope.StartTiming1()) {
+                using(TimingScope.StartTimingTaskRun()) {
                     Execute();
                 }
 
@@ -149,7 +149,7 @@ namespace TelvoVan.VaCodeInspections.PWServer {
                 if(TryAbort())
                     return;
 
-                using(TimingScope.StartTiming1()) {
+                using(TimingScope.StartTimingTaskRun()) {
                     Execute();
                 }
 

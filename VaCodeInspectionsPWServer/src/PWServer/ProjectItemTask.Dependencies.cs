@@ -16,12 +16,12 @@ namespace TelvoVan.VaCodeInspections.PWServer
 		private void StoreDependencies(InspectionDatabase database, ParseResultsSketch parseResults)
 		{
 			using (new WriteLockScope(InspectionDatabase.DatabaseLock))
-			using (TimingScope.StartTiming17())
+			using (TimingScope.StartTimingIncludeDepsHold())
 			using (PWCIDbContext db = database.CreateContext())
 			using (IDbContextTransaction transaction = db.Database.BeginTransaction())
 			{
 				dbProjectItem item;
-				using (TimingScope.StartTiming23())
+				using (TimingScope.StartTimingIncludeDepsLoad())
 				{
 					item = db.ProjectItems.Find(_projectItemId);
 					if (item == null)
@@ -30,7 +30,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 				}
 
 				List<dbFile> files = new List<dbFile>();
-				using (TimingScope.StartTiming24())
+				using (TimingScope.StartTimingIncludeDepsScan())
 				{
 					HashSet<string> seen = new HashSet<string>(StringComparer.Ordinal) { FilePath };
 					foreach (string included in parseResults.info.included_files ?? new List<string>())
@@ -43,7 +43,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 					db.SaveChanges();
 				}
 
-				using (TimingScope.StartTiming25())
+				using (TimingScope.StartTimingIncludeDepsSave())
 				{
 					InsertIncludeDependencies(db, transaction, files);
 					item.DependenciesGenerated = true;

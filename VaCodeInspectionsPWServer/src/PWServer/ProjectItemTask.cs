@@ -340,9 +340,9 @@ namespace TelvoVan.VaCodeInspections.PWServer
 			dbConfiguration configuration;
 			string projDir;
 			string projectNameHolder;
-			using (TimingScope.StartTiming26())
+			using (TimingScope.StartTimingParseTaskOverhead())
 			using (new WriteLockScope(InspectionDatabase.DatabaseLock))
-			using (TimingScope.StartTiming22())
+			using (TimingScope.StartTimingParseTaskOverheadHold())
 			using (PWCIDbContext db = database.CreateContext())
 			{
 				var item = db.ProjectItems
@@ -436,7 +436,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 				ProgressStatus("parsing");
 
 				ParseResultsSketch parseResults;
-				using (TimingScope.StartTiming2())
+				using (TimingScope.StartTimingClangTidyParse())
 				{
 					parseResults = Parse(configuration, projDir);
 				}
@@ -445,12 +445,12 @@ namespace TelvoVan.VaCodeInspections.PWServer
 				{
 					ProgressStatus("storing results");
 
-					using (TimingScope.StartTiming16())
+					using (TimingScope.StartTimingIncludeDepsUpdate())
 					{
 						StoreDependencies(database, parseResults);
 					}
 
-					using (TimingScope.StartTiming14())
+					using (TimingScope.StartTimingResultStore())
 					{
 						StoreParseResults(database, parseResults);
 						UpdateIncludedFileAnchors(database, parseResults);
@@ -515,9 +515,9 @@ namespace TelvoVan.VaCodeInspections.PWServer
 				{
 					try
 					{
-						using (TimingScope.StartTiming26())
+						using (TimingScope.StartTimingParseTaskOverhead())
 						using (new WriteLockScope(InspectionDatabase.DatabaseLock))
-						using (TimingScope.StartTiming22())
+						using (TimingScope.StartTimingParseTaskOverheadHold())
 						using (PWCIDbContext db = database.CreateContext())
 						{
 							var ownItem = db.ProjectItems.Find(_projectItemId);
@@ -603,7 +603,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 			{
 				int debug_stdout_orig_size;
 				int debug_yaml_orig_size;
-				using (TimingScope.StartTiming15())
+				using (TimingScope.StartTimingDebugCompress())
 				{
 					debug_stdout_data = ServerUtils.CompressText(parseResults.info.debug_stdout, out debug_stdout_orig_size);
 					debug_yaml_data = ServerUtils.CompressText(parseResults.info.debug_yaml, out debug_yaml_orig_size);
@@ -613,10 +613,10 @@ namespace TelvoVan.VaCodeInspections.PWServer
 			}
 
 			using (new WriteLockScope(InspectionDatabase.DatabaseLock))
-			using (TimingScope.StartTiming18())
+			using (TimingScope.StartTimingStoreHold())
 			using (PWCIDbContext db = database.CreateContext())
 			{
-				using (TimingScope.StartTiming19())
+				using (TimingScope.StartTimingStoreDelete())
 				{
 					// Old sketches of this item are deleted before the insert, so each item keeps
 					// only its latest parse result.
@@ -692,7 +692,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 				}
 
 				db.ParseResultsSketches.Add(sketchToInsert);
-				using (TimingScope.StartTiming20())
+				using (TimingScope.StartTimingStoreSave())
 				{
 					db.SaveChanges();
 				}
@@ -732,7 +732,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 				return;
 
 			using (new WriteLockScope(InspectionDatabase.DatabaseLock))
-			using (TimingScope.StartTiming21())
+			using (TimingScope.StartTimingBufferProvenanceHold())
 			using (PWCIDbContext db = database.CreateContext())
 			{
 				List<dbFile> fileRows = db.Files.Where(f => files.Contains(f.Path)).ToList();
@@ -889,21 +889,21 @@ namespace TelvoVan.VaCodeInspections.PWServer
 				InvokeOnServer.target_modifier = (ref vaIPCnet.Target target) => target.server += $"$CIPW_{_projectItemId}";
 				InvokeOnServer.cancellation_token = TaskCancellationToken;
 				instanceName = InvokeOnServer.get_instance_name<TelvoVan.VaCodeInspections.IPC.Messages.SourceManager>(null);
-				using (TimingScope.StartTiming3())
+				using (TimingScope.StartTimingChildStart())
 				{
 					InvokeOnServer.RegisterServerRestartingCallback(instanceName, OnServerRestarting);
 					tempDir = Path.Combine(PwServerState.Instance.ErrorText, $"CIPW_{_projectItemId}");
-					using (TimingScope.StartTiming7())
+					using (TimingScope.StartTimingChildSpawn())
 					{
 						SourceManager_client.Initialize(tempDir, PwServerState.Instance.IsStopping);
 					}
-					using (TimingScope.StartTiming8())
+					using (TimingScope.StartTimingChildAcquire())
 					{
 						AttachChildProcess(instanceName);
 					}
 				}
 
-				TimingScope setupTiming = TimingScope.StartTiming4();
+				TimingScope setupTiming = TimingScope.StartTimingChildSetup();
 				PwServerState state = PwServerState.Instance;
 				CheckersConfig checkersConfig;
 				using (ReadLockScope readLock = state.AcquireReadLock())
@@ -963,7 +963,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 					ParseFlags flags = (ParseFlags)(5 | ((configuration?.UTF8IfNoBom ?? DefaultUtf8) ? 8 : 0) | 16 | (ParserDefaults.UseLocalCache ? 0 : 32));
 					Dictionary<string, string> bufferValues = bufferSnapshot.GetValues();
 					ParseResultsSketch parseResults;
-					using (TimingScope.StartTiming5())
+					using (TimingScope.StartTimingChildParse())
 					{
 						parseResults = parser != null ? parser.Parse(flags, bufferValues, out error, options?.ProjectDir) : null;
 					}
@@ -979,7 +979,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 					// alive, before the finally retires it.
 					if (ParserDefaults.UseLocalCache && parseResults != null)
 					{
-						using (TimingScope.StartTiming10())
+						using (TimingScope.StartTimingClaimCleanup())
 						{
 							ClaimNewReplacements(parseResults);
 						}
@@ -1004,11 +1004,11 @@ namespace TelvoVan.VaCodeInspections.PWServer
 				System.Diagnostics.Process child = childProcess;
 				childProcess = null;
 				ReleaseNormalPrioritySlot();
-				using (TimingScope.StartTiming6())
+				using (TimingScope.StartTimingChildStop())
 				{
 					try
 					{
-						using (TimingScope.StartTiming11())
+						using (TimingScope.StartTimingStopInstance())
 						{
 							InvokeOnServer.UnregisterServerRestartingCallback(instanceName);
 							vaIPCnet.Client.RetireServerInstance(instanceName);
@@ -1024,7 +1024,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 
 					try
 					{
-						using (TimingScope.StartTiming12())
+						using (TimingScope.StartTimingWaitExit())
 						{
 							child?.WaitForExit(ChildExitWaitMs);
 						}
@@ -1035,7 +1035,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 					}
 					child?.Dispose();
 
-					using (TimingScope.StartTiming13())
+					using (TimingScope.StartTimingDeleteTemp())
 					{
 						DeleteTempDir(tempDir);
 					}

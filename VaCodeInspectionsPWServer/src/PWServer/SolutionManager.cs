@@ -937,7 +937,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
         /// </summary>
         public static void ImportSolution(List<UpdateSolutionProject> projects, bool isIncremental = false, bool acceptAsNew = false, CancellationToken cancellationToken = default(CancellationToken))
         {
-            using (TimingScope timing = TimingScope.StartTiming27())
+            using (TimingScope timing = TimingScope.StartTimingSolutionUpdate())
             {
                 Stopwatch totalWatch = Stopwatch.StartNew();
                 FileStampCache.Clear();

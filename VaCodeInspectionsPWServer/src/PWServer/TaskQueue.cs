@@ -471,7 +471,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
 
 		private void InitializeDatabase()
 		{
-			using (TimingScope.StartTiming28())
+			using (TimingScope.StartTimingDatabaseUpdate())
 			{
 				var settings = PwServerState.Instance;
 				string databaseDir, databasePath;

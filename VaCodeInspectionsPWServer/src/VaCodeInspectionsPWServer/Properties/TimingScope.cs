@@ -6,7 +6,7 @@ namespace VaCodeInspectionsPWServer.Properties
 {
     /// <summary>
     /// Times one stage from construction to Dispose and adds the elapsed milliseconds to one
-    /// SessionStats counter. Obtain an instance only from a StartTimingN method and wrap it in a
+    /// SessionStats counter. Obtain an instance only from a StartTiming method and wrap it in a
     /// using block. The start timestamp is taken when the field initializer runs, so the measured
     /// time includes everything up to Dispose.
     /// </summary>
@@ -25,7 +25,7 @@ namespace VaCodeInspectionsPWServer.Properties
 
         /// <summary>
         /// Holds one stateless instance, plus one lazily created delegate per stage so repeated
-        /// StartTimingN calls reuse a delegate instead of allocating a new one each time.
+        /// StartTiming calls reuse a delegate instead of allocating a new one each time.
         /// </summary>
         [Serializable]
         private sealed class TimingSinks
@@ -33,221 +33,221 @@ namespace VaCodeInspectionsPWServer.Properties
             public static readonly TimingScope.TimingSinks Instance = new();
 
             /// <summary>
-            /// Each CachedSinkN is set on the first StartTimingN call. If two threads race, both
-            /// write an equivalent delegate, so whichever write wins is harmless.
+            /// Each stage's sink is set on the first call of its StartTiming method. If two threads
+            /// race, both write an equivalent delegate, so whichever write wins is harmless.
             /// </summary>
-            public static Action<long> CachedSink1;
+            public static Action<long> TaskRunSink;
 
-            public static Action<long> CachedSink2;
+            public static Action<long> ClangTidyParseSink;
 
-            public static Action<long> CachedSink3;
+            public static Action<long> ChildStartSink;
 
-            public static Action<long> CachedSink4;
+            public static Action<long> ChildSetupSink;
 
-            public static Action<long> CachedSink5;
+            public static Action<long> ChildParseSink;
 
-            public static Action<long> CachedSink6;
+            public static Action<long> ChildStopSink;
 
-            public static Action<long> CachedSink7;
+            public static Action<long> ChildSpawnSink;
 
-            public static Action<long> CachedSink8;
+            public static Action<long> ChildAcquireSink;
 
-            public static Action<long> CachedSink9;
+            public static Action<long> ParserDestroySink;
 
-            public static Action<long> CachedSink10;
+            public static Action<long> ClaimCleanupSink;
 
-            public static Action<long> CachedSink11;
+            public static Action<long> StopInstanceSink;
 
-            public static Action<long> CachedSink12;
+            public static Action<long> WaitExitSink;
 
-            public static Action<long> CachedSink13;
+            public static Action<long> DeleteTempSink;
 
-            public static Action<long> CachedSink14;
+            public static Action<long> ResultStoreSink;
 
-            public static Action<long> CachedSink15;
+            public static Action<long> DebugCompressSink;
 
-            public static Action<long> CachedSink16;
+            public static Action<long> IncludeDepsUpdateSink;
 
-            public static Action<long> CachedSink17;
+            public static Action<long> IncludeDepsHoldSink;
 
-            public static Action<long> CachedSink18;
+            public static Action<long> StoreHoldSink;
 
-            public static Action<long> CachedSink19;
+            public static Action<long> StoreDeleteSink;
 
-            public static Action<long> CachedSink20;
+            public static Action<long> StoreSaveSink;
 
-            public static Action<long> CachedSink21;
+            public static Action<long> BufferProvenanceHoldSink;
 
-            public static Action<long> CachedSink22;
+            public static Action<long> ParseTaskOverheadHoldSink;
 
-            public static Action<long> CachedSink23;
+            public static Action<long> IncludeDepsLoadSink;
 
-            public static Action<long> CachedSink24;
+            public static Action<long> IncludeDepsScanSink;
 
-            public static Action<long> CachedSink25;
+            public static Action<long> IncludeDepsSaveSink;
 
-            public static Action<long> CachedSink26;
+            public static Action<long> ParseTaskOverheadSink;
 
-            public static Action<long> CachedSink27;
+            public static Action<long> SolutionUpdateSink;
 
-            public static Action<long> CachedSink28;
+            public static Action<long> DatabaseUpdateSink;
 
-            public static Action<long> CachedSink29;
+            public static Action<long> DatabaseCleanupSink;
 
             /// <summary>
-            /// The AddElapsedTimeAndCount methods add the time and also increment a call counter,
-            /// so an average per call can be derived. The AddElapsedTime methods add only the time.
+            /// The Add...TimeAndCount methods add the time and also increment a call counter, so
+            /// an average per call can be derived. The Add...Time methods add only the time.
             /// Every update uses Interlocked so concurrent scopes never lose an addition.
             /// </summary>
-            internal void AddElapsedTimeAndCount1(long elapsedMs)
+            internal void AddTaskRunTimeAndCount(long elapsedMs)
             {
                 Interlocked.Add(ref SessionStats.TasksTimeMs, elapsedMs);
                 Interlocked.Increment(ref SessionStats.TasksRun);
             }
 
-            internal void AddElapsedTimeAndCount2(long elapsedMs)
+            internal void AddClangTidyParseTimeAndCount(long elapsedMs)
             {
                 Interlocked.Add(ref SessionStats.ClangTidyMs, elapsedMs);
                 Interlocked.Increment(ref SessionStats.ClangTidyParses);
             }
 
-            internal void AddElapsedTime3(long elapsedMs)
+            internal void AddChildStartTime(long elapsedMs)
             {
                 Interlocked.Add(ref SessionStats.ChildStartMs, elapsedMs);
             }
 
-            internal void AddElapsedTime4(long elapsedMs)
+            internal void AddChildSetupTime(long elapsedMs)
             {
                 Interlocked.Add(ref SessionStats.ChildSetupMs, elapsedMs);
             }
 
-            internal void AddElapsedTime5(long elapsedMs)
+            internal void AddChildParseTime(long elapsedMs)
             {
                 Interlocked.Add(ref SessionStats.ChildParseMs, elapsedMs);
             }
 
-            internal void AddElapsedTime6(long elapsedMs)
+            internal void AddChildStopTime(long elapsedMs)
             {
                 Interlocked.Add(ref SessionStats.ChildStopMs, elapsedMs);
             }
 
-            internal void AddElapsedTime7(long elapsedMs)
+            internal void AddChildSpawnTime(long elapsedMs)
             {
                 Interlocked.Add(ref SessionStats.SpawnMs, elapsedMs);
             }
 
-            internal void AddElapsedTime8(long elapsedMs)
+            internal void AddChildAcquireTime(long elapsedMs)
             {
                 Interlocked.Add(ref SessionStats.AcquireMs, elapsedMs);
             }
 
-            internal void AddElapsedTime9(long elapsedMs)
+            internal void AddParserDestroyTime(long elapsedMs)
             {
                 Interlocked.Add(ref SessionStats.DestroyParserMs, elapsedMs);
             }
 
-            internal void AddElapsedTime10(long elapsedMs)
+            internal void AddClaimCleanupTime(long elapsedMs)
             {
                 Interlocked.Add(ref SessionStats.ClaimCleanupMs, elapsedMs);
             }
 
-            internal void AddElapsedTime11(long elapsedMs)
+            internal void AddStopInstanceTime(long elapsedMs)
             {
                 Interlocked.Add(ref SessionStats.StopInstanceMs, elapsedMs);
             }
 
-            internal void AddElapsedTime12(long elapsedMs)
+            internal void AddWaitExitTime(long elapsedMs)
             {
                 Interlocked.Add(ref SessionStats.WaitExitMs, elapsedMs);
             }
 
-            internal void AddElapsedTime13(long elapsedMs)
+            internal void AddDeleteTempTime(long elapsedMs)
             {
                 Interlocked.Add(ref SessionStats.DeleteTempMs, elapsedMs);
             }
 
-            internal void AddElapsedTimeAndCount14(long elapsedMs)
+            internal void AddResultStoreTimeAndCount(long elapsedMs)
             {
                 Interlocked.Add(ref SessionStats.StoreTimeMs, elapsedMs);
                 Interlocked.Increment(ref SessionStats.Stores);
             }
 
-            internal void AddElapsedTimeAndCount15(long elapsedMs)
+            internal void AddDebugCompressTimeAndCount(long elapsedMs)
             {
                 Interlocked.Add(ref SessionStats.DebugCompressionMs, elapsedMs);
                 Interlocked.Increment(ref SessionStats.DebugCompressions);
             }
 
-            internal void AddElapsedTimeAndCount16(long elapsedMs)
+            internal void AddIncludeDepsUpdateTimeAndCount(long elapsedMs)
             {
                 Interlocked.Add(ref SessionStats.IncludeDepsUpdateMs, elapsedMs);
                 Interlocked.Increment(ref SessionStats.IncludeDepsUpdates);
             }
 
-            internal void AddElapsedTime17(long elapsedMs)
+            internal void AddIncludeDepsHoldTime(long elapsedMs)
             {
                 Interlocked.Add(ref SessionStats.LockHeldMs, elapsedMs);
             }
 
-            internal void AddElapsedTime18(long elapsedMs)
+            internal void AddStoreHoldTime(long elapsedMs)
             {
                 Interlocked.Add(ref SessionStats.StoreHoldMs, elapsedMs);
             }
 
-            internal void AddElapsedTime19(long elapsedMs)
+            internal void AddStoreDeleteTime(long elapsedMs)
             {
                 Interlocked.Add(ref SessionStats.StoreDeleteMs, elapsedMs);
             }
 
-            internal void AddElapsedTime20(long elapsedMs)
+            internal void AddStoreSaveTime(long elapsedMs)
             {
                 Interlocked.Add(ref SessionStats.StoreSaveMs, elapsedMs);
             }
 
-            internal void AddElapsedTime21(long elapsedMs)
+            internal void AddBufferProvenanceHoldTime(long elapsedMs)
             {
                 Interlocked.Add(ref SessionStats.ProvenanceHoldMs, elapsedMs);
             }
 
-            internal void AddElapsedTime22(long elapsedMs)
+            internal void AddParseTaskOverheadHoldTime(long elapsedMs)
             {
                 Interlocked.Add(ref SessionStats.OverheadHoldMs, elapsedMs);
             }
 
-            internal void AddElapsedTime23(long elapsedMs)
+            internal void AddIncludeDepsLoadTime(long elapsedMs)
             {
                 Interlocked.Add(ref SessionStats.LockLoadMs, elapsedMs);
             }
 
-            internal void AddElapsedTime24(long elapsedMs)
+            internal void AddIncludeDepsScanTime(long elapsedMs)
             {
                 Interlocked.Add(ref SessionStats.LockScanMs, elapsedMs);
             }
 
-            internal void AddElapsedTime25(long elapsedMs)
+            internal void AddIncludeDepsSaveTime(long elapsedMs)
             {
                 Interlocked.Add(ref SessionStats.LockSaveMs, elapsedMs);
             }
 
-            internal void AddElapsedTimeAndCount26(long elapsedMs)
+            internal void AddParseTaskOverheadTimeAndCount(long elapsedMs)
             {
                 Interlocked.Add(ref SessionStats.ParseTaskOverheadMs, elapsedMs);
                 Interlocked.Increment(ref SessionStats.ParseTaskOverheads);
             }
 
-            internal void AddElapsedTimeAndCount27(long elapsedMs)
+            internal void AddSolutionUpdateTimeAndCount(long elapsedMs)
             {
                 Interlocked.Add(ref SessionStats.SolutionUpdateMs, elapsedMs);
                 Interlocked.Increment(ref SessionStats.SolutionUpdates);
             }
 
-            internal void AddElapsedTimeAndCount28(long elapsedMs)
+            internal void AddDatabaseUpdateTimeAndCount(long elapsedMs)
             {
                 Interlocked.Add(ref SessionStats.DbUpdateMs, elapsedMs);
                 Interlocked.Increment(ref SessionStats.DbUpdates);
             }
 
-            internal void AddElapsedTimeAndCount29(long elapsedMs)
+            internal void AddDatabaseCleanupTimeAndCount(long elapsedMs)
             {
                 Interlocked.Add(ref SessionStats.DbCleanupMs, elapsedMs);
                 Interlocked.Increment(ref SessionStats.DbCleanups);
@@ -255,157 +255,157 @@ namespace VaCodeInspectionsPWServer.Properties
         }
 
         /// <summary>
-        /// The StartTimingN methods return a scope bound to the counter of the same N. If a stage
-        /// is added, it needs a new CachedSink field, sink method and StartTiming method that share
-        /// the same N.
+        /// Each StartTiming method returns a scope bound to the counter of its stage. If a stage
+        /// is added, it needs a new sink field, sink method and StartTiming method named after
+        /// the stage.
         /// </summary>
-        public static TimingScope StartTiming1()
+        public static TimingScope StartTimingTaskRun()
         {
-            return new TimingScope(TimingSinks.CachedSink1 ??= (TimingSinks.Instance.AddElapsedTimeAndCount1));
+            return new TimingScope(TimingSinks.TaskRunSink ??= (TimingSinks.Instance.AddTaskRunTimeAndCount));
         }
 
-        public static TimingScope StartTiming2()
+        public static TimingScope StartTimingClangTidyParse()
         {
-            return new TimingScope(TimingSinks.CachedSink2 ??= (TimingSinks.Instance.AddElapsedTimeAndCount2));
+            return new TimingScope(TimingSinks.ClangTidyParseSink ??= (TimingSinks.Instance.AddClangTidyParseTimeAndCount));
         }
 
-        public static TimingScope StartTiming3()
+        public static TimingScope StartTimingChildStart()
         {
-            return new TimingScope(TimingSinks.CachedSink3 ??= (TimingSinks.Instance.AddElapsedTime3));
+            return new TimingScope(TimingSinks.ChildStartSink ??= (TimingSinks.Instance.AddChildStartTime));
         }
 
-        public static TimingScope StartTiming4()
+        public static TimingScope StartTimingChildSetup()
         {
-            return new TimingScope(TimingSinks.CachedSink4 ??= (TimingSinks.Instance.AddElapsedTime4));
+            return new TimingScope(TimingSinks.ChildSetupSink ??= (TimingSinks.Instance.AddChildSetupTime));
         }
 
-        public static TimingScope StartTiming5()
+        public static TimingScope StartTimingChildParse()
         {
-            return new TimingScope(TimingSinks.CachedSink5 ??= (TimingSinks.Instance.AddElapsedTime5));
+            return new TimingScope(TimingSinks.ChildParseSink ??= (TimingSinks.Instance.AddChildParseTime));
         }
 
-        public static TimingScope StartTiming6()
+        public static TimingScope StartTimingChildStop()
         {
-            return new TimingScope(TimingSinks.CachedSink6 ??= (TimingSinks.Instance.AddElapsedTime6));
+            return new TimingScope(TimingSinks.ChildStopSink ??= (TimingSinks.Instance.AddChildStopTime));
         }
 
-        public static TimingScope StartTiming7()
+        public static TimingScope StartTimingChildSpawn()
         {
-            return new TimingScope(TimingSinks.CachedSink7 ??= (TimingSinks.Instance.AddElapsedTime7));
+            return new TimingScope(TimingSinks.ChildSpawnSink ??= (TimingSinks.Instance.AddChildSpawnTime));
         }
 
-        public static TimingScope StartTiming8()
+        public static TimingScope StartTimingChildAcquire()
         {
-            return new TimingScope(TimingSinks.CachedSink8 ??= (TimingSinks.Instance.AddElapsedTime8));
+            return new TimingScope(TimingSinks.ChildAcquireSink ??= (TimingSinks.Instance.AddChildAcquireTime));
         }
 
-        public static TimingScope StartTiming9()
+        public static TimingScope StartTimingParserDestroy()
         {
-            return new TimingScope(TimingSinks.CachedSink9 ??= (TimingSinks.Instance.AddElapsedTime9));
+            return new TimingScope(TimingSinks.ParserDestroySink ??= (TimingSinks.Instance.AddParserDestroyTime));
         }
 
-        public static TimingScope StartTiming10()
+        public static TimingScope StartTimingClaimCleanup()
         {
-            return new TimingScope(TimingSinks.CachedSink10 ??= (TimingSinks.Instance.AddElapsedTime10));
+            return new TimingScope(TimingSinks.ClaimCleanupSink ??= (TimingSinks.Instance.AddClaimCleanupTime));
         }
 
-        public static TimingScope StartTiming11()
+        public static TimingScope StartTimingStopInstance()
         {
-            return new TimingScope(TimingSinks.CachedSink11 ??= (TimingSinks.Instance.AddElapsedTime11));
+            return new TimingScope(TimingSinks.StopInstanceSink ??= (TimingSinks.Instance.AddStopInstanceTime));
         }
 
-        public static TimingScope StartTiming12()
+        public static TimingScope StartTimingWaitExit()
         {
-            return new TimingScope(TimingSinks.CachedSink12 ??= (TimingSinks.Instance.AddElapsedTime12));
+            return new TimingScope(TimingSinks.WaitExitSink ??= (TimingSinks.Instance.AddWaitExitTime));
         }
 
-        public static TimingScope StartTiming13()
+        public static TimingScope StartTimingDeleteTemp()
         {
-            return new TimingScope(TimingSinks.CachedSink13 ??= (TimingSinks.Instance.AddElapsedTime13));
+            return new TimingScope(TimingSinks.DeleteTempSink ??= (TimingSinks.Instance.AddDeleteTempTime));
         }
 
-        public static TimingScope StartTiming14()
+        public static TimingScope StartTimingResultStore()
         {
-            return new TimingScope(TimingSinks.CachedSink14 ??= (TimingSinks.Instance.AddElapsedTimeAndCount14));
+            return new TimingScope(TimingSinks.ResultStoreSink ??= (TimingSinks.Instance.AddResultStoreTimeAndCount));
         }
 
-        public static TimingScope StartTiming15()
+        public static TimingScope StartTimingDebugCompress()
         {
-            return new TimingScope(TimingSinks.CachedSink15 ??= (TimingSinks.Instance.AddElapsedTimeAndCount15));
+            return new TimingScope(TimingSinks.DebugCompressSink ??= (TimingSinks.Instance.AddDebugCompressTimeAndCount));
         }
 
-        public static TimingScope StartTiming16()
+        public static TimingScope StartTimingIncludeDepsUpdate()
         {
-            return new TimingScope(TimingSinks.CachedSink16 ??= (TimingSinks.Instance.AddElapsedTimeAndCount16));
+            return new TimingScope(TimingSinks.IncludeDepsUpdateSink ??= (TimingSinks.Instance.AddIncludeDepsUpdateTimeAndCount));
         }
 
-        public static TimingScope StartTiming17()
+        public static TimingScope StartTimingIncludeDepsHold()
         {
-            return new TimingScope(TimingSinks.CachedSink17 ??= (TimingSinks.Instance.AddElapsedTime17));
+            return new TimingScope(TimingSinks.IncludeDepsHoldSink ??= (TimingSinks.Instance.AddIncludeDepsHoldTime));
         }
 
-        public static TimingScope StartTiming18()
+        public static TimingScope StartTimingStoreHold()
         {
-            return new TimingScope(TimingSinks.CachedSink18 ??= (TimingSinks.Instance.AddElapsedTime18));
+            return new TimingScope(TimingSinks.StoreHoldSink ??= (TimingSinks.Instance.AddStoreHoldTime));
         }
 
-        public static TimingScope StartTiming19()
+        public static TimingScope StartTimingStoreDelete()
         {
-            return new TimingScope(TimingSinks.CachedSink19 ??= (TimingSinks.Instance.AddElapsedTime19));
+            return new TimingScope(TimingSinks.StoreDeleteSink ??= (TimingSinks.Instance.AddStoreDeleteTime));
         }
 
-        public static TimingScope StartTiming20()
+        public static TimingScope StartTimingStoreSave()
         {
-            return new TimingScope(TimingSinks.CachedSink20 ??= (TimingSinks.Instance.AddElapsedTime20));
+            return new TimingScope(TimingSinks.StoreSaveSink ??= (TimingSinks.Instance.AddStoreSaveTime));
         }
 
-        public static TimingScope StartTiming21()
+        public static TimingScope StartTimingBufferProvenanceHold()
         {
-            return new TimingScope(TimingSinks.CachedSink21 ??= (TimingSinks.Instance.AddElapsedTime21));
+            return new TimingScope(TimingSinks.BufferProvenanceHoldSink ??= (TimingSinks.Instance.AddBufferProvenanceHoldTime));
         }
 
-        public static TimingScope StartTiming22()
+        public static TimingScope StartTimingParseTaskOverheadHold()
         {
-            return new TimingScope(TimingSinks.CachedSink22 ??= (TimingSinks.Instance.AddElapsedTime22));
+            return new TimingScope(TimingSinks.ParseTaskOverheadHoldSink ??= (TimingSinks.Instance.AddParseTaskOverheadHoldTime));
         }
 
-        public static TimingScope StartTiming23()
+        public static TimingScope StartTimingIncludeDepsLoad()
         {
-            return new TimingScope(TimingSinks.CachedSink23 ??= (TimingSinks.Instance.AddElapsedTime23));
+            return new TimingScope(TimingSinks.IncludeDepsLoadSink ??= (TimingSinks.Instance.AddIncludeDepsLoadTime));
         }
 
-        public static TimingScope StartTiming24()
+        public static TimingScope StartTimingIncludeDepsScan()
         {
-            return new TimingScope(TimingSinks.CachedSink24 ??= (TimingSinks.Instance.AddElapsedTime24));
+            return new TimingScope(TimingSinks.IncludeDepsScanSink ??= (TimingSinks.Instance.AddIncludeDepsScanTime));
         }
 
-        public static TimingScope StartTiming25()
+        public static TimingScope StartTimingIncludeDepsSave()
         {
-            return new TimingScope(TimingSinks.CachedSink25 ??= (TimingSinks.Instance.AddElapsedTime25));
+            return new TimingScope(TimingSinks.IncludeDepsSaveSink ??= (TimingSinks.Instance.AddIncludeDepsSaveTime));
         }
 
-        public static TimingScope StartTiming26()
+        public static TimingScope StartTimingParseTaskOverhead()
         {
-            return new TimingScope(TimingSinks.CachedSink26 ??= (TimingSinks.Instance.AddElapsedTimeAndCount26));
+            return new TimingScope(TimingSinks.ParseTaskOverheadSink ??= (TimingSinks.Instance.AddParseTaskOverheadTimeAndCount));
         }
 
-        public static TimingScope StartTiming27()
+        public static TimingScope StartTimingSolutionUpdate()
         {
-            return new TimingScope(TimingSinks.CachedSink27 ??= (TimingSinks.Instance.AddElapsedTimeAndCount27));
+            return new TimingScope(TimingSinks.SolutionUpdateSink ??= (TimingSinks.Instance.AddSolutionUpdateTimeAndCount));
         }
 
-        public static TimingScope StartTiming28()
+        public static TimingScope StartTimingDatabaseUpdate()
         {
-            return new TimingScope(TimingSinks.CachedSink28 ??= (TimingSinks.Instance.AddElapsedTimeAndCount28));
+            return new TimingScope(TimingSinks.DatabaseUpdateSink ??= (TimingSinks.Instance.AddDatabaseUpdateTimeAndCount));
         }
 
-        public static TimingScope StartTiming29()
+        public static TimingScope StartTimingDatabaseCleanup()
         {
-            return new TimingScope(TimingSinks.CachedSink29 ??= (TimingSinks.Instance.AddElapsedTimeAndCount29));
+            return new TimingScope(TimingSinks.DatabaseCleanupSink ??= (TimingSinks.Instance.AddDatabaseCleanupTimeAndCount));
         }
 
         /// <summary>
-        /// Private so that every scope gets its sink from one of the StartTimingN methods. The sink
+        /// Private so that every scope gets its sink from one of the StartTiming methods. The sink
         /// must not be null, or Dispose ends up invoking a null delegate, which the catch block
         /// then hides.
         /// </summary>
