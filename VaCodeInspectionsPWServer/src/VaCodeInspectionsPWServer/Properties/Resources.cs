@@ -7,7 +7,7 @@ namespace VaCodeInspectionsPWServer.Properties
 {
     [GeneratedCode("System.Resources.Tools.StronglyTypedResourceBuilder", "18.0.0.0")]
     [DebuggerNonUserCode]
-    internal class Resources2
+    internal class Resources
     {
         private static ResourceManager resourceManager;
 
@@ -15,22 +15,22 @@ namespace VaCodeInspectionsPWServer.Properties
 
         internal static ResourceManager ResourceManager()
         {
-            if (object.ReferenceEquals(Resources2.resourceManager, null))
-                Resources2.resourceManager = new("VaCodeInspectionsPWServer.Properties.c", typeof(Resources2).Assembly);
-            return Resources2.resourceManager;
+            if (object.ReferenceEquals(Resources.resourceManager, null))
+                Resources.resourceManager = new("VaCodeInspectionsPWServer.Properties.c", typeof(Resources).Assembly);
+            return Resources.resourceManager;
         }
 
         internal static CultureInfo Culture()
         {
-            return Resources2.resourceCulture;
+            return Resources.resourceCulture;
         }
 
         internal static void SetCulture(CultureInfo culture)
         {
-            Resources2.resourceCulture = culture;
+            Resources.resourceCulture = culture;
         }
 
-        internal Resources2()
+        internal Resources()
         {
         }
     }
