@@ -77,10 +77,10 @@ namespace TelvoVan.VaCodeInspections.PWServer
             using (new WriteLockScope(DatabaseLock))
             using (PWCIDbContext context = CreateContext())
             {
-                dbVar var = context.Vars.Find(key);
-                if (var != null)
+                dbVar variable = context.Vars.Find(key);
+                if (variable != null)
                 {
-                    var.Value = value;
+                    variable.Value = value;
                 }
                 else
                 {
@@ -96,11 +96,11 @@ namespace TelvoVan.VaCodeInspections.PWServer
             using (new WriteLockScope(DatabaseLock))
             using (PWCIDbContext context = CreateContext())
             {
-                dbVar var = context.Vars.Find(key);
-                if (var == null)
+                dbVar variable = context.Vars.Find(key);
+                if (variable == null)
                     return false;
 
-                context.Vars.Remove(var);
+                context.Vars.Remove(variable);
                 context.SaveChanges();
                 return true;
             }
@@ -113,10 +113,10 @@ namespace TelvoVan.VaCodeInspections.PWServer
         private static int LevelRank(string level)
         {
             // Treat an unknown level as the lowest one.
-            for (int i1 = 0; i1 < s_logLevelOrder.Length; i1++)
+            for (int i = 0; i < s_logLevelOrder.Length; i++)
             {
-                if (string.Equals(s_logLevelOrder[i1], level, StringComparison.OrdinalIgnoreCase))
-                    return i1;
+                if (string.Equals(s_logLevelOrder[i], level, StringComparison.OrdinalIgnoreCase))
+                    return i;
             }
             // Unknown and null levels rank as "Info", so a filter with a bad level shows
             // everything rather than nothing.
@@ -175,10 +175,10 @@ namespace TelvoVan.VaCodeInspections.PWServer
                 {
                     int rank = LevelRank(logLevel);
                     List<string> allowedLevels = new List<string>();
-                    for (int i1 = 0; i1 < s_logLevelOrder.Length; i1++)
+                    for (int i = 0; i < s_logLevelOrder.Length; i++)
                     {
-                        if (i1 >= rank)
-                            allowedLevels.Add(s_logLevelOrder[i1]);
+                        if (i >= rank)
+                            allowedLevels.Add(s_logLevelOrder[i]);
                     }
                     // The allowed names are the spellings from s_logLevelOrder. The match runs in
                     // the database, so a stored level that differs only in case may not match,
@@ -430,7 +430,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
                     using (System.Data.Common.DbDataReader reader = command.ExecuteReader())
                     {
                         while (reader.Read())
-                            items.Add(new ItemRow {Category = reader.IsDBNull(0) ? "" : reader.GetString(0), Label = reader.GetString(1), ProjectName = reader.IsDBNull(2) ? null : reader.GetString(2), ProjectGuid = reader.IsDBNull(3) ? null : reader.GetString(3), Count = reader.GetInt32(4)});
+                            items.Add(new ItemRow {CheckName = reader.IsDBNull(0) ? "" : reader.GetString(0), FilePath = reader.GetString(1), ProjectName = reader.IsDBNull(2) ? null : reader.GetString(2), ProjectGuid = reader.IsDBNull(3) ? null : reader.GetString(3), Count = reader.GetInt32(4)});
                     }
                     command.Parameters.Clear();
                     command.CommandText = "SELECT MIN(Id), ParseFlags, CheckerFilter, WarningFilter, CheckerOptions FROM ParseResultsSketches GROUP BY ParseFlags, CheckerFilter, WarningFilter, CheckerOptions ORDER BY MIN(Id)";
@@ -442,9 +442,9 @@ namespace TelvoVan.VaCodeInspections.PWServer
                 }
                 return new ProjectScanResult
                 {
-                    Summaries = items.GroupBy(i => i.Category).Select(g => new CategoryTotal {Key = g.Key, Total = g.Sum(i => i.Count)}).ToList(),
+                    Summaries = items.GroupBy(i => i.CheckName).Select(g => new CategoryTotal {Key = g.Key, Total = g.Sum(i => i.Count)}).ToList(),
                     Projects = items.GroupBy(i => (i.ProjectName, i.ProjectGuid)).Select(g => new ProjectRecord {Name = g.Key.ProjectName, Guid = g.Key.ProjectGuid}).ToList(),
-                    Names = items.Select(i => i.Label).Distinct().ToList(),
+                    Names = items.Select(i => i.FilePath).Distinct().ToList(),
                     Total = items.Sum(i => i.Count),
                 };
             }
@@ -783,8 +783,8 @@ namespace TelvoVan.VaCodeInspections.PWServer
 
         private class ItemRow
         {
-            public string Category;
-            public string Label;
+            public string CheckName;
+            public string FilePath;
             public string ProjectName;
             public string ProjectGuid;
             public int Count;
