@@ -46,8 +46,7 @@ namespace TelvoVan.VaCodeInspections.PWServer
         {
             // Negative counts are stored as zero, which disables cleanup rather than deleting
             // everything.
-            int value   = count < 0 ? 0 : count;
-            retainCount = value;
+            retainCount = count < 0 ? 0 : count;
 
             // A new limit applies at once to the live instance, not only at its next rollover.
             instance?.CleanupOldFiles();

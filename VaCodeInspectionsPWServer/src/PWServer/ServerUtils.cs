@@ -49,13 +49,11 @@ namespace TelvoVan.VaCodeInspections.PWServer {
     /// Uses SHA256.Create() to compute the hash.
     /// </remarks>
     public static byte[] ComputeSha256(byte[] input) {
-      byte[] hash;
       using(var sha = SHA256.Create()) {
         // The null check sits inside the call so the exception is raised before the hash object
         // does any work; the using block disposes the algorithm even when it throws.
-        hash = sha.ComputeHash(input ?? throw new ArgumentNullException(nameof(input)));
+        return sha.ComputeHash(input ?? throw new ArgumentNullException(nameof(input)));
       }
-      return hash;
     }
 
     /// <summary>
