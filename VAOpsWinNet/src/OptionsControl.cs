@@ -481,7 +481,7 @@ namespace VAOpsWinNet
             this.Dispatcher.BeginInvoke(new Action(() =>
             {
                 if (wnd.IsActive &&
-                    (Keyboard.FocusedElement == null || Keyboard.FocusedElement == wnd || Keyboard.FocusedElement == (IInputElement)this || (object)Keyboard.FocusedElement == Content))
+                    (Keyboard.FocusedElement == null || Keyboard.FocusedElement == wnd || Keyboard.FocusedElement == this || Keyboard.FocusedElement == Content))
                 {
                     // When the window or control itself was last focused, the content's first
                     // focusable element is a more useful target.
@@ -640,7 +640,7 @@ namespace VAOpsWinNet
                     break;
             }
 
-            if (msg == (int)NativeMethods.WM_NCHITTEST && this.SizeGrip != null)
+            if (msg == NativeMethods.WM_NCHITTEST && this.SizeGrip != null)
             {
                 var source = HwndSource.FromHwnd(hwnd);
                 var root = source.RootVisual;
