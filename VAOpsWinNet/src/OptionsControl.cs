@@ -152,8 +152,7 @@ namespace VAOpsWinNet
                         if (!System.IO.File.Exists(path))
                             continue;
 
-                        var assembly = Assembly.LoadFrom(path);
-                        return assembly;
+                        return Assembly.LoadFrom(path);
                     }
                 }
             }
