@@ -794,11 +794,11 @@ namespace VAOpsWinNet
             if (_destroyed)
                 return;
 
-            PageControl chg = null;
+            PageControl newPage = null;
             if (e.NewValue is OptionsTreeView.PageTreeItemModel model && model.TryGetContext(out PageContext context))
             {
-                chg = context.PageContent;
-                if (chg != null)
+                newPage = context.PageContent;
+                if (newPage != null)
                 {
                     // Reselecting the active page does nothing, so its filter and highlighting are
                     // kept.
@@ -813,7 +813,7 @@ namespace VAOpsWinNet
                         ActivePage.Visibility = Visibility.Collapsed;
                     }
                     PageContext.LastActiveOptionsPage = context.PageName;
-                    ActivePage = chg;
+                    ActivePage = newPage;
                     if (ActivePage != null)
                     {
                         ActivePage.Visibility = Visibility.Visible;
