@@ -340,10 +340,10 @@ namespace VAOpsWinNet
       var weak_this = new WeakRef<CodeInspectionsPage> (this, false);
       // Returns -1 when this page was collected or is not in a window, 0 when the service or its
       // page is not available yet, and 1 once the hosted page is shown.
-      var init_result = new Func<int>(() =>
+      var tryCreatePage = new Func<int>(() =>
       {
-        var proc = Utils.ImportService<VAOpsWinNet.CodeInspections.ICodeInspectionsPageService>();
-        if (proc != null && proc.EnsurePackageLoaded())
+        var pageService = Utils.ImportService<VAOpsWinNet.CodeInspections.ICodeInspectionsPageService>();
+        if (pageService != null && pageService.EnsurePackageLoaded())
         {
           CodeInspectionsPage this2;
           if (!weak_this.TryGetTarget (out this2))
@@ -352,7 +352,7 @@ namespace VAOpsWinNet
           if (Window.GetWindow(this2) == null)
             return -1;
 
-          this2._page = proc.CreatePage();
+          this2._page = pageService.CreatePage();
           if (this2._page != null)
           {
             this2.contentControl.Content = this2._page.Content;
@@ -389,12 +389,12 @@ namespace VAOpsWinNet
         return 0;
       });
 
-      var result = init_result();
+      var result = tryCreatePage();
       // Only the "not available" result is retried; -1 gives up at once.
       if (result == 0/*not available*/)
       {
         IsEnabled = false;
-        // Retries every 200 ms until init_result returns nonzero or trials reaches 100, so roughly
+        // Retries every 200 ms until tryCreatePage returns nonzero or trials reaches 100, so roughly
         // 20 seconds at most. The page stays disabled until a retry succeeds.
         int trials = 0;
         EventHandler onTick = null;
@@ -405,7 +405,7 @@ namespace VAOpsWinNet
             // retries.
             try
             {
-              if (trials++ >= 100 || init_result() != 0)
+              if (trials++ >= 100 || tryCreatePage() != 0)
               {
                 var timer2 = s as System.Windows.Threading.DispatcherTimer;
                 if (timer2 != null)
