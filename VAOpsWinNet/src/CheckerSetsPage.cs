@@ -105,10 +105,9 @@ namespace VAOpsWinNet
                 {
                     try
                     {
-                        int localTrials = trials++;
                         // The first tick sees 0; after 100 attempts, roughly 20 seconds at 200 ms,
                         // retries stop and the page stays disabled.
-                        if (localTrials >= 100 || tryCreatePage() != 0)
+                        if (trials++ >= 100 || tryCreatePage() != 0)
                         {
                             // Stop the timer if we've exceeded max trials or page was created
                             if (s is DispatcherTimer t)

@@ -108,10 +108,9 @@ namespace VAOpsWinNet
                 {
                     try
                     {
-                        int localTrials = trials++;
                         // Post-increment makes the first tick use 0; retries give up after 100
                         // attempts, about 20 seconds at 200 ms each, leaving the page disabled.
-                        if (localTrials >= 100 || tryCreatePage() != 0)
+                        if (trials++ >= 100 || tryCreatePage() != 0)
                         {
                             // Stop the timer if we've exceeded max trials or page was created
                             if (s is DispatcherTimer t)

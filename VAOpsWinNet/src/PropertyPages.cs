@@ -389,9 +389,8 @@ namespace VAOpsWinNet
         return 0;
       });
 
-      var result = tryCreatePage();
       // Only the "not available" result is retried; -1 gives up at once.
-      if (result == 0/*not available*/)
+      if (tryCreatePage() == 0/*not available*/)
       {
         IsEnabled = false;
         // Retries every 200 ms until tryCreatePage returns nonzero or trials reaches 100, so roughly
