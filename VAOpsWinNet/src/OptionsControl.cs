@@ -152,8 +152,7 @@ namespace VAOpsWinNet
                         if (!System.IO.File.Exists(path))
                             continue;
 
-                        var assembly = Assembly.LoadFrom(path);
-                        return assembly;
+                        return Assembly.LoadFrom(path);
                     }
                 }
             }
@@ -481,7 +480,7 @@ namespace VAOpsWinNet
             this.Dispatcher.BeginInvoke(new Action(() =>
             {
                 if (wnd.IsActive &&
-                    (Keyboard.FocusedElement == null || Keyboard.FocusedElement == wnd || Keyboard.FocusedElement == (IInputElement)this || (object)Keyboard.FocusedElement == Content))
+                    (Keyboard.FocusedElement == null || Keyboard.FocusedElement == wnd || Keyboard.FocusedElement == this || Keyboard.FocusedElement == Content))
                 {
                     // When the window or control itself was last focused, the content's first
                     // focusable element is a more useful target.
@@ -640,7 +639,7 @@ namespace VAOpsWinNet
                     break;
             }
 
-            if (msg == (int)NativeMethods.WM_NCHITTEST && this.SizeGrip != null)
+            if (msg == NativeMethods.WM_NCHITTEST && this.SizeGrip != null)
             {
                 var source = HwndSource.FromHwnd(hwnd);
                 var root = source.RootVisual;
@@ -795,11 +794,11 @@ namespace VAOpsWinNet
             if (_destroyed)
                 return;
 
-            PageControl chg = null;
+            PageControl newPage = null;
             if (e.NewValue is OptionsTreeView.PageTreeItemModel model && model.TryGetContext(out PageContext context))
             {
-                chg = context.PageContent;
-                if (chg != null)
+                newPage = context.PageContent;
+                if (newPage != null)
                 {
                     // Reselecting the active page does nothing, so its filter and highlighting are
                     // kept.
@@ -814,7 +813,7 @@ namespace VAOpsWinNet
                         ActivePage.Visibility = Visibility.Collapsed;
                     }
                     PageContext.LastActiveOptionsPage = context.PageName;
-                    ActivePage = chg;
+                    ActivePage = newPage;
                     if (ActivePage != null)
                     {
                         ActivePage.Visibility = Visibility.Visible;
